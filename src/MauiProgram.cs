@@ -1,0 +1,49 @@
+using System.Diagnostics;
+
+using Android.OS;
+using Microsoft.Extensions.Logging;
+
+using CommunityToolkit.Maui;
+
+using MauiApp6.Missions.ViewModels;
+using MauiApp6.Missions.Dashboards;
+
+using QuestPDF.Infrastructure;
+
+
+namespace MauiApp6
+{
+    public static class MauiProgram
+    {
+        public static MauiApp CreateMauiApp()
+        {
+            //QuestPDF，製作報表，社區版，2025年7月起，F版，年營業額＜$100萬，每次營收須揭露版權。
+            QuestPDF.Settings.License = LicenseType.Community;
+            var builder = MauiApp.CreateBuilder();
+
+
+            builder.Logging.AddDebug();
+        #if DEBUG
+                builder.Logging.SetMinimumLevel(LogLevel.Debug);
+        #else
+                builder.Logging.SetMinimumLevel(LogLevel.Information);
+        #endif
+
+            builder.UseMauiCommunityToolkit();
+
+            builder.ConfigureFonts(fonts =>
+            {
+                fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
+                fonts.AddFont("OpenSans-Semibold.ttf", "OpenSansSemibold");
+                fonts.AddFont("MaterialIcons.ttf", "MaterialIcons");
+                fonts.AddFont("ds_digital.ttf", "LCDFont");
+            });
+
+            MissionPad.AssistantFactory = ctx => new MissionAssistant();
+            MissionPad.PreparedFactory = ctx => new MissionData();
+            MissionPad.PlottingData = "任務製作尚未啟用";// 初始友善文字
+            MissionPad.PlottingFactory = ctx => new MissionPage();
+            return builder.Build();
+        }
+    }
+}
