@@ -5,9 +5,6 @@ using Microsoft.Extensions.Logging;
 
 using CommunityToolkit.Maui;
 
-using MauiApp6.Missions.ViewModels;
-using MauiApp6.Missions.Dashboards;
-
 using QuestPDF.Infrastructure;
 
 
@@ -39,10 +36,6 @@ namespace MauiApp6
                 fonts.AddFont("ds_digital.ttf", "LCDFont");
             });
 
-            MissionPad.AssistantFactory = ctx => new MissionAssistant();
-            MissionPad.PreparedFactory = ctx => new MissionData();
-            MissionPad.PlottingData = "任務製作尚未啟用";// 初始友善文字
-            MissionPad.PlottingFactory = ctx => new MissionPage();
             return builder.Build();
         }
     }

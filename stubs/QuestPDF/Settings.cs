@@ -1,0 +1,13 @@
+// Stand-in for QuestPDF (not served here): the drawing is handed on to a served PDF library.
+namespace QuestPDF.Infrastructure
+{
+    public enum LicenseType { Community, Professional, Enterprise }
+}
+
+namespace QuestPDF
+{
+    public static class Settings
+    {
+        public static Infrastructure.LicenseType? License { get; set; }
+    }
+}
