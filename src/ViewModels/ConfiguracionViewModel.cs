@@ -47,6 +47,23 @@ namespace MauiApp6.ViewModels
 
         public bool IsBusy { get; set; }
 
+        // Ajustes del dispositivo: cada cambio se guarda al momento y las demás páginas los leen.
+        public string OrientacionVenta { get => Preferences.Default.Get("OrientacionVenta", "Horizontal"); set => Preferences.Default.Set("OrientacionVenta", value); }
+        public bool HabilitarUsuariosPerfiles { get => Preferences.Default.Get("HabilitarUsuariosPerfiles", false); set => Preferences.Default.Set("HabilitarUsuariosPerfiles", value); }
+        public bool BasculaConectada { get => Preferences.Default.Get("BasculaConectada", false); set => Preferences.Default.Set("BasculaConectada", value); }
+        public string BasculaGuardada { get => Preferences.Default.Get("BasculaGuardada", "Mary3W"); set => Preferences.Default.Set("BasculaGuardada", value); }
+        public bool ImpresoraConectada { get => Preferences.Default.Get("ImpresoraConectada", false); set => Preferences.Default.Set("ImpresoraConectada", value); }
+        public string ImpresoraGuardada { get => Preferences.Default.Get("ImpresoraGuardada", string.Empty); set => Preferences.Default.Set("ImpresoraGuardada", value); }
+        public string TamanoPapel { get => Preferences.Default.Get("TamanoPapel", "80mm"); set => Preferences.Default.Set("TamanoPapel", value); }
+        public bool PreguntarImpresion { get => Preferences.Default.Get("PreguntarImpresion", true); set => Preferences.Default.Set("PreguntarImpresion", value); }
+        public bool CajonConectado { get => Preferences.Default.Get("CajonConectado", false); set => Preferences.Default.Set("CajonConectado", value); }
+        public bool LectorConectado { get => Preferences.Default.Get("LectorConectado", false); set => Preferences.Default.Set("LectorConectado", value); }
+        public bool ActivarPantallaSecundaria { get => Preferences.Default.Get("ActivarPantallaSecundaria", false); set => Preferences.Default.Set("ActivarPantallaSecundaria", value); }
+        public bool MostrarUrlPublicidad { get => Preferences.Default.Get("MostrarUrlPublicidad", false); set => Preferences.Default.Set("MostrarUrlPublicidad", value); }
+        public string UrlPublicidad { get => Preferences.Default.Get("UrlPublicidad", string.Empty); set => Preferences.Default.Set("UrlPublicidad", value); }
+        public string TicketTitulo { get => Preferences.Default.Get("TicketTitulo", string.Empty); set => Preferences.Default.Set("TicketTitulo", value); }
+        public string Serie { get => Preferences.Default.Get("Serie", "A"); set => Preferences.Default.Set("Serie", value); }
+
         public ConfiguracionViewModel(IMary3WService mary3WService)
         {
             _mary3WService = mary3WService;

@@ -90,7 +90,7 @@ public partial class VincularPage : ContentPage
                 Preferences.Default.Set("ALIAS", alias);
                 // Replaces the whole navigation stack, so this page cannot be reached again with
                 // back.
-                Application.Current.MainPage = new NavigationPage(new Pages.Configuracion.DescargarImagenes());
+                Application.Current.MainPage = new NavigationPage(new DescargarImagenes());
             }
             else
             {
