@@ -6,6 +6,54 @@ using System.Runtime.CompilerServices;
 namespace MauiApp6.Models
 {
     /// <summary>
+    /// A sale. No Table attribute, so SQLite-net names the table Ventas; UUID is given on save.
+    /// </summary>
+    public class Ventas
+    {
+        [PrimaryKey, AutoIncrement]
+        public int Id { get; set; }
+
+        public int idCliente { get; set; }
+
+        public DateTime Fecha { get; set; }
+
+        public decimal Total { get; set; }
+
+        public decimal Saldo { get; set; }
+
+        public decimal Abono { get; set; }
+
+        public decimal PagoCon { get; set; }
+
+        public decimal Cambio { get; set; }
+
+        public int VentaNumero { get; set; }
+
+        public string Status { get; set; }  // Finalizada, En Ruta o Cancelada
+
+        public string Observaciones { get; set; }
+
+        public bool Credito { get; set; }
+
+        public bool Saldada { get; set; }
+
+        public int IdVendedor { get; set; }
+
+        public string Serie { get; set; }
+
+        public string UUID { get; set; }
+
+        public bool Corte { get; set; }
+
+        public int? idCorte { get; set; }
+
+        public bool Sincronizado { get; set; }
+
+        [Ignore]
+        public string ClienteNombre { get; set; }
+    }
+
+    /// <summary>
     /// Keeps a sale and its lines in one object so they travel and are saved together.
     /// </summary>
     public class VentaRequest
