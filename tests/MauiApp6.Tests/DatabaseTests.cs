@@ -4,7 +4,8 @@ using Microsoft.Maui.Storage;
 
 namespace MauiApp6.Tests;
 
-/// <summary>DatabaseService on a fresh RenreRo.db3 in a temp app-data folder per test.</summary>
+/// <summary>DatabaseService on a fresh RenreRo.db3 in a temp app-data folder per test (Essentials are global, hence the collection).</summary>
+[Collection("Essentials")]
 public class DatabaseTests
 {
     readonly DatabaseService db;
