@@ -9,5 +9,8 @@ namespace QuestPDF
     public static class Settings
     {
         public static Infrastructure.LicenseType? License { get; set; }
+
+        // The stand-in draws every glyph the font has and never checks; the app always turns the check off.
+        public static bool CheckIfAllTextGlyphsAreAvailable { get; set; } = true;
     }
 }
