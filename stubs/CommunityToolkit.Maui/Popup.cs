@@ -17,6 +17,7 @@ namespace CommunityToolkit.Maui.Views
         static readonly List<Popup> open = new();
         TaskCompletionSource<object?>? result;
         ContentPage? page;
+        Page? owner;
 
         // The popups now shown, the last one on top (the host shows and taps it).
         public static IReadOnlyList<Popup> Open => open;
@@ -32,12 +33,12 @@ namespace CommunityToolkit.Maui.Views
 
         public async void Close(object? result = null)
         {
-            if (this.result is not { } tcs || page is null) return;
+            if (this.result is not { } tcs || page is null || owner is null) return;
             this.result = null;
             open.Remove(this);
-            await page.Navigation.PopModalAsync(false);
+            await owner.Navigation.PopModalAsync(false);
             page.Content = null;
-            page = null;
+            (page, owner) = (null, null);
             tcs.TrySetResult(result);
         }
 
@@ -51,6 +52,7 @@ namespace CommunityToolkit.Maui.Views
         {
             result = new TaskCompletionSource<object?>();
             var task = result.Task;
+            this.owner = owner;
             page = new PopupPage(this) { BackgroundColor = Color, Content = this };
             open.Add(this);
             using var registration = token.Register(() => Close(null));
