@@ -75,7 +75,7 @@ public partial class DescargarImagenes : ContentPage
 
             using var client = new HttpClient();
             await SetupClientHeadersAsync(client);
-            string url = $"https://backend.example/api/lineas/catalogo";
+            string url = $"{Preferences.Default.Get("UrlServidor", "https://backend.example/api")}/lineas/catalogo";
             var response = await client.GetAsync(url);
 
             if (response.IsSuccessStatusCode)
@@ -131,7 +131,7 @@ public partial class DescargarImagenes : ContentPage
             int lastId = await _databaseService.GetMaxIdImagenInventarioAsync();
             using var client = new HttpClient();
             await SetupClientHeadersAsync(client);
-            string url = $"https://backend.example/api/Inventario/Imagenes/{lastId}";
+            string url = $"{Preferences.Default.Get("UrlServidor", "https://backend.example/api")}/Inventario/Imagenes/{lastId}";
             var response = await client.GetAsync(url);
 
             if (response.IsSuccessStatusCode)
@@ -176,7 +176,7 @@ public partial class DescargarImagenes : ContentPage
             int idEmpresa = Preferences.Default.Get("IdEmpresa", 0);
             using var client = new HttpClient();
             await SetupClientHeadersAsync(client);
-            string url = $"https://backend.example/api/Lineas/SincronizarLight/{idEmpresa}";
+            string url = $"{Preferences.Default.Get("UrlServidor", "https://backend.example/api")}/Lineas/SincronizarLight/{idEmpresa}";
             var response = await client.GetAsync(url);
 
             if (response.IsSuccessStatusCode)
@@ -215,7 +215,7 @@ public partial class DescargarImagenes : ContentPage
             int idEmpresa = Preferences.Default.Get("IdEmpresa", 0);
             using var client = new HttpClient();
             await SetupClientHeadersAsync(client);
-            string url = $"https://backend.example/api/Inventario/SincronizarLight/{idEmpresa}";
+            string url = $"{Preferences.Default.Get("UrlServidor", "https://backend.example/api")}/Inventario/SincronizarLight/{idEmpresa}";
             var response = await client.GetAsync(url);
 
             if (response.IsSuccessStatusCode)
@@ -254,7 +254,7 @@ public partial class DescargarImagenes : ContentPage
             int idEmpresa = Preferences.Default.Get("IdEmpresa", 0);
             using var client = new HttpClient();
             await SetupClientHeadersAsync(client);
-            string url = $"https://backend.example/api/Asociados/Sincronizar/{idEmpresa}";
+            string url = $"{Preferences.Default.Get("UrlServidor", "https://backend.example/api")}/Asociados/Sincronizar/{idEmpresa}";
             var response = await client.GetAsync(url);
 
             if (response.IsSuccessStatusCode)
@@ -293,7 +293,7 @@ public partial class DescargarImagenes : ContentPage
             int lastId = await _databaseService.GetMaxIdAvatarAsync();
             using var client = new HttpClient();
             await SetupClientHeadersAsync(client);
-            string url = $"https://backend.example/api/Avatares/Nuevos/{lastId}";
+            string url = $"{Preferences.Default.Get("UrlServidor", "https://backend.example/api")}/Avatares/Nuevos/{lastId}";
             var response = await client.GetAsync(url);
 
             if (response.IsSuccessStatusCode)

@@ -17,7 +17,7 @@ namespace MauiApp6.Services;
 public class ApiService
 {
     private readonly HttpClient _httpClient;
-    private const string BaseUrl = "https://pos-backend.example/api";
+    private static string BaseUrl => Preferences.Default.Get("UrlServidor", "https://pos-backend.example/api");
 
     public ApiService()
     {
@@ -185,7 +185,7 @@ public class ApiService
 
             var requestPayload = new { prompt = prompt };
 
-            var response = await _httpClient.PostAsJsonAsync($"https://pos-backend.example/api/ChatIA", requestPayload);
+            var response = await _httpClient.PostAsJsonAsync($"{BaseUrl}/ChatIA", requestPayload);
             if (response.IsSuccessStatusCode)
             {
                 var respuesta = await response.Content.ReadFromJsonAsync<ChatIAResponse>();
