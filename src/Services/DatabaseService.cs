@@ -298,5 +298,38 @@ namespace MauiApp6.Services
         public async Task<List<Usuarios>> GetUsuariosAsync() => await (await Db()).Table<Usuarios>().ToListAsync();
 
         public async Task<List<Vendedores>> GetVendedoresAsync() => await (await Db()).Table<Vendedores>().ToListAsync();
+
+        // ---------- Sincronización (SyncService) ----------
+        public async Task<List<T>> GetPendientesAsync<T>() where T : new() =>
+            await (await Db()).QueryAsync<T>($"SELECT * FROM {(await _database.GetMappingAsync<T>()).TableName} WHERE Sincronizado = 0");
+
+        public async Task MarcarSincronizadosAsync<T>(IEnumerable<int> ids) where T : new()
+        {
+            var map = await (await Db()).GetMappingAsync<T>();
+            await _database.RunInTransactionAsync(c =>
+            {
+                foreach (var id in ids) c.Execute($"UPDATE {map.TableName} SET Sincronizado = 1 WHERE {map.PK.Name} = ?", id);
+            });
+        }
+
+        /// <summary>Re-keys temporary (negative) ids with the server's: the row itself and the columns that point at it.</summary>
+        public async Task AplicarMapeoAsync<T>(List<SyncMapeoResponse> mapa, params (string tabla, string columna)[] referencias) where T : new()
+        {
+            var map = await (await Db()).GetMappingAsync<T>();
+            await _database.RunInTransactionAsync(c =>
+            {
+                foreach (var m in mapa)
+                    foreach (var (tabla, columna) in referencias.Prepend((map.TableName, map.PK.Name)))
+                        c.Execute($"UPDATE {tabla} SET {columna} = ? WHERE {columna} = ?", m.IdReal, m.IdTemporal);
+            });
+        }
+
+        public async Task<List<ProductoEliminado>> GetProductosEliminadosAsync() => await (await Db()).Table<ProductoEliminado>().ToListAsync();
+
+        public async Task<int> BorrarProductosEliminadosAsync() => await (await Db()).DeleteAllAsync<ProductoEliminado>();
+
+        /// <summary>The server's list replaces the table (users, sellers, company).</summary>
+        public async Task ReemplazarTodosAsync<T>(List<T> filas) where T : new() =>
+            await (await Db()).RunInTransactionAsync(c => { c.DeleteAll<T>(); c.InsertAll(filas, false); });
     }
 }
