@@ -1,3 +1,6 @@
+using Color = Android.Graphics.Color;
+using View = Android.Views.View;
+using WebView = Android.Webkit.WebView;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
