@@ -24,6 +24,8 @@ namespace Android.App
         /// <summary>The application context, set when the host creates the application.</summary>
         public static Android.Content.Context Context { get; internal set; } = new Android.Content.Context();
 
+        public Application() => Context = this;
+
         public virtual void OnCreate() { }
     }
 
