@@ -6,6 +6,7 @@ using Microsoft.Maui.Storage;
 namespace MauiApp6.Tests;
 
 /// <summary>Each device through the app's own service and the device stand-in the host plugs in.</summary>
+[Collection("Essentials")]
 public class DevicesTests
 {
     sealed class Tablet : Android.App.Activity { public Tablet() => OnCreate(null); }
