@@ -42,11 +42,24 @@ namespace MauiApp6.ViewModels
             });
         }
 
+        /// <summary>
+        /// Sube lo pendiente y baja los usuarios y vendedores de la empresa.
+        /// </summary>
         [RelayCommand]
-        private Task SincronizarTodo() => Ejecutar("Sincronizando datos...", _syncService.SincronizarTodoAsync);
+        private Task SincronizarTodo() => Ejecutar("Sincronizando datos...", async () =>
+        {
+            int enviados = await _syncService.SubirPendientesAsync();
+            await _syncService.DescargarUsuariosAsync();
+            await _syncService.DescargarVendedoresAsync();
+            return (true, $"Sincronización terminada: {enviados} registro(s) enviados.");
+        });
 
         [RelayCommand]
-        private Task DescargarEmpresa() => Ejecutar("Descargando datos de la empresa...", _syncService.DescargarEmpresaAsync);
+        private Task DescargarEmpresa() => Ejecutar("Descargando datos de la empresa...", async () =>
+        {
+            await _syncService.DescargarEmpresaAsync();
+            return (true, "Datos de la empresa descargados.");
+        });
 
         /// <summary>
         /// Muestra el estado mientras corre la acción y al final su resultado en una alerta.
