@@ -1,6 +1,10 @@
 // Stand-in for the Android implementations of MAUI Essentials (on net10.0 they throw): plain ones installed at start.
 using System.Reflection;
 using System.Text.Json;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Microsoft.Maui.Devices;
+using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Storage;
 
 namespace Microsoft.Maui
@@ -16,6 +20,25 @@ namespace Microsoft.Maui
             Directory.CreateDirectory(dataDirectory);
             SetInternal(typeof(Preferences), "SetDefault", new FilePreferences(Path.Combine(dataDirectory, "preferences.json")));
             SetInternal(typeof(FileSystem), "SetCurrent", new StandInFileSystem(dataDirectory));
+            SetInternal(typeof(DeviceInfo), "SetCurrent", new StandInDeviceInfo());
+            SetInternal(typeof(AppInfo), "SetCurrent", new StandInAppInfo());
+            SetInternal(typeof(Launcher), "SetDefault", new StandInLauncher());
+            SetInternal(typeof(Share), "SetDefault", new StandInShare());
+            SetInternal(typeof(HapticFeedback), "SetDefault", new StandInHaptics());
+            SetInternal(typeof(Geolocation), "SetDefault", new StandInGeolocation());
+        }
+
+        /// <summary>What the app opened (Launcher) and shared (Share), in order; also kept in opened.txt and shared.txt.</summary>
+        public static List<string> Opened { get; } = new();
+        public static List<string> Shared { get; } = new();
+
+        /// <summary>The device's location (settable by the person at the host); null when none is known.</summary>
+        public static Location? Location { get; set; } = new Location(19.4326, -99.1332);
+
+        static void Record(List<string> list, string file, string entry)
+        {
+            lock (list) list.Add(entry);
+            File.AppendAllText(Path.Combine(DataDirectory, file), entry + Environment.NewLine);
         }
 
         static void SetInternal(Type type, string method, object implementation) =>
@@ -73,6 +96,80 @@ namespace Microsoft.Maui
             public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(PackageFile(filename)));
 
             public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(PackageFile(filename)));
+        }
+
+        sealed class StandInDeviceInfo : IDeviceInfo
+        {
+            public string Model => "Stand-in tablet";
+            public string Manufacturer => "Stand-in";
+            public string Name => Environment.MachineName;
+            public string VersionString => "13";
+            public Version Version => new(13, 0);
+            public DevicePlatform Platform => DevicePlatform.Android;
+            public DeviceIdiom Idiom => DeviceIdiom.Tablet;
+            public DeviceType DeviceType => DeviceType.Virtual;
+        }
+
+        sealed class StandInAppInfo : IAppInfo
+        {
+            static Version AppVersion => (MauiApplication.Current?.GetType().Assembly.GetName().Version) ?? new Version(1, 0);
+            public string PackageName => "com.companyname.mauiapp6";
+            public string Name => MauiApplication.Current?.GetType().Assembly.GetName().Name ?? "MauiApp6";
+            public string VersionString => AppVersion.ToString(3);
+            public Version Version => AppVersion;
+            public string BuildString => AppVersion.Major.ToString();
+            public void ShowSettingsUI() { }
+            public AppTheme RequestedTheme => AppTheme.Light;
+            public AppPackagingModel PackagingModel => AppPackagingModel.Packaged;
+            public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+        }
+
+        sealed class StandInLauncher : ILauncher
+        {
+            public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
+            public Task<bool> OpenAsync(Uri uri) { Record(Opened, "opened.txt", uri.ToString()); return Task.FromResult(true); }
+            public Task<bool> OpenAsync(OpenFileRequest request) { Record(Opened, "opened.txt", request.File.FullPath); return Task.FromResult(true); }
+            public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
+        }
+
+        sealed class StandInShare : IShare
+        {
+            public Task RequestAsync(ShareTextRequest request)
+            {
+                Record(Shared, "shared.txt", string.Join(" ", new[] { request.Title, request.Subject, request.Text, request.Uri }.Where(t => !string.IsNullOrEmpty(t))));
+                return Task.CompletedTask;
+            }
+
+            public Task RequestAsync(ShareFileRequest request) { Record(Shared, "shared.txt", request.File.FullPath); return Task.CompletedTask; }
+
+            public Task RequestAsync(ShareMultipleFilesRequest request)
+            {
+                foreach (var f in request.Files) Record(Shared, "shared.txt", f.FullPath);
+                return Task.CompletedTask;
+            }
+        }
+
+        sealed class StandInHaptics : IHapticFeedback
+        {
+            public bool IsSupported => true;
+            public void Perform(HapticFeedbackType type) { }
+        }
+
+        sealed class StandInGeolocation : IGeolocation
+        {
+            public Task<Location?> GetLastKnownLocationAsync() => Task.FromResult(Location);
+            public Task<Location?> GetLocationAsync(GeolocationRequest request, CancellationToken cancelToken) => Task.FromResult(Location);
+            public bool IsListeningForeground { get; private set; }
+            public bool IsEnabled => Location != null;
+            public event EventHandler<GeolocationLocationChangedEventArgs>? LocationChanged;
+            public event EventHandler<GeolocationListeningFailedEventArgs>? ListeningFailed;
+            public Task<bool> StartListeningForegroundAsync(GeolocationListeningRequest request)
+            {
+                IsListeningForeground = Location != null;
+                if (Location != null) LocationChanged?.Invoke(this, new GeolocationLocationChangedEventArgs(Location));
+                return Task.FromResult(IsListeningForeground);
+            }
+            public void StopListeningForeground() => IsListeningForeground = false;
         }
     }
 }
