@@ -1,6 +1,5 @@
 // The host's hands and eyes: starts the app as Android does, reads the current page as text and touches its controls.
 // Program.cs and the tests both drive the app through it.
-using System.Collections;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -246,15 +245,18 @@ public sealed class AppDriver
     /// <summary>What a control shows, on one line (null for containers).</summary>
     static string? TextOf(Element e) => e switch
     {
-        Label l => l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text,
+        Label l => Readable(l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text),
         Button b => b.Text,
         SwipeItem s => s.Text,
         RadioButton r => r.Content?.ToString(),
-        Entry { IsPassword: true } entry => string.IsNullOrEmpty(entry.Text) ? entry.Placeholder : new string('•', entry.Text.Length),
-        InputView i => string.IsNullOrEmpty(i.Text) ? i.Placeholder : i.Text,
+        InputView i => string.IsNullOrEmpty(i.Placeholder) ? i.Text : i.Placeholder,
         Picker p => p.Title,
         _ => null,
     };
+
+    /// <summary>The text without icon-font glyphs (private-use characters), which show pictures, not words.</summary>
+    static string? Readable(string? text) =>
+        text == null ? null : new string(text.Where(c => c < '\uE000' || c > '\uF8FF').ToArray()).Trim() is { Length: > 0 } t ? t : null;
 
     /// <summary>A control described on one line.</summary>
     static string? Describe(Element e)
@@ -263,12 +265,12 @@ public sealed class AppDriver
         string off = e is VisualElement { IsEnabled: false } ? " (disabled)" : "";
         return e switch
         {
-            Label => TextOf(e) is { Length: > 0 } text ? text : null,
+            Label => TextOf(e),
             Button b => $"[{b.Text}]{off}",
             ImageButton b => $"[{name}{(b.Source as FileImageSource)?.File}]{off}",
             SwipeItem s => $"[{s.Text}] (swipe)",
-            Entry { IsPassword: true } or InputView => $"{e.GetType().Name} {name}\"{(e is Entry { IsPassword: true } ? TextOf(e) : ((InputView)e).Text)}\"" +
-                (string.IsNullOrEmpty(((InputView)e).Text) && !string.IsNullOrEmpty(((InputView)e).Placeholder) ? $" ({((InputView)e).Placeholder})" : "") + off,
+            InputView i => $"{e.GetType().Name} {name}\"{(i is Entry { IsPassword: true } ? new string('•', i.Text?.Length ?? 0) : i.Text)}\"" +
+                (string.IsNullOrEmpty(i.Text) && !string.IsNullOrEmpty(i.Placeholder) ? $" ({i.Placeholder})" : "") + off,
             Switch s => $"Switch {name}{(s.IsToggled ? "on" : "off")}{off}",
             RadioButton r => $"({(r.IsChecked ? "o" : " ")}) {r.Content}{off}",
             Picker p => $"Picker {name}{p.Title}: {(p.SelectedIndex >= 0 && p.SelectedIndex < p.Items.Count ? p.Items[p.SelectedIndex] : "")}{off}",
@@ -288,16 +290,15 @@ public sealed class AppDriver
         if (Describe(e) is { } line) { yield return line; yield break; }
         if (e is not Page && Tappable(e) && !Descendants(e).Skip(1).Any(Interactive))
         {
-            yield return $"[> {Join(e)}]";
+            yield return $"[> {(Join(e) is { Length: > 0 } text ? text : e.StyleId ?? ((e as Image)?.Source as FileImageSource)?.File)}]";
             yield break;
         }
         if (e is ItemsView items)
         {
-            yield return $"List {e.StyleId}:";
-            var rows = Rows(items).ToList();
-            foreach (var row in rows) yield return $"  {(row.Selected ? "*" : "-")} {row.Text}";
-            if (rows.Count == 0 && items.EmptyView is { } empty)
-                foreach (var l in empty is Element v ? Lines(v) : [empty.ToString()!]) yield return "  " + l;
+            yield return string.IsNullOrEmpty(e.StyleId) ? "List:" : $"List {e.StyleId}:";
+            foreach (var part in Parts(items))
+                foreach (var l in Row(part) is { } row ? [$"{(row.Selected ? "*" : "-")} {row.Text}"] : Lines(part)) yield return "  " + l;
+            if (items.EmptyView is string empty && !Rows(items).Any()) yield return "  " + empty;
             yield break;
         }
         foreach (var child in Children(e))
@@ -308,7 +309,8 @@ public sealed class AppDriver
 
     static IEnumerable<Element> Children(Element e) => e switch
     {
-        ItemsView items => Rows(items).Select(r => r.View),
+        ItemsView items => Parts(items),
+        SwipeView swipe => new object[] { swipe.Content }.Concat(new[] { swipe.LeftItems, swipe.RightItems, swipe.TopItems, swipe.BottomItems }.SelectMany(i => i)).OfType<Element>(),
         IVisualTreeElement tree => tree.GetVisualChildren().OfType<Element>(),
         _ => [],
     };
@@ -320,6 +322,19 @@ public sealed class AppDriver
         yield return e;
         foreach (var child in Children(e))
             foreach (var d in Descendants(child)) yield return d;
+    }
+
+    /// <summary>A list's header, rows, and empty view when it has no rows.</summary>
+    static IEnumerable<Element> Parts(ItemsView items)
+    {
+        if (items is StructuredItemsView { Header: Element header }) yield return header;
+        var rows = Rows(items).ToList();
+        foreach (var row in rows) yield return row.View;
+        if (rows.Count == 0 && items.EmptyView is Element empty)
+        {
+            empty.Parent ??= items;
+            yield return empty;
+        }
     }
 
     static IEnumerable<ListRow> AllRows(Element root) => Descendants(root).OfType<ItemsView>().SelectMany(Rows);
@@ -334,10 +349,7 @@ public sealed class AppDriver
     {
         var kept = rowsOfList.GetOrCreateValue(itemsView);
         if (itemsView.ItemsSource == null) yield break;
-        var items = itemsView is GroupableItemsView { IsGrouped: true }
-            ? itemsView.ItemsSource.Cast<object>().SelectMany(g => g is IEnumerable inner ? inner.Cast<object>() : [g])
-            : itemsView.ItemsSource.Cast<object>();
-        foreach (var item in items.ToList())
+        foreach (var item in itemsView.ItemsSource.Cast<object>().ToList())
         {
             var template = itemsView.ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, itemsView) : itemsView.ItemTemplate;
             if (item == null || !kept.TryGetValue(item, out var row) || row.Template != template)

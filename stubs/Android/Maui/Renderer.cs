@@ -220,10 +220,20 @@ namespace Microsoft.Maui
         }
     }
 
-    /// <summary>A page: nothing to draw; the host reads its tree.</summary>
+    /// <summary>A page: nothing to draw (the host reads its tree); laid out once on the tablet's screen, so OnSizeAllocated runs.</summary>
     sealed class PageStandInHandler() : ViewHandler<IView, object>(new PropertyMapper<IView, PageStandInHandler>())
     {
+        /// <summary>The screen the pages fill: a landscape tablet, in device-independent units.</summary>
+        public static Size Screen { get; set; } = new(1280, 800);
+
         protected override object CreatePlatformView() => new object();
+
+        public override void SetVirtualView(IView view)
+        {
+            base.SetVirtualView(view);
+            view.Measure(Screen.Width, Screen.Height);
+            view.Arrange(new Rect(Point.Zero, Screen));
+        }
     }
 
     /// <summary>A NavigationPage: answers RequestNavigation by giving each page of the new stack a handler, then finishing.</summary>
