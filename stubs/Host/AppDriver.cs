@@ -18,15 +18,11 @@ public sealed class AppDriver
     public Window Window => (Window)Activity.MauiWindow!;
 
     /// <summary>Starts the app as the Android host does: MainApplication, then MainActivity.</summary>
-    public static AppDriver Start(string? dataDirectory = null)
-    {
-        var app = typeof(MauiProgram).Assembly;
-        Type Required(string name) => app.GetType(name) ?? throw new InvalidOperationException(name + " is not built yet");
-        var mainApplication = Required("MauiApp6.MainApplication");
-        var mainActivity = Required("MauiApp6.MainActivity");
-        return Start(() => (MauiApplication)Activator.CreateInstance(mainApplication, IntPtr.Zero, JniHandleOwnership.DoNotTransfer)!,
-            () => (MauiAppCompatActivity)Activator.CreateInstance(mainActivity)!, dataDirectory);
-    }
+    public static AppDriver Start(string? dataDirectory = null) =>
+        Start(() => new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer),
+            // src/MainActivity.cs is not built yet; once it is, this is () => new MainActivity().
+            () => (MauiAppCompatActivity)Activator.CreateInstance(typeof(MauiProgram).Assembly.GetType("MauiApp6.MainActivity")
+                ?? throw new InvalidOperationException("MauiApp6.MainActivity is not built yet"))!, dataDirectory);
 
     /// <summary>Starts the given application and activity on the main thread (data folder: the given one, else MAUIAPP6_DATA or ./appdata).</summary>
     public static AppDriver Start(Func<MauiApplication> createApplication, Func<MauiAppCompatActivity> createActivity, string? dataDirectory = null)
@@ -38,6 +34,16 @@ public sealed class AppDriver
         var driver = new AppDriver(application, activity);
         driver.Settle();
         return driver;
+    }
+
+    int toastsSeen;
+
+    /// <summary>A touch: runs on the main thread, then waits for the app to settle; the screen then shows the toasts it raised.</summary>
+    void Act(Action touch)
+    {
+        toastsSeen = CommunityToolkit.Maui.Alerts.Toast.Shown.Count;
+        Run(touch);
+        Settle();
     }
 
     /// <summary>Runs code on the app's main thread.</summary>
@@ -90,6 +96,7 @@ public sealed class AppDriver
         var text = new StringBuilder($"== {page.Title} ==\n");
         foreach (var item in page.ToolbarItems) text.Append($"[{item.Text}] (toolbar)\n");
         foreach (var line in Lines(page)) text.Append(line).Append('\n');
+        foreach (var toast in CommunityToolkit.Maui.Alerts.Toast.Shown.Skip(toastsSeen)) text.Append($"(toast) {toast}\n");
         foreach (var dialog in HostDialog.Open)
         {
             text.Append($"-- {dialog.Kind}: {dialog.Title} --\n");
@@ -104,7 +111,7 @@ public sealed class AppDriver
     /// with a row, the control inside the list row that shows that text.</summary>
     public void Tap(string target, string? row = null)
     {
-        Run(() =>
+        Act(() =>
         {
             var toolbarItem = CurrentPage.ToolbarItems.FirstOrDefault(t => t.Text == target);
             if (toolbarItem != null) { ((IMenuItemController)toolbarItem).Activate(); return; }
@@ -117,20 +124,18 @@ public sealed class AppDriver
             }
             throw new InvalidOperationException($"{target} is not something to tap");
         });
-        Settle();
     }
 
     /// <summary>Types text into an entry, editor or search bar, found by x:Name, placeholder, text, or the label before it.</summary>
     public void Type(string target, string text)
     {
-        Run(() => InputAt(target).Text = text);
-        Settle();
+        Act(() => InputAt(target).Text = text);
     }
 
     /// <summary>Presses the keyboard's return key in an entry, editor or search bar.</summary>
     public void Enter(string target)
     {
-        Run(() =>
+        Act(() =>
         {
             switch (InputAt(target))
             {
@@ -139,24 +144,22 @@ public sealed class AppDriver
                 case SearchBar bar: bar.OnSearchButtonPressed(); break;
             }
         });
-        Settle();
     }
 
     /// <summary>Picks the list row (CollectionView) that shows the text.</summary>
     public void Pick(string rowText)
     {
-        Run(() =>
+        Act(() =>
         {
             var row = RowShowing(rowText);
             if (!row.Select() && !Descendants(row.View).Any(TapOn)) throw new InvalidOperationException($"The row \"{rowText}\" cannot be picked");
         });
-        Settle();
     }
 
     /// <summary>Chooses an item in a picker (or a date "yyyy-MM-dd" in a date picker).</summary>
     public void Select(string target, string item)
     {
-        Run(() =>
+        Act(() =>
         {
             switch (Find(target))
             {
@@ -170,7 +173,6 @@ public sealed class AppDriver
                 default: throw new InvalidOperationException($"{target} is not a picker");
             }
         });
-        Settle();
     }
 
     /// <summary>Answers the open dialog: one of its buttons, or the text for a prompt (its cancel button cancels it).</summary>
@@ -179,21 +181,17 @@ public sealed class AppDriver
         var dialog = Dialog ?? throw new InvalidOperationException("No dialog is open");
         if (dialog.Kind != "prompt" && !dialog.Buttons.Contains(reply))
             throw new InvalidOperationException($"The dialog has no button \"{reply}\"; it has {string.Join(", ", dialog.Buttons)}");
-        dialog.Answer(reply);
-        Settle();
+        Act(() => dialog.Answer(reply));
     }
 
     /// <summary>Presses Android's Back key.</summary>
     public void Back()
     {
-        Run(Activity.PerformBack);
-        Settle();
+        Act(Activity.PerformBack);
     }
 
-    /// <summary>Sets the weight the stand-in scales report (kg).</summary>
-    public static void SetWeight(decimal kg) =>
-        // Hook: the scale stand-in (stubs/Android, the `android` part) takes the weight here once it is merged.
-        throw new NotSupportedException("The scale stand-in is not in this build yet");
+    /// <summary>Puts this many kilograms on the scales' pan (every stand-in scale reports it).</summary>
+    public static void SetWeight(double kg) => StandInDevices.Weight = kg;
 
     /// <summary>Finds a control on the current page by x:Name, then by its text, placeholder or title (exact, then contained).</summary>
     public Element Find(string target, Element? within = null) => Run(() =>

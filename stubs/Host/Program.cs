@@ -32,7 +32,7 @@ while (Console.ReadLine() is { } line)
             case "select": driver.Select(left, right); break;
             case "answer": driver.Answer(argument); break;
             case "back": driver.Back(); break;
-            case "weight": AppDriver.SetWeight(decimal.Parse(argument, System.Globalization.CultureInfo.InvariantCulture)); break;
+            case "weight": AppDriver.SetWeight(double.Parse(argument, System.Globalization.CultureInfo.InvariantCulture)); break;
             case "show" or "": driver.Settle(); break;
             case "quit" or "exit": return;
             default: Console.WriteLine(help); continue;

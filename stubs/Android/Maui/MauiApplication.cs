@@ -1,7 +1,6 @@
 // Stand-in for MAUI's Android-only application and activity classes: what the Android host starts.
 using Android.OS;
 using Android.Runtime;
-using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Platform;
 
@@ -48,7 +47,6 @@ namespace Microsoft.Maui
         protected override void OnCreate(Bundle? savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            PlatformStandIn.CurrentActivity = this;
             var context = new MauiContext(new StandInServices(MauiApplication.Current.Services));
             MauiWindow = MauiApplication.Current.Application.CreateWindow(new ActivationState(context));
             MauiWindow.ToHandler(context);
