@@ -38,9 +38,11 @@ public sealed class AppDriver
 
     int toastsSeen;
 
-    /// <summary>A touch: runs on the main thread, then waits for the app to settle; the screen then shows the toasts it raised.</summary>
-    void Act(Action touch)
+    /// <summary>A touch: runs on the main thread, then waits for the app to settle; the screen then shows the toasts it raised.
+    /// While a dialog is open only the dialog takes touches.</summary>
+    void Act(Action touch, bool onDialog = false)
     {
+        if (!onDialog && Dialog is { } open) throw new InvalidOperationException($"The {open.Kind} \"{open.Title}\" is open: answer it first");
         toastsSeen = CommunityToolkit.Maui.Alerts.Toast.Shown.Count;
         Run(touch);
         Settle();
@@ -152,7 +154,9 @@ public sealed class AppDriver
         Act(() =>
         {
             var row = RowShowing(rowText);
-            if (!row.Select() && !Descendants(row.View).Any(TapOn)) throw new InvalidOperationException($"The row \"{rowText}\" cannot be picked");
+            // A tap gesture on the row takes the touch; else the list selects the row.
+            if (Descendants(row.View).FirstOrDefault(Tappable) is { } card) TapOn(card);
+            else if (!row.Select()) throw new InvalidOperationException($"The row \"{rowText}\" cannot be picked");
         });
     }
 
@@ -181,13 +185,14 @@ public sealed class AppDriver
         var dialog = Dialog ?? throw new InvalidOperationException("No dialog is open");
         if (dialog.Kind != "prompt" && !dialog.Buttons.Contains(reply))
             throw new InvalidOperationException($"The dialog has no button \"{reply}\"; it has {string.Join(", ", dialog.Buttons)}");
-        Act(() => dialog.Answer(reply));
+        Act(() => dialog.Answer(reply), onDialog: true);
     }
 
-    /// <summary>Presses Android's Back key.</summary>
+    /// <summary>Presses Android's Back key: it cancels an open dialog, else goes back.</summary>
     public void Back()
     {
-        Act(Activity.PerformBack);
+        if (Dialog is { } open) Act(() => open.Answer(null), onDialog: true);
+        else Act(Activity.PerformBack);
     }
 
     /// <summary>Puts this many kilograms on the scales' pan (every stand-in scale reports it).</summary>

@@ -162,7 +162,7 @@ namespace Microsoft.Maui
             public bool IsListeningForeground { get; private set; }
             public bool IsEnabled => Location != null;
             public event EventHandler<GeolocationLocationChangedEventArgs>? LocationChanged;
-            public event EventHandler<GeolocationListeningFailedEventArgs>? ListeningFailed;
+            public event EventHandler<GeolocationListeningFailedEventArgs>? ListeningFailed { add { } remove { } }
             public Task<bool> StartListeningForegroundAsync(GeolocationListeningRequest request)
             {
                 IsListeningForeground = Location != null;
