@@ -131,7 +131,22 @@ public sealed class AppDriver
     /// <summary>Types text into an entry, editor or search bar, found by x:Name, placeholder, text, or the label before it.</summary>
     public void Type(string target, string text)
     {
-        Act(() => InputAt(target).Text = text);
+        Act(() =>
+        {
+            var input = InputAt(target);
+            Focus(input);
+            input.Text = text;
+        });
+    }
+
+    InputView? focused;
+
+    /// <summary>A touch on a text field moves the focus to it (its Focused event, and the last one's Unfocused).</summary>
+    void Focus(InputView input)
+    {
+        if (focused == input) return;
+        if (focused != null) ((IView)focused).IsFocused = false;
+        ((IView)(focused = input)).IsFocused = true;
     }
 
     /// <summary>Presses the keyboard's return key in an entry, editor or search bar.</summary>
@@ -225,10 +240,11 @@ public sealed class AppDriver
 
     static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
-    static bool TapOn(Element e)
+    bool TapOn(Element e)
     {
         switch (e)
         {
+            case InputView input: Focus(input); return true;
             case Button button: button.SendClicked(); return true;
             case ImageButton button: button.SendClicked(); return true;
             case Switch toggle: toggle.IsToggled = !toggle.IsToggled; return true;
