@@ -9,7 +9,9 @@ namespace MauiApp6.Host;
 
 public sealed class AppDriver
 {
-    AppDriver(MauiApplication application, MauiAppCompatActivity activity) { Application = application; Activity = activity; }
+    AppDriver(MainLooper looper, MauiApplication application, MauiAppCompatActivity activity) { this.looper = looper; Application = application; Activity = activity; }
+
+    readonly MainLooper looper;
 
     public MauiApplication Application { get; }
 
@@ -28,10 +30,10 @@ public sealed class AppDriver
     public static AppDriver Start(Func<MauiApplication> createApplication, Func<MauiAppCompatActivity> createActivity, string? dataDirectory = null)
     {
         if (dataDirectory != null) Environment.SetEnvironmentVariable("MAUIAPP6_DATA", dataDirectory);
-        MainLooper.Crashes.Clear();
-        var application = MainLooper.Run(() => { var a = createApplication(); a.OnCreate(); return a; });
-        var activity = MainLooper.Run(() => { var a = createActivity(); a.PerformCreate(); return a; });
-        var driver = new AppDriver(application, activity);
+        var looper = MainLooper.Start();
+        var application = looper.Run(() => { var a = createApplication(); a.OnCreate(); return a; });
+        var activity = looper.Run(() => { var a = createActivity(); a.PerformCreate(); return a; });
+        var driver = new AppDriver(looper, application, activity);
         driver.Settle();
         return driver;
     }
@@ -49,9 +51,9 @@ public sealed class AppDriver
     }
 
     /// <summary>Runs code on the app's main thread.</summary>
-    public T Run<T>(Func<T> function) => MainLooper.Run(function);
+    public T Run<T>(Func<T> function) => looper.Run(function);
 
-    public void Run(Action action) => MainLooper.Run(action);
+    public void Run(Action action) => looper.Run(action);
 
     /// <summary>Waits until the main thread has had nothing to do for a moment; throws if the app crashed.</summary>
     public void Settle(int timeoutMs = 5000)
@@ -60,9 +62,9 @@ public sealed class AppDriver
         for (int quiet = 0; quiet < 3 && DateTime.UtcNow < end;)
         {
             Thread.Sleep(15);
-            quiet = MainLooper.IsIdle ? quiet + 1 : 0;
+            quiet = looper.IsIdle ? quiet + 1 : 0;
         }
-        if (MainLooper.Crashes.TryDequeue(out var crash))
+        if (looper.Crashes.TryDequeue(out var crash))
             throw new InvalidOperationException("The app crashed: " + crash.Message, crash);
     }
 

@@ -28,7 +28,7 @@ namespace Microsoft.Maui
         public override void OnCreate()
         {
             Current = this;
-            DispatcherProvider.SetCurrent(MainLooper.Provider);
+            DispatcherProvider.SetCurrent(MainLooper.Current);
             StandInEssentials.Install(DataDirectory);
             HostDialog.Clear();
             var mauiApp = CreateMauiApp();

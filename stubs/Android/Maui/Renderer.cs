@@ -9,24 +9,27 @@ using Microsoft.Maui.Platform;
 
 namespace Microsoft.Maui
 {
-    /// <summary>The app's main thread: one thread running posted work in order, with a SynchronizationContext.</summary>
-    public static class MainLooper
+    /// <summary>The app's main thread: one thread running posted work in order; also its SynchronizationContext and
+    /// MAUI's dispatcher. A new one comes with each start of the app, as a new process would; the last one stops.</summary>
+    public sealed class MainLooper : SynchronizationContext, IDispatcher, IDispatcherProvider
     {
-        static readonly BlockingCollection<Action> queue = new();
-        static int pending;
+        readonly BlockingCollection<Action> queue = new();
+        int pending;
 
-        public static Thread Thread { get; }
+        public static MainLooper Current { get; private set; } = new();
 
-        public static IDispatcher Dispatcher { get; } = new LooperDispatcher();
+        /// <summary>Stops the current main thread (what it still has to do is dropped) and starts a new one.</summary>
+        public static MainLooper Start()
+        {
+            Current.queue.CompleteAdding();
+            return Current = new MainLooper();
+        }
 
-        /// <summary>Exceptions that reached the main thread's loop (on Android they would end the app).</summary>
-        public static ConcurrentQueue<Exception> Crashes { get; } = new();
-
-        static MainLooper()
+        MainLooper()
         {
             Thread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new LooperContext());
+                SetSynchronizationContext(this);
                 foreach (var action in queue.GetConsumingEnumerable())
                 {
                     try { action(); }
@@ -37,19 +40,25 @@ namespace Microsoft.Maui
             Thread.Start();
         }
 
-        public static bool IsMainThread => Thread.CurrentThread == Thread;
+        public Thread Thread { get; }
+
+        /// <summary>Exceptions that reached the main thread's loop (on Android they would end the app).</summary>
+        public ConcurrentQueue<Exception> Crashes { get; } = new();
+
+        public bool IsMainThread => Thread.CurrentThread == Thread;
 
         /// <summary>True while nothing is queued or running on the main thread.</summary>
-        public static bool IsIdle => Volatile.Read(ref pending) == 0;
+        public bool IsIdle => Volatile.Read(ref pending) == 0;
 
-        public static void Post(Action action)
+        public void Post(Action action)
         {
             Interlocked.Increment(ref pending);
-            queue.Add(action);
+            try { queue.Add(action); }
+            catch (InvalidOperationException) { Interlocked.Decrement(ref pending); } // stopped: the app is gone
         }
 
         /// <summary>Runs a function on the main thread and waits for its result (inline when already there).</summary>
-        public static T Run<T>(Func<T> function)
+        public T Run<T>(Func<T> function)
         {
             if (IsMainThread) return function();
             var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -57,33 +66,29 @@ namespace Microsoft.Maui
             return done.Task.GetAwaiter().GetResult();
         }
 
-        public static void Run(Action action) => Run(() => { action(); return 0; });
+        public void Run(Action action) => Run(() => { action(); return 0; });
 
-        sealed class LooperContext : SynchronizationContext
+        public override void Post(SendOrPostCallback d, object? state) => Post(() => d(state));
+
+        public override void Send(SendOrPostCallback d, object? state) => Run(() => d(state));
+
+        public override SynchronizationContext CreateCopy() => this;
+
+        public bool IsDispatchRequired => !IsMainThread;
+
+        public bool Dispatch(Action action) { Post(action); return true; }
+
+        public bool DispatchDelayed(TimeSpan delay, Action action)
         {
-            public override void Post(SendOrPostCallback d, object? state) => MainLooper.Post(() => d(state));
-            public override void Send(SendOrPostCallback d, object? state) => Run(() => d(state));
-            public override SynchronizationContext CreateCopy() => this;
+            Task.Delay(delay).ContinueWith(_ => Post(action));
+            return true;
         }
 
-        sealed class LooperDispatcher : IDispatcher, IDispatcherProvider
-        {
-            public bool IsDispatchRequired => !IsMainThread;
+        public IDispatcherTimer CreateTimer() => new LooperTimer(this);
 
-            public bool Dispatch(Action action) { Post(action); return true; }
+        public IDispatcher? GetForCurrentThread() => IsMainThread ? this : null;
 
-            public bool DispatchDelayed(TimeSpan delay, Action action)
-            {
-                Task.Delay(delay).ContinueWith(_ => Post(action));
-                return true;
-            }
-
-            public IDispatcherTimer CreateTimer() => new LooperTimer();
-
-            public IDispatcher? GetForCurrentThread() => IsMainThread ? this : null;
-        }
-
-        sealed class LooperTimer : IDispatcherTimer
+        sealed class LooperTimer(MainLooper looper) : IDispatcherTimer
         {
             Timer? timer;
 
@@ -95,7 +100,7 @@ namespace Microsoft.Maui
             public void Start()
             {
                 Stop();
-                timer = new Timer(_ => Post(() =>
+                timer = new Timer(_ => looper.Post(() =>
                 {
                     if (timer == null) return;
                     if (!IsRepeating) Stop();
@@ -105,9 +110,6 @@ namespace Microsoft.Maui
 
             public void Stop() { timer?.Dispose(); timer = null; }
         }
-
-        /// <summary>The provider MAUI asks for the current thread's dispatcher.</summary>
-        internal static IDispatcherProvider Provider => (IDispatcherProvider)Dispatcher;
     }
 
     /// <summary>An alert, action sheet or prompt the app opened; the host answers it.</summary>
@@ -246,7 +248,7 @@ namespace Microsoft.Maui
                 var request = (NavigationRequest)arg!;
                 foreach (var page in request.NavigationStack)
                     page.ToHandler(h.MauiContext!);
-                MainLooper.Post(() => view.NavigationFinished(request.NavigationStack));
+                MainLooper.Current.Post(() => view.NavigationFinished(request.NavigationStack));
             },
         })
     {
