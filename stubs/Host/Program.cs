@@ -25,7 +25,8 @@ while (Console.ReadLine() is { } line)
     {
         switch (command[0].ToLowerInvariant())
         {
-            case "tap": driver.Tap(argument.Split('@')[0].Trim(), argument.Contains('@') ? argument.Split('@', 2)[1].Trim() : null); break;
+            case "tap" when argument.Split('@', 2) is [var target, var row]: driver.Tap(target.Trim(), row.Trim()); break;
+            case "tap": driver.Tap(argument); break;
             case "type": driver.Type(left, right); break;
             case "enter": driver.Enter(argument); break;
             case "pick": driver.Pick(argument); break;

@@ -14,7 +14,7 @@ public class HostTests
             button.Clicked += async (_, _) =>
             {
                 await home.Navigation.PushAsync(new ContentPage { Title = "Segunda", Content = new Label { Text = "Ya llegaste" } });
-                if (await home.DisplayAlert("Aviso", "¿Seguir?", "Sí", "No")) home.Title = "Seguido";
+                if (await home.DisplayAlertAsync("Aviso", "¿Seguir?", "Sí", "No")) home.Title = "Seguido";
             };
             return new Window(new NavigationPage(home));
         }

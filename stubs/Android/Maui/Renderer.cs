@@ -143,7 +143,7 @@ namespace Microsoft.Maui
             answer(reply);
         }
 
-        internal static Task<T> Show<T>(HostDialog.Factory<T> make)
+        internal static Task<T> Show<T>(Factory<T> make)
         {
             var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
             var dialog = make(r => done.TrySetResult(r));
