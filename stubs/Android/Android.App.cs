@@ -42,7 +42,11 @@ namespace Android.App
         public View? CurrentFocus { get; internal set; }
 
         /// <summary>The host has one UI thread: the action runs at once on the calling thread.</summary>
-        public void RunOnUiThread(Action action) => action();
+        public void RunOnUiThread(Action action)
+        {
+            var looper = Microsoft.Maui.MainLooper.Current;
+            if (looper.IsMainThread) action(); else looper.Post(action);
+        }
 
         /// <summary>Android's activity lifecycle callbacks: the created activity becomes the current one.</summary>
         protected virtual void OnCreate(Bundle? savedInstanceState) =>

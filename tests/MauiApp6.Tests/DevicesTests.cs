@@ -143,17 +143,19 @@ public class DevicesTests
         var display = StandInDevices.ConnectSecondDisplay();
         try
         {
+            // The customer screen is drawn on the main thread, as on Android.
+            var main = MainLooper.Current;
             ICustomerDisplayService screen = new CustomerDisplayService();
             Assert.True(screen.IsSecondaryDisplayAvailable);
             Preferences.Default.Set("ActivarPantallaSecundaria", true);
-            screen.ActualizarTotal(1234.5m, 3);
+            main.Run(() => screen.ActualizarTotal(1234.5m, 3));
             Assert.Null(StandInDevices.CustomerScreenText());
 
             Preferences.Default.Set("PantallaSecundaria", true);
             Preferences.Default.Set("TicketTitulo", "Frutas Lupita");
-            screen.ActualizarTotal(1234.5m, 3);
+            main.Run(() => screen.ActualizarTotal(1234.5m, 3));
             Assert.Equal("FRUTAS LUPITA\nTOTAL A PAGAR\n$1,234.50\n3 artículos\nPowered by", StandInDevices.CustomerScreenText());
-            screen.MostrarCobroExitoso(1234.5m, 1300m, 65.5m);
+            main.Run(() => screen.MostrarCobroExitoso(1234.5m, 1300m, 65.5m));
             Assert.Contains("Su Cambio: $65.50", StandInDevices.CustomerScreenText());
         }
         finally { StandInDevices.DisconnectDisplay(display); }
