@@ -4,11 +4,71 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
+using MauiApp6.Models;
+using MauiApp6.Services;
 
 namespace MauiApp6;
 
 public partial class ConsultaCortePage : ContentPage
 {
+    private readonly Cortes _corte;
+    private List<Movimientos> _movimientos = new();
+    private Label LblTitulo, LblSubtitulo, LblTotalVentasContado, LblTotalVentasCredito, LblTotalAbonosCredito, LblNumeroNotas, LblTotalIngresos, LblTotalRetiros, LblGranTotal;
+    private CollectionView CvMovimientos;
+    private MenuButton BtnReimprimir;
+
+    public ConsultaCortePage(Cortes corte)
+    {
+        InitializeComponent();
+        CvMovimientos.ItemTemplate = new DataTemplate(() => new MovimientoTemplate().LoadDataTemplate());
+        _corte = corte;
+        LblTitulo.Text = $"Corte del {corte.DiaCorte:dd/MM/yyyy}";
+        LblSubtitulo.Text = $"Realizado el {corte.FechaHora:dd/MM/yyyy HH:mm}";
+        LblTotalVentasContado.Text = corte.TotalVentasContado.ToString("C");
+        LblTotalVentasCredito.Text = corte.TotalVentasCredito.ToString("C");
+        LblTotalAbonosCredito.Text = corte.TotalAbonosCredito.ToString("C");
+        LblNumeroNotas.Text = corte.NumeroNotas.ToString();
+        LblTotalIngresos.Text = corte.TotalIngresos.ToString("C");
+        LblTotalRetiros.Text = corte.TotalRetiros.ToString("C");
+        LblGranTotal.Text = corte.GranTotal.ToString("C");
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        CvMovimientos.ItemsSource = _movimientos = await App.Database.GetMovimientosPorCorteAsync(_corte.IdCorte);
+    }
+
+    private async void OnBackTapped(object? sender, TappedEventArgs e) => await Navigation.PopAsync();
+
+    // The closing is printed again with its stored totals, on the printer and paper size CortesPage uses.
+    private async void OnReimprimirClicked(object? sender, EventArgs e)
+    {
+        string printerName = Preferences.Default.Get("ImpresoraGuardada", string.Empty);
+        if (!Preferences.Default.Get("ImpresoraConectada", false) || string.IsNullOrEmpty(printerName))
+        {
+            await DisplayAlert("Aviso", "No hay una impresora conectada.", "OK");
+            return;
+        }
+        try
+        {
+            if (DeviceInfo.Version.Major >= 12 && await Permissions.RequestAsync<BluetoothConnectPermission>() != PermissionStatus.Granted)
+            {
+                await DisplayAlert("Permiso Denegado", "Se requiere permiso de Bluetooth para imprimir el corte.", "OK");
+                return;
+            }
+            var servicio = Preferences.Default.Get("TamanoPapel", "80mm") == "58mm"
+                ? Handler.MauiContext.Services.GetService<ServicioImpresionTickets58mm>()
+                : Handler.MauiContext.Services.GetService<ServicioImpresionTickets>();
+            await servicio.ImprimirCorteAsync(printerName, _corte.DiaCorte, _corte.TotalVentas, _corte.NumeroNotas, _corte.TotalIngresos,
+                _corte.TotalRetiros, _corte.GranTotal, _movimientos, _corte.TotalAbonos, _corte.TotalVentasContado, _corte.TotalVentasCredito, _corte.TotalAbonosCredito);
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Error de Impresión", "No se pudo reimprimir el corte: " + ex.Message, "Aceptar");
+        }
+    }
+
     /// <summary>
     /// Builds the page in code; every field listed in MemberNotNull must be assigned here, or
     /// callers relying on non-null fields get compiler warnings.

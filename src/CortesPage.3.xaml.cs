@@ -6,7 +6,7 @@ namespace MauiApp6
 
     public partial class CortesPage : global::Microsoft.Maui.Controls.ContentPage
     {
-        private async Task<bool> VerificarAccesoAdminAsync()
+        private async Task<bool> ValidarAccesoAdminAsync()
         {
             // Unrestricted users skip the popup entirely.
             if (!global::MauiApp6.App.EsUsuarioLimitado())

@@ -120,7 +120,7 @@ namespace MauiApp6
 
                 // The chosen date is only stored as the closing day. Which records get closed
                 // never depends on this date, only on whether they are still open.
-                DateTime fechaCorte = DpFecha.Date;
+                DateTime fechaCorte = DpFecha.Date.Value;
                 decimal totalAbonos = _abonosSinCorte.Sum(a => a.Abono);
 
                 // Calcular Abonos de Crédito individualmente
