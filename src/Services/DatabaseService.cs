@@ -140,6 +140,10 @@ namespace MauiApp6.Services
 
         public async Task<Ventas?> GetVentasByIdAsync(int id) => await (await Db()).FindAsync<Ventas>(id);
 
+        /// <summary>A customer's credit sales that still owe something, for ClientesPage's payments.</summary>
+        public async Task<List<Ventas>> GetVentasCreditoPendientesAsync(int idCliente) =>
+            await (await Db()).Table<Ventas>().Where(v => v.idCliente == idCliente && v.Credito && v.Saldo > 0 && v.Status != "Cancelada").ToListAsync();
+
         public async Task<List<Ventas>> GetVentasSinCorteAsync() =>
             await (await Db()).Table<Ventas>().Where(v => !v.Corte).ToListAsync();
 
