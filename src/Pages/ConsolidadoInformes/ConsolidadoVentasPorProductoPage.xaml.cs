@@ -161,8 +161,8 @@ public partial class ConsolidadoVentasPorProductoPage : ContentPage
         {
             var ventas = await _apiService.GetConsolidadoVentasPorProductoAsync(
                 idEmpresa,
-                DtInicio.Date,
-                DtFin.Date);
+                DtInicio.Date.Value,
+                DtFin.Date.Value);
 
             // The list is cleared before the empty check, so an empty result leaves it empty and
             // export then refuses to run.

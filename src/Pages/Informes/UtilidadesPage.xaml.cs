@@ -12,6 +12,7 @@ using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Storage;
 using System.Collections.ObjectModel;
 using SkiaSharp;
+using IContainer = QuestPDF.Infrastructure.IContainer;
 
 namespace MauiApp6.Pages.Informes;
 

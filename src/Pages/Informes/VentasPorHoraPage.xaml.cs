@@ -82,8 +82,8 @@ namespace MauiApp6.Pages.Informes
         /// </summary>
         private async void CargarDatos()
         {
-            DateTime inicio = DtInicio.Date;
-            DateTime fin = DtFin.Date;
+            DateTime inicio = DtInicio.Date.Value;
+            DateTime fin = DtFin.Date.Value;
 
             // Both pickers hold dates only, so inicio == fin is a valid one-day range; only a
             // reversed range is rejected, and the chart and list keep their previous contents.
