@@ -48,21 +48,27 @@ namespace MauiApp6.ViewModels
         public bool IsBusy { get; set; }
 
         // Ajustes del dispositivo: cada cambio se guarda al momento y las demás páginas los leen.
-        public string OrientacionVenta { get => Preferences.Default.Get("OrientacionVenta", "Horizontal"); set => Preferences.Default.Set("OrientacionVenta", value); }
-        public bool HabilitarUsuariosPerfiles { get => Preferences.Default.Get("HabilitarUsuariosPerfiles", false); set => Preferences.Default.Set("HabilitarUsuariosPerfiles", value); }
-        public bool BasculaConectada { get => Preferences.Default.Get("BasculaConectada", false); set => Preferences.Default.Set("BasculaConectada", value); }
-        public string BasculaGuardada { get => Preferences.Default.Get("BasculaGuardada", "Mary3W"); set => Preferences.Default.Set("BasculaGuardada", value); }
-        public bool ImpresoraConectada { get => Preferences.Default.Get("ImpresoraConectada", false); set => Preferences.Default.Set("ImpresoraConectada", value); }
-        public string ImpresoraGuardada { get => Preferences.Default.Get("ImpresoraGuardada", string.Empty); set => Preferences.Default.Set("ImpresoraGuardada", value); }
-        public string TamanoPapel { get => Preferences.Default.Get("TamanoPapel", "80mm"); set => Preferences.Default.Set("TamanoPapel", value); }
-        public bool PreguntarImpresion { get => Preferences.Default.Get("PreguntarImpresion", true); set => Preferences.Default.Set("PreguntarImpresion", value); }
-        public bool CajonConectado { get => Preferences.Default.Get("CajonConectado", false); set => Preferences.Default.Set("CajonConectado", value); }
-        public bool LectorConectado { get => Preferences.Default.Get("LectorConectado", false); set => Preferences.Default.Set("LectorConectado", value); }
-        public bool ActivarPantallaSecundaria { get => Preferences.Default.Get("ActivarPantallaSecundaria", false); set => Preferences.Default.Set("ActivarPantallaSecundaria", value); }
-        public bool MostrarUrlPublicidad { get => Preferences.Default.Get("MostrarUrlPublicidad", false); set => Preferences.Default.Set("MostrarUrlPublicidad", value); }
-        public string UrlPublicidad { get => Preferences.Default.Get("UrlPublicidad", string.Empty); set => Preferences.Default.Set("UrlPublicidad", value); }
-        public string TicketTitulo { get => Preferences.Default.Get("TicketTitulo", string.Empty); set => Preferences.Default.Set("TicketTitulo", value); }
-        public string Serie { get => Preferences.Default.Get("Serie", "A"); set => Preferences.Default.Set("Serie", value); }
+        public string OrientacionVenta { get => Preferences.Default.Get("OrientacionVenta", "Horizontal"); set => Guardar(value, OrientacionVenta); }
+        public bool HabilitarUsuariosPerfiles { get => Preferences.Default.Get("HabilitarUsuariosPerfiles", false); set => Guardar(value, HabilitarUsuariosPerfiles); }
+        public bool BasculaConectada { get => Preferences.Default.Get("BasculaConectada", false); set => Guardar(value, BasculaConectada); }
+        public string BasculaGuardada { get => Preferences.Default.Get("BasculaGuardada", "Mary3W"); set => Guardar(value, BasculaGuardada); }
+        public bool ImpresoraConectada { get => Preferences.Default.Get("ImpresoraConectada", false); set => Guardar(value, ImpresoraConectada); }
+        public string ImpresoraGuardada { get => Preferences.Default.Get("ImpresoraGuardada", string.Empty); set => Guardar(value, ImpresoraGuardada); }
+        public string TamanoPapel { get => Preferences.Default.Get("TamanoPapel", "80mm"); set => Guardar(value, TamanoPapel); }
+        public bool PreguntarImpresion { get => Preferences.Default.Get("PreguntarImpresion", true); set => Guardar(value, PreguntarImpresion); }
+        public bool CajonConectado { get => Preferences.Default.Get("CajonConectado", false); set => Guardar(value, CajonConectado); }
+        public bool LectorConectado { get => Preferences.Default.Get("LectorConectado", false); set => Guardar(value, LectorConectado); }
+        public bool ActivarPantallaSecundaria { get => Preferences.Default.Get("ActivarPantallaSecundaria", false); set => Guardar(value, ActivarPantallaSecundaria); }
+        public bool MostrarUrlPublicidad { get => Preferences.Default.Get("MostrarUrlPublicidad", false); set => Guardar(value, MostrarUrlPublicidad); }
+        public string UrlPublicidad { get => Preferences.Default.Get("UrlPublicidad", string.Empty); set => Guardar(value, UrlPublicidad); }
+        public string TicketTitulo { get => Preferences.Default.Get("TicketTitulo", string.Empty); set => Guardar(value, TicketTitulo); }
+        public string Serie { get => Preferences.Default.Get("Serie", "A"); set => Guardar(value, Serie); }
+
+        // Solo se escribe lo que cambió: un valor sin tocar sigue leyéndose con el predeterminado de cada página.
+        private static void Guardar<T>(T valor, T actual, [CallerMemberName] string clave = null)
+        {
+            if (!EqualityComparer<T>.Default.Equals(valor, actual)) Preferences.Default.Set(clave, valor);
+        }
 
         public ConfiguracionViewModel(IMary3WService mary3WService)
         {
