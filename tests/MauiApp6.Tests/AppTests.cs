@@ -161,22 +161,28 @@ public class AppTests
     }
 
     [Fact]
-    public async Task ScaleTestPageShowsTheWeightOnTheScale()
+    public async Task ScaleTestsShowTheWeightOnTheScale()
     {
         var app = await AbrirAsync(("IdEmpresa", 1));
         var bascula = StandInDevices.PlugUsbScale();
+        StandInDevices.PairMary3W();
         try
         {
             AppDriver.SetWeight(1.25);
             app.Tap("Configuración");
+            app.Tap("Conectar báscula Mary3W");
+            app.WaitFor("Conectado");
+            app.WaitFor("1.250");
+
             app.Tap("Prueba de báscula USB");
             app.Tap("1. CONECTAR BÁSCULA");
             app.Tap("1. CONECTAR BÁSCULA");
             app.WaitFor("Báscula Rhino conectada");
             app.Answer("OK");
+            AppDriver.SetWeight(0.5);
             app.Tap("2. LEER PESO");
-            app.WaitFor("1.250");
+            app.WaitFor("0.500");
         }
-        finally { StandInDevices.Unplug(bascula); }
+        finally { StandInDevices.Unplug(bascula); StandInDevices.Unpair("Mary3W"); }
     }
 }
