@@ -158,6 +158,12 @@ public class AppTests
         Assert.Contains("SwImpresora on", config);
         Assert.Equal("58mm", Preferences.Default.Get("TamanoPapel", ""));
         StandInDevices.Unpair("Impresora BT");
+
+        app.Tap("Restablecer aplicación");
+        app.Answer("Restablecer");
+        SpinWait.SpinUntil(() => app.Application.Finished, 5000);
+        Assert.True(app.Application.Finished);
+        Assert.Equal(0, Preferences.Default.Get("IdEmpresa", 0));
     }
 
     [Fact]
