@@ -104,7 +104,7 @@ public partial class EditarPrecioPage : ContentPage
     {
         base.OnAppearing();
 
-        await CargarLineas();
+        if (PckLinea.ItemsSource == null) await CargarLineas(); // not again on return from the gallery: it would reset the chosen line
 
         // OnAppearing also runs when returning from the gallery page, so the picker is reloaded
         // and focus moves back to P1 each time.

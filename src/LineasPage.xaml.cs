@@ -1,5 +1,4 @@
 using MauiApp6.Models;
-using MauiApp6.Pages.Productos;
 using Microsoft.Maui.Controls.Shapes;
 using System;
 using System.Collections.Generic;

@@ -72,7 +72,7 @@ namespace MauiApp6
         protected override async void OnAppearing()
         {
             base.OnAppearing();
-            await CargarLineas();
+            if (PckLinea.ItemsSource == null) await CargarLineas(); // not again on return from the gallery: it would reset the chosen line
             
             // Forzar el foco en el primer campo con un mini delay para asegurar que la UI lo procese en Android
             Dispatcher.Dispatch(() => 
