@@ -34,9 +34,11 @@ public class CatalogTests
     {
         var app = await InventarioAsync(false);
         await App.Database.InsertAllImagenesLineasAsync([new ImagenLinea { IdImagenLinea = 3, Descripcion = "Manzana", DatosImagen = [1] }]);
+        await App.Database.InsertAllImagenesInventarioAsync([new ImagenesInventario { IdImagen = 9, Descripcion = "Manzana verde", Categoria = "BASICOS", DatosImagen = [1] }]);
         app.Tap("btnNuevaLinea");
         app.Tap("Nueva Línea");
         app.Type("TxtNombre", "frutas");
+        app.Type("TxtOrden", "2");
         app.Tap("Abrir galería");
         app.Pick("Manzana");
         app.Tap("Guardar linea");
@@ -52,6 +54,8 @@ public class CatalogTests
         app.Type("TxtDescripcion", "MANZANA roja");
         app.Tap("SwGranel");
         app.Type("TxtP1", "30");
+        app.Tap("Seleccionar de galería");
+        app.Pick("Manzana verde");
         app.Tap("Guardar producto");
         app.Answer("OK");
         Assert.Contains("Manzana roja", app.WaitFor("Granel"));
@@ -59,7 +63,7 @@ public class CatalogTests
         var linea = (await App.Database.GetLineasAsync()).Single(l => l.NombreLinea == "Frutas");
         var producto = (await App.Database.GetProductosAsync()).Where(p => p.IdLinea != -1).Single();
         Assert.True(linea.IdLinea < -1 && producto.IdInventario < 0);
-        Assert.Equal((linea.IdLinea, 3, "Manzana roja", 30m, true, true), (producto.IdLinea, linea.IdImagenLinea!.Value, producto.Descripcion, producto.Precio1, producto.esGranel, producto.Status));
+        Assert.Equal((linea.IdLinea, 3, 9, "Manzana roja", 30m, true, true), (producto.IdLinea, linea.IdImagenLinea!.Value, producto.IdImagen!.Value, producto.Descripcion, producto.Precio1, producto.esGranel, producto.Status));
     }
 
     [Fact]
