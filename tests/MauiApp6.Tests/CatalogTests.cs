@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using MauiApp6.Host;
 using MauiApp6.Models;
+using MauiApp6.Platforms.Android;
 using Microsoft.Maui;
 using Microsoft.Maui.Storage;
 
@@ -111,7 +112,12 @@ public class CatalogTests
         app.Tap("Guardar documento");
         Assert.Contains("Folio: SAL-1", app.Screen());
         app.Answer("Aceptar");
-        Assert.Contains("Movimiento: Salida", app.Screen());
+        var impresora = StandInDevices.PairPrinter("PT-210", Path.GetTempFileName());
+        Preferences.Default.Set("ImpresoraGuardada", "PT-210");
+        app.Pick("Movimiento: Salida");
+        app.Answer("Imprimir");
+        StandInDevices.Unpair("PT-210");
+        Assert.Contains("SAL1", File.ReadAllText(impresora, Encoding.Latin1));
         app.Back();
         Assert.Contains("Existencia: 12.00", app.WaitFor("Inventario de productos"));
     }
