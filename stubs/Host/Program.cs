@@ -11,10 +11,14 @@ const string help = """
     answer BUTTON|TEXT       answer the open alert, action sheet or prompt
     back                     Android's Back key
     weight KG                set the weight on the scale
+    plug DEVICE              connect a device: printer [NAME], usb-scale, mary3w, ble-scale, display
+    screen                   show the customer's second screen
     show | help | quit
     """;
 
 var driver = AppDriver.Start();
+// --server URL: the back-end address the app's setting points at (the README's start command passes the local replacement).
+if (args is ["--server", var server]) driver.Run(() => Microsoft.Maui.Storage.Preferences.Default.Set("UrlServidor", server));
 Console.WriteLine(driver.Screen());
 while (Console.ReadLine() is { } line)
 {
@@ -34,6 +38,8 @@ while (Console.ReadLine() is { } line)
             case "answer": driver.Answer(argument); break;
             case "back": driver.Back(); break;
             case "weight": AppDriver.SetWeight(double.Parse(argument, System.Globalization.CultureInfo.InvariantCulture)); break;
+            case "plug": Console.WriteLine(Plug(argument)); continue;
+            case "screen": Console.WriteLine(Microsoft.Maui.StandInDevices.CustomerScreenText() ?? "(nothing shown)"); continue;
             case "show" or "": driver.Settle(); break;
             case "quit" or "exit": return;
             default: Console.WriteLine(help); continue;
@@ -43,3 +49,14 @@ while (Console.ReadLine() is { } line)
     if (driver.Application.Finished) return;
     Console.WriteLine(driver.Screen());
 }
+
+static string Plug(string device) => device.Split(' ', 2) switch
+{
+    ["printer"] => "printer writes to " + Microsoft.Maui.StandInDevices.PairPrinter(),
+    ["printer", var name] => "printer writes to " + Microsoft.Maui.StandInDevices.PairPrinter(name),
+    ["usb-scale"] => "USB scale " + Microsoft.Maui.StandInDevices.PlugUsbScale().VendorId,
+    ["mary3w"] => "paired " + Microsoft.Maui.StandInDevices.PairMary3W().Name,
+    ["ble-scale"] => "BLE scale on: " + Microsoft.Maui.StandInDevices.SwitchOnBleScale().Name,
+    ["display"] => "second display " + Microsoft.Maui.StandInDevices.ConnectSecondDisplay().DisplayId,
+    _ => "unknown device",
+};
