@@ -81,6 +81,8 @@ public class AppTests
         app.Tap("Sincronizar");
         app.Tap("Validar");
         app.WaitFor("Este dispositivo no está autorizado.");
+        app.Answer("OK");
+        Assert.Contains("disabled", Assert.Throws<InvalidOperationException>(() => app.Tap("Sincronizar todo")).Message);
     }
 
     [Fact]
@@ -100,7 +102,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task DemoLinksTheSampleBusinessAndShowsItsPortal()
+    public async Task DemoLinksTheSampleBusinessShowsItsPortalAndSyncsOnceActivated()
     {
         var app = await AbrirAsync();
         await using var backend = await BackendAsync();
@@ -114,6 +116,17 @@ public class AppTests
         app.Tap("Visitar portal web");
         app.Answer("Abrir Portal Web");
         Assert.Equal("https://portal-web.example/login?u=FRUTERIA&p=DEMO_PASSWORD", StandInEssentials.Opened.Last());
+
+        // Synchronising needs an activated device: the test activates it itself.
+        Preferences.Default.Set("Activado", true);
+        app.Tap("Sincronizar");
+        app.Tap("Sincronizar todo");
+        app.WaitFor("Sincronización terminada: 0 registro(s) enviados.");
+        app.Answer("OK");
+        app.Tap("Descargar imágenes de la empresa");
+        app.WaitFor("Datos de la empresa descargados.");
+        Assert.NotEmpty(await App.Database.GetUsuariosAsync());
+        Assert.NotEmpty((await App.Database.GetDatosEmpresaAsync()).Single().NombreEmpresa);
     }
 
     [Fact]
