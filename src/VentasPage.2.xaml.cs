@@ -1,7 +1,6 @@
 using MauiApp6.Models;
 using MauiApp6.Services;
 using MauiApp6.Pages.Touch;
-using MauiApp6.Registros;
 using MauiApp6.Controls;
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Core;
@@ -30,7 +29,12 @@ public partial class VentasPage : ContentPage
         // A. Búsqueda en DB
         var producto = await App.Database.GetProductoByCodigoAsync(codigo);
 
-        if (producto != null)
+        if (producto != null && producto.esGranel)
+        {
+            // Producto a granel: se pesa y se elige precio en el popup
+            await ProcesarProductoSeleccionado(producto);
+        }
+        else if (producto != null)
         {
             // Éxito: Agregamos sin abrir ventanas
             AgregarAlCarrito(producto, 1, producto.Precio1);

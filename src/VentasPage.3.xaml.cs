@@ -7,7 +7,6 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics;
 using System;
 using MauiApp6.Services;
-using SkiaSharp;
 using Microsoft.Maui.Layouts;
 
 namespace MauiApp6;

@@ -296,10 +296,10 @@ public partial class VentasPage : ContentPage
 
         // En Android 12+ (API 31), la ubicación ya no es obligatoria para BLE si 
         // usaste la bandera "neverForLocation".
-        var statusBluetooth = await Permissions.CheckStatusAsync<MauiApp6.Bascula.BluetoothLEPermissions>();
+        var statusBluetooth = await Permissions.CheckStatusAsync<global::Bascula.BluetoothLEPermissions>();
         if (statusBluetooth != PermissionStatus.Granted)
         {
-            statusBluetooth = await Permissions.RequestAsync<MauiApp6.Bascula.BluetoothLEPermissions>();
+            statusBluetooth = await Permissions.RequestAsync<global::Bascula.BluetoothLEPermissions>();
         }
 
         return statusBluetooth == PermissionStatus.Granted;

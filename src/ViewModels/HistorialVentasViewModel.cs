@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MauiApp6.Data;
 using MauiApp6.Models;
 using Microsoft.Maui.Controls;
 
@@ -106,8 +105,8 @@ public partial class HistorialVentasViewModel : ObservableObject
 
         try
         {
-            // --- SOLO RESTAURAR SALDO DEL CLIENTE SI ES CRÉDITO ---
-            if (VentaSeleccionada.Credito)
+            // --- RESTAURAR SALDO DEL CLIENTE SI LA NOTA DEJÓ SALDO (CRÉDITO O PEDIDO EN RUTA) ---
+            if (VentaSeleccionada.Saldo > 0)
             {
                 var clientes = await App.Database.GetClientesAsync();
                 var cliente = clientes.FirstOrDefault(c => c.IdCliente == VentaSeleccionada.idCliente);

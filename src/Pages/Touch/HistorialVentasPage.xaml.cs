@@ -11,11 +11,6 @@ public partial class HistorialVentasPage : ContentPage
     private Button BtnReimprimir;
     private Button BtnCancelar;
 
-    public HistorialVentasPage()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
         BackgroundColor = Color.FromArgb("#F5F5F5");
