@@ -10,6 +10,7 @@ namespace MauiApp6.Pages.Touch;
 public class DetallePedidoRutaPage : ContentPage
 {
     private readonly Ventas _venta;
+    private readonly CollectionView _lineas;
 
     public DetallePedidoRutaPage(Ventas venta)
     {
@@ -17,7 +18,7 @@ public class DetallePedidoRutaPage : ContentPage
         Title = $"Pedido #{venta.Id}";
         BackgroundColor = Colors.White;
 
-        var lineas = new CollectionView
+        _lineas = new CollectionView
         {
             ItemTemplate = new DataTemplate(() =>
             {
@@ -30,7 +31,6 @@ public class DetallePedidoRutaPage : ContentPage
                 return new ContentView { Padding = new Thickness(5, 6), Content = linea };
             })
         };
-        Loaded += async (s, e) => lineas.ItemsSource = await App.Database.ObtenerDetallesPorVentasIdAsync(_venta.Id);
 
         var entregar = new Button { Text = "Entregar y cobrar", BackgroundColor = Color.FromArgb("#10B981"), TextColor = Colors.White };
         entregar.Clicked += OnEntregarClicked;
@@ -50,9 +50,15 @@ public class DetallePedidoRutaPage : ContentPage
                 new Label { Text = $"Total: {venta.Total:C}", FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = Color.FromArgb("#2E7D32") }
             }
         }, 0, 0);
-        raiz.Add(lineas, 0, 1);
+        raiz.Add(_lineas, 0, 1);
         raiz.Add(botones, 0, 2);
         Content = raiz;
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        _lineas.ItemsSource = await App.Database.ObtenerDetallesPorVentasIdAsync(_venta.Id);
     }
 
     private async void OnEntregarClicked(object? sender, EventArgs e)

@@ -9,8 +9,13 @@ public partial class HistorialVentasPage : ContentPage
         InitializeComponent();
         // Replaces the view model created in XAML, so bindings see this instance.
         BindingContext = new HistorialVentasViewModel();
-        // Carga inicial del día; después recarga al cambiar la fecha
-        Loaded += async (s, e) => await ((HistorialVentasViewModel)BindingContext).CargarHistorialAsync();
+    }
+
+    // Carga inicial del día; después recarga al cambiar la fecha
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await ((HistorialVentasViewModel)BindingContext).CargarHistorialAsync();
     }
 
     private object CrearItemVenta()
