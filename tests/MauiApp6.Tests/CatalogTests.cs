@@ -80,15 +80,14 @@ public class CatalogTests
     }
 
     [Fact]
-    public async Task DeletingASoldProductIsRefusedAnUnsoldOneIsLogged()
+    public async Task DeletingASoldProductWarnsFirstAnUnsoldOneIsLogged()
     {
         var app = await InventarioAsync(false, Queso, new Producto { IdInventario = 71, Codigo = "710", Descripcion = "Crema", IdLinea = 7, Status = true });
         await App.Database.SaveDetalleAsync(new VentasDetalle { VentasId = 1, ProductoId = 70, Cantidad = 1 });
 
         app.Tap("Eliminar", row: "Queso fresco");
-        app.Answer("SÍ, ELIMINAR");
-        Assert.Contains("No se pudo eliminar el producto.", app.Screen());
-        app.Answer("OK");
+        Assert.Contains("ya tiene ventas asociadas", app.Screen());
+        app.Answer("CANCELAR");
         app.Tap("Eliminar", row: "Crema");
         app.Answer("ELIMINAR");
         app.Answer("OK");
