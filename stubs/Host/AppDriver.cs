@@ -38,7 +38,7 @@ public sealed class AppDriver
         return driver;
     }
 
-    int toastsSeen;
+    int toastsSeen = CommunityToolkit.Maui.Alerts.Toast.Shown.Count;
 
     /// <summary>A touch: runs on the main thread, then waits for the app to settle; the screen then shows the toasts it raised.
     /// While a dialog is open only the dialog takes touches.</summary>
