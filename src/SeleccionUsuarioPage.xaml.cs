@@ -17,7 +17,14 @@ public partial class SeleccionUsuarioPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        CvUsuarios.ItemsSource = await App.Database.GetUsuariosAsync();
+        var usuarios = await App.Database.GetUsuariosAsync();
+        CvUsuarios.ItemsSource = usuarios;
+        // Sin usuarios descargados nadie podría entrar (ni llegar a Configuración): como PasswordAdminPopup, se entra sin perfil.
+        if (usuarios.Count == 0)
+        {
+            Preferences.Default.Set("UsuarioLogeado_Perfil", 0);
+            Application.Current.MainPage = new NavigationPage(new MainPage());
+        }
     }
 
     private void OnUsuarioSeleccionado(object sender, SelectionChangedEventArgs e)

@@ -311,7 +311,8 @@ public sealed class AppDriver
         if (Describe(e) is { } line) { yield return line; yield break; }
         if (e is not Page && Tappable(e) && !Descendants(e).Skip(1).Any(Interactive))
         {
-            yield return $"[> {(Join(e) is { Length: > 0 } text ? text : e.StyleId ?? ((e as Image)?.Source as FileImageSource)?.File)}]";
+            yield return $"[> {(Join(e) is { Length: > 0 } text ? text : e.StyleId ?? ((e as Image)?.Source as FileImageSource)?.File)}]" +
+                (e is VisualElement { IsEnabled: false } ? " (disabled)" : "");
             yield break;
         }
         if (e is ItemsView items)

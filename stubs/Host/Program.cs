@@ -20,6 +20,8 @@ var driver = AppDriver.Start();
 // --server URL: the back-end address the app's setting points at (the README's start command passes the local replacement).
 if (args is ["--server", var server]) driver.Run(() => Microsoft.Maui.Storage.Preferences.Default.Set("UrlServidor", server));
 Console.WriteLine(driver.Screen());
+// The app may close itself (the reset in Configuración quits it): the host then ends too, without waiting for a touch.
+_ = Task.Run(async () => { while (!driver.Application.Finished) await Task.Delay(200); Console.WriteLine("(the app has closed)"); Environment.Exit(0); });
 while (Console.ReadLine() is { } line)
 {
     var command = line.Trim().Split(' ', 2);

@@ -82,6 +82,7 @@ public class AppTests
         app.Tap("Validar");
         app.WaitFor("Este dispositivo no está autorizado.");
         app.Answer("OK");
+        Assert.Contains("[> Sincronizar todo (subir y descargar)] (disabled)", app.Screen());
         Assert.Contains("disabled", Assert.Throws<InvalidOperationException>(() => app.Tap("Sincronizar todo")).Message);
     }
 
@@ -148,6 +149,14 @@ public class AppTests
         app.Type("Contraseña Administrador", "1234");
         app.Tap("Aceptar");
         Assert.Contains("== Configuración ==", app.Screen());
+    }
+
+    [Fact]
+    public async Task WithProfilesOnButNoUsersYetTheLoginLetsThrough()
+    {
+        await AbrirAsync(("IdEmpresa", 1), ("HabilitarUsuariosPerfiles", true));
+        await App.Database.ReemplazarTodosAsync(new List<Usuarios>());
+        Assert.Contains("[> Configuración]", AppDriver.Start().Screen());
     }
 
     [Fact]
