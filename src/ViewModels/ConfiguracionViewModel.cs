@@ -47,6 +47,29 @@ namespace MauiApp6.ViewModels
 
         public bool IsBusy { get; set; }
 
+        // Ajustes del dispositivo: cada cambio se guarda al momento y las demás páginas los leen.
+        public string OrientacionVenta { get => Preferences.Default.Get("OrientacionVenta", "Horizontal"); set => Guardar(value, OrientacionVenta); }
+        public bool HabilitarUsuariosPerfiles { get => Preferences.Default.Get("HabilitarUsuariosPerfiles", false); set => Guardar(value, HabilitarUsuariosPerfiles); }
+        public bool BasculaConectada { get => Preferences.Default.Get("BasculaConectada", false); set => Guardar(value, BasculaConectada); }
+        public string BasculaGuardada { get => Preferences.Default.Get("BasculaGuardada", "Mary3W"); set => Guardar(value, BasculaGuardada); }
+        public bool ImpresoraConectada { get => Preferences.Default.Get("ImpresoraConectada", false); set => Guardar(value, ImpresoraConectada); }
+        public string ImpresoraGuardada { get => Preferences.Default.Get("ImpresoraGuardada", string.Empty); set => Guardar(value, ImpresoraGuardada); }
+        public string TamanoPapel { get => Preferences.Default.Get("TamanoPapel", "80mm"); set => Guardar(value, TamanoPapel); }
+        public bool PreguntarImpresion { get => Preferences.Default.Get("PreguntarImpresion", true); set => Guardar(value, PreguntarImpresion); }
+        public bool CajonConectado { get => Preferences.Default.Get("CajonConectado", false); set => Guardar(value, CajonConectado); }
+        public bool LectorConectado { get => Preferences.Default.Get("LectorConectado", false); set => Guardar(value, LectorConectado); }
+        public bool ActivarPantallaSecundaria { get => Preferences.Default.Get("ActivarPantallaSecundaria", false); set => Guardar(value, ActivarPantallaSecundaria); }
+        public bool MostrarUrlPublicidad { get => Preferences.Default.Get("MostrarUrlPublicidad", false); set => Guardar(value, MostrarUrlPublicidad); }
+        public string UrlPublicidad { get => Preferences.Default.Get("UrlPublicidad", string.Empty); set => Guardar(value, UrlPublicidad); }
+        public string TicketTitulo { get => Preferences.Default.Get("TicketTitulo", string.Empty); set => Guardar(value, TicketTitulo); }
+        public string Serie { get => Preferences.Default.Get("Serie", "A"); set => Guardar(value, Serie); }
+
+        // Solo se escribe lo que cambió: un valor sin tocar sigue leyéndose con el predeterminado de cada página.
+        private static void Guardar<T>(T valor, T actual, [CallerMemberName] string clave = null)
+        {
+            if (!EqualityComparer<T>.Default.Equals(valor, actual)) Preferences.Default.Set(clave, valor);
+        }
+
         public ConfiguracionViewModel(IMary3WService mary3WService)
         {
             _mary3WService = mary3WService;
