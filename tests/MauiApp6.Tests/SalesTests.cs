@@ -1,4 +1,3 @@
-using System.Reflection;
 using MauiApp6.Host;
 using MauiApp6.Models;
 using Microsoft.Maui.Storage;
@@ -16,7 +15,7 @@ public class SalesTests
     async Task<AppDriver> AbrirVentas(params (string clave, object valor)[] preferencias)
     {
         Microsoft.Maui.StandInEssentials.Install(dir);
-        typeof(App).GetField("database", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        await App.ResetApplicationAsync();
         Preferences.Set("IdEmpresa", 5);
         Preferences.Set("PreguntarImpresion", false);
         foreach (var (clave, valor) in preferencias)
@@ -76,6 +75,7 @@ public class SalesTests
         var app = await AbrirVentas(("Clientes", true));
         Agregar(app, "Refresco", "3");
         app.Tap("Cliente");
+        app.WaitFor("Juan Pérez");
         app.Pick("Juan Pérez");
         app.WaitFor("Venta a crédito registrada correctamente");
 
@@ -112,10 +112,12 @@ public class SalesTests
         Assert.Equal("En Ruta", Assert.Single(await App.Database.GetPedidosEnRutaAsync()).Status);
 
         app.Tap(VerPedidos);
+        app.WaitFor("CALLE 5");
         app.Pick("CALLE 5");
         app.Tap("Entregar y cobrar");
         app.Type("Pago con", "50");
         app.Tap("Cobrar");
+        app.WaitFor("Pedido entregado.");
         app.Answer("OK");
 
         var venta = Assert.Single(await App.Database.GetVentasPorFechaAsync(DateTime.Today));
@@ -130,14 +132,17 @@ public class SalesTests
         var app = await AbrirVentas(("Clientes", true), ("Inventario", true));
         Agregar(app, "Refresco", "3");
         app.Tap("Cliente");
+        app.WaitFor("Juan Pérez");
         app.Pick("Juan Pérez");
         app.WaitFor("Venta a crédito registrada correctamente");
         Assert.Equal(7m, (await App.Database.GetProductoByIdAsync(1))!.Existencia);
 
         app.Tap(Historial);
+        app.WaitFor("Juan Pérez");
         app.Pick("Juan Pérez");
         app.Tap("Cancelar");
         app.Answer("Sí");
+        app.WaitFor("La venta ha sido cancelada.");
         app.Answer("Aceptar");
 
         Assert.Equal("Cancelada", Assert.Single(await App.Database.GetVentasPorFechaAsync(DateTime.Today)).Status);
