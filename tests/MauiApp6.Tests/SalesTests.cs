@@ -19,7 +19,7 @@ public class SalesTests
         Preferences.Set("IdEmpresa", 5);
         Preferences.Set("PreguntarImpresion", false);
         foreach (var (clave, valor) in preferencias)
-            switch (valor) { case bool b: Preferences.Set(clave, b); break; case int i: Preferences.Set(clave, i); break; default: Preferences.Set(clave, (string)valor); break; }
+            if (valor is bool b) Preferences.Set(clave, b); else Preferences.Set(clave, (string)valor);
         await App.Database.SaveLineaAsync(new Lineas { IdLinea = 1, NombreLinea = "Frutas" });
         await App.Database.InsertAllProductosAsync(new()
         {
