@@ -34,15 +34,11 @@ public partial class ImagenesUsuarioPage : ContentPage
             var foto = await MediaPicker.Default.PickPhotoAsync();
             if (foto == null) return;
 
-            using var stream = await foto.OpenReadAsync();
-            using var memoria = new MemoryStream();
-            await stream.CopyToAsync(memoria);
-
             var imagenes = await App.Database.GetImagenesInventarioAsync();
             var nueva = new ImagenesInventario
             {
                 IdImagen = Math.Min(imagenes.Select(i => i.IdImagen).DefaultIfEmpty(0).Min(), 0) - 1,
-                DatosImagen = memoria.ToArray(),
+                DatosImagen = await File.ReadAllBytesAsync(foto.FullPath),
                 Descripcion = Path.GetFileNameWithoutExtension(foto.FileName),
                 Categoria = Empresa
             };

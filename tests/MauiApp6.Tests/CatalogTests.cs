@@ -151,6 +151,21 @@ public class CatalogTests
         app.WaitFor("Alta de Producto");
     }
 
+    [Fact]
+    public async Task UserPhotoIsAddedToTheCompanysImages()
+    {
+        var app = await InventarioAsync(false);
+        Preferences.Default.Set("EMPRESA", "QUESERIA");
+        app.Tap("btnFotosUsuario");
+        StandInEssentials.PickedPhoto = Path.Combine(Path.GetTempPath(), "mostrador.png");
+        File.WriteAllBytes(StandInEssentials.PickedPhoto, [1, 2, 3]);
+        app.Tap("Agregar foto");
+        StandInEssentials.PickedPhoto = null;
+        Assert.Contains("mostrador", app.WaitFor("mostrador"));
+        var foto = (await App.Database.GetImagenesInventarioAsync()).Single();
+        Assert.Equal((-1, "QUESERIA", "010203"), (foto.IdImagen, foto.Categoria, Convert.ToHexString(foto.DatosImagen!)));
+    }
+
     /// <summary>The text the PDF draws: its streams inflated, then the "(...) Tj" strings (the stand-in draws WinAnsi strings, a word each).</summary>
     static string Contenido(string ruta) => string.Concat(Regex.Matches(string.Concat(Regex.Matches(File.ReadAllText(ruta, Encoding.Latin1), @"stream\r?\n(.*?)endstream", RegexOptions.Singleline)
         .Select(m =>

@@ -5,6 +5,7 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Devices.Sensors;
+using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
 
 namespace Microsoft.Maui
@@ -26,6 +27,7 @@ namespace Microsoft.Maui
             SetInternal(typeof(Share), "SetDefault", new StandInShare());
             SetInternal(typeof(HapticFeedback), "SetDefault", new StandInHaptics());
             SetInternal(typeof(Geolocation), "SetDefault", new StandInGeolocation());
+            SetInternal(typeof(MediaPicker), "SetDefault", new StandInMediaPicker());
         }
 
         /// <summary>What the app opened (Launcher) and shared (Share), in order; also kept in opened.txt and shared.txt.</summary>
@@ -34,6 +36,9 @@ namespace Microsoft.Maui
 
         /// <summary>The device's location (settable by the person at the host); null when none is known.</summary>
         public static Location? Location { get; set; } = new Location(19.4326, -99.1332);
+
+        /// <summary>The photo file the person at the host picks next (settable); null when none is set, i.e. the pick is cancelled.</summary>
+        public static string? PickedPhoto { get; set; }
 
         static void Record(List<string> list, string file, string entry)
         {
@@ -147,6 +152,18 @@ namespace Microsoft.Maui
                 foreach (var f in request.Files) Record(Shared, "shared.txt", f.FullPath);
                 return Task.CompletedTask;
             }
+        }
+
+        sealed class StandInMediaPicker : IMediaPicker
+        {
+            public bool IsCaptureSupported => false;
+            public Task<FileResult?> PickPhotoAsync(MediaPickerOptions? options = null) => Task.FromResult(PickedPhoto == null ? null : new FileResult(PickedPhoto));
+            public async Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions? options = null) =>
+                await PickPhotoAsync(options) is { } photo ? new() { photo } : new();
+            public Task<FileResult?> CapturePhotoAsync(MediaPickerOptions? options = null) => throw new FeatureNotSupportedException();
+            public Task<FileResult?> PickVideoAsync(MediaPickerOptions? options = null) => throw new FeatureNotSupportedException();
+            public Task<List<FileResult>> PickVideosAsync(MediaPickerOptions? options = null) => throw new FeatureNotSupportedException();
+            public Task<FileResult?> CaptureVideoAsync(MediaPickerOptions? options = null) => throw new FeatureNotSupportedException();
         }
 
         sealed class StandInHaptics : IHapticFeedback
