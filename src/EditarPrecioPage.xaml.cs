@@ -106,8 +106,8 @@ public partial class EditarPrecioPage : ContentPage
 
         if (PckLinea.ItemsSource == null) await CargarLineas(); // not again on return from the gallery: it would reset the chosen line
 
-        // OnAppearing also runs when returning from the gallery page, so the picker is reloaded
-        // and focus moves back to P1 each time.
+        // OnAppearing also runs when returning from the gallery page, so focus moves back to P1
+        // each time.
         await Task.Delay(100); // Pequeño delay para asegurar que el layout se ha actualizado
         if (TxtP1.Text != null) { TxtP1.Focus(); }
     }
