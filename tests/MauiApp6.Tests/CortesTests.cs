@@ -117,7 +117,9 @@ public class CortesTests
         app.Answer("OK");
         Preferences.Default.Set("Activado", true);
         app.Tap("Consultas Corte");
-        Assert.Contains("Corte del 10/03/2026", app.WaitFor("Historial de cortes"));
+        var historial = app.WaitFor("Historial de cortes");
+        Assert.Contains("Corte del 10/03/2026", historial);
+        Assert.Matches(@"Realizado el \d\d/\d\d/\d{4} a las \d\d:\d\d", historial);
         app.Tap("Consultar corte", row: "10/03/2026");
         var detalle = app.WaitFor("Gas");
         Assert.Contains("740.00", detalle);
