@@ -1,6 +1,6 @@
 // Stand-in for LiveChartsCore.SkiaSharpView.Maui (not served here): the CartesianChart and PieChart views, only the
 // bindable properties the app's XAML sets. The series and axes are the served LiveChartsCore.SkiaSharpView's own; the
-// views keep them (the host reads them) and draw nothing.
+// views keep them and draw nothing (the host shows no chart).
 using LiveChartsCore;
 using LiveChartsCore.Kernel.Sketches;
 

@@ -67,12 +67,6 @@ namespace QuestPDF.Drawing
         public ImageElement(byte[] data) => Image = XImage.FromStream(new MemoryStream(data));
     }
 
-    internal sealed class LineElement : Element
-    {
-        public float Thickness;
-        public string Color = "#000000";
-    }
-
     internal readonly record struct Env(TextStyle Style, float Align, float? MaxHeight);
 
     internal sealed class Renderer
@@ -232,8 +226,6 @@ namespace QuestPDF.Drawing
                     return Lines(text, width, env).Sum(l => l.Height);
                 case ImageElement image:
                     return (float)ImageSize(image, width, env).Height;
-                case LineElement line:
-                    return line.Thickness;
                 default:
                     return 0;
             }
@@ -282,9 +274,6 @@ namespace QuestPDF.Drawing
                 case ImageElement image:
                     var size = ImageSize(image, width, env);
                     graphics!.DrawImage(image.Image, x + (width - size.Width) * env.Align, top, size.Width, size.Height);
-                    break;
-                case LineElement line:
-                    graphics!.DrawLine(new XPen(ToColor(line.Color), line.Thickness), x, top + line.Thickness / 2, x + width, top + line.Thickness / 2);
                     break;
             }
         }

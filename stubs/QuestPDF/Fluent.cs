@@ -19,20 +19,11 @@ namespace QuestPDF.Fluent
             return document;
         }
 
-        public byte[] GeneratePdf()
-        {
-            using var stream = new MemoryStream();
-            GeneratePdf(stream);
-            return stream.ToArray();
-        }
-
         public void GeneratePdf(string filePath)
         {
             using var stream = File.Create(filePath);
-            GeneratePdf(stream);
+            Renderer.Generate(container.Pages, stream);
         }
-
-        public void GeneratePdf(Stream stream) => Renderer.Generate(container.Pages, stream);
     }
 
     public sealed class PageDescriptor
@@ -43,13 +34,8 @@ namespace QuestPDF.Fluent
         internal TextStyle Style = TextStyle.Default;
         internal readonly Box HeaderBox = new(), ContentBox = new(), FooterBox = new();
 
-        public void Size(PageSize size) => Size(size.Width, size.Height);
-        public void Size(float width, float height, Unit unit = Unit.Point) => (Width, Height) = (width.ToPoints(unit), height.ToPoints(unit));
+        public void Size(PageSize size) => (Width, Height) = (size.Width, size.Height);
         public void Margin(float value, Unit unit = Unit.Point) => MarginLeftPt = MarginTopPt = MarginRightPt = MarginBottomPt = value.ToPoints(unit);
-        public void MarginLeft(float value, Unit unit = Unit.Point) => MarginLeftPt = value.ToPoints(unit);
-        public void MarginRight(float value, Unit unit = Unit.Point) => MarginRightPt = value.ToPoints(unit);
-        public void MarginTop(float value, Unit unit = Unit.Point) => MarginTopPt = value.ToPoints(unit);
-        public void MarginBottom(float value, Unit unit = Unit.Point) => MarginBottomPt = value.ToPoints(unit);
         public void PageColor(string color) => Color = color;
         public void DefaultTextStyle(Func<TextStyle, TextStyle> handler) => Style = handler(Style);
         public IContainer Header() => HeaderBox;
@@ -63,8 +49,6 @@ namespace QuestPDF.Fluent
 
         public IContainer RelativeItem(float size = 1) => Add(size, false);
         public IContainer ConstantItem(float size) => Add(size, true);
-        public IContainer RelativeColumn(float size = 1) => Add(size, false);
-        public IContainer ConstantColumn(float size) => Add(size, true);
 
         IContainer Add(float size, bool constant)
         {
@@ -195,28 +179,9 @@ namespace QuestPDF.Fluent
 
         internal ImageDescriptor(ImageElement image) => Image = image;
 
-        public ImageDescriptor FitWidth()
-        {
-            Image.FitArea = false;
-            return this;
-        }
-
         public ImageDescriptor FitArea()
         {
             Image.FitArea = true;
-            return this;
-        }
-    }
-
-    public sealed class LineDescriptor
-    {
-        internal readonly LineElement Line;
-
-        internal LineDescriptor(LineElement line) => Line = line;
-
-        public LineDescriptor LineColor(string color)
-        {
-            Line.Color = color;
             return this;
         }
     }
@@ -322,8 +287,5 @@ namespace QuestPDF.Fluent
         // The bytes are decoded here, so an image PDFsharp cannot read throws at this call.
         public static ImageDescriptor Image(this IContainer container, byte[] imageData)
             => new(Set(container, new ImageElement(imageData)));
-
-        public static LineDescriptor LineHorizontal(this IContainer container, float thickness)
-            => new(Set(container, new LineElement { Thickness = thickness }));
     }
 }

@@ -3,7 +3,7 @@ namespace QuestPDF.Infrastructure
 {
     public enum Unit { Point, Centimetre }
 
-    // A place in the document that takes one element (text, image, row, column, table, grid, line or a decoration).
+    // A place in the document that takes one element (text, image, row, column, table, grid or a decoration).
     public interface IContainer { }
 
     public interface IDocumentContainer { }
@@ -36,7 +36,6 @@ namespace QuestPDF.Helpers
 
     public static class PageSizes
     {
-        public static PageSize A5 => new(148f * 72 / 25.4f, 210f * 72 / 25.4f);
         public static PageSize Letter => new(8.5f * 72, 11f * 72);
     }
 
@@ -46,15 +45,9 @@ namespace QuestPDF.Helpers
         public const string White = "#FFFFFF";
         public const string Black = "#000000";
 
-        public static class Red
-        {
-            public const string Medium = "#F44336";
-        }
-
         public static class Grey
         {
             public const string Medium = "#9E9E9E";
-            public const string Lighten1 = "#BDBDBD";
             public const string Lighten2 = "#E0E0E0";
             public const string Darken1 = "#757575";
         }

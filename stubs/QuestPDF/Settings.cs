@@ -1,7 +1,7 @@
 // Stand-in for QuestPDF (not served here): the drawing is handed on to a served PDF library.
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
+    public enum LicenseType { Community }
 }
 
 namespace QuestPDF
