@@ -7,6 +7,7 @@ mkdir -p run
 dotnet build stubs/Backend -v q -nologo >/dev/null
 dotnet build stubs/Host -v q -nologo >/dev/null
 dotnet run --no-build --project stubs/Backend -- --urls http://127.0.0.1:5080 --data "$PWD/run/backend.json" >run/backend.log 2>&1 &
-trap 'kill $!' EXIT
+trap 'kill $! 2>/dev/null' EXIT
 until (exec 3<>/dev/tcp/127.0.0.1/5080) 2>/dev/null; do sleep 0.2; done
-MAUIAPP6_DATA="$PWD/run/appdata" dotnet run --no-build --project stubs/Host -- --server http://127.0.0.1:5080/api
+# The tablet's locale: the app is for Mexico (prices in pesos).
+LANG=es_MX.UTF-8 MAUIAPP6_DATA="$PWD/run/appdata" dotnet run --no-build --project stubs/Host -- --server http://127.0.0.1:5080/api

@@ -53,6 +53,12 @@ public class Store
             ["idUsuario"] = NextId("Usuarios", "idUsuario"), ["idEmpresa"] = Id(e, "idEmpresa"), ["nombre"] = nombreCliente,
             ["password"] = password, ["idAvatar"] = 1, ["perfil"] = 1
         });
+        // The counter customer that the sales screen books cash sales to.
+        T("Clientes").Add(new JsonObject
+        {
+            ["idCliente"] = NextId("Clientes", "idCliente"), ["idEmpresa"] = Id(e, "idEmpresa"), ["nombre"] = "Mostrador",
+            ["credito"] = false, ["saldo"] = 0m, ["sincronizado"] = true
+        });
         return e;
     }
 
@@ -109,7 +115,7 @@ public class Store
             T("Vendedores").Add(new JsonObject { ["id"] = NextId("Vendedores", "id"), ["idEmpresa"] = 46, ["vendedor"] = nombre, ["comision"] = comision, ["imagen"] = Png(0x455A64, 32) });
         T("Clientes").Add(new JsonObject
         {
-            ["idCliente"] = 1, ["idEmpresa"] = 46, ["nombre"] = "RESTAURANTE LA HUERTA", ["direccion"] = "AV. CENTRAL 10", ["telefono"] = "5500000000",
+            ["idCliente"] = NextId("Clientes", "idCliente"), ["idEmpresa"] = 46, ["nombre"] = "RESTAURANTE LA HUERTA", ["direccion"] = "AV. CENTRAL 10", ["telefono"] = "5500000000",
             ["whatsApp"] = "5500000000", ["credito"] = true, ["saldo"] = 0m, ["sincronizado"] = true
         });
         Save();

@@ -13,6 +13,7 @@ const string help = """
     weight KG                set the weight on the scale
     plug DEVICE              connect a device: printer [NAME], usb-scale, mary3w, ble-scale, display
     screen                   show the customer's second screen
+    map NAME = LAT,LON       tap a point on the map
     photo PATH               the photo file picked next in the phone's gallery (photo alone: none, the pick is cancelled)
     show | help | quit
     """;
@@ -39,6 +40,10 @@ while (Console.ReadLine() is { } line)
             case "answer": driver.Answer(argument); break;
             case "back": driver.Back(); break;
             case "weight": AppDriver.SetWeight(double.Parse(argument, System.Globalization.CultureInfo.InvariantCulture)); break;
+            case "map" when right.Split(',') is [var lat, var lon]:
+                var map = (Microsoft.Maui.Controls.Maps.Map)driver.Find(left);
+                var point = new Location(double.Parse(lat, System.Globalization.CultureInfo.InvariantCulture), double.Parse(lon, System.Globalization.CultureInfo.InvariantCulture));
+                driver.Run(() => map.Tap(point)); driver.Settle(); break;
             case "plug": Console.WriteLine(Plug(argument)); continue;
             case "photo": Microsoft.Maui.StandInEssentials.PickedPhoto = argument == "" ? null : Path.GetFullPath(argument); continue;
             case "screen": Console.WriteLine(Microsoft.Maui.StandInDevices.CustomerScreenText() ?? "(nothing shown)"); continue;
