@@ -568,7 +568,8 @@ public partial class VentasPage : ContentPage
 
                 // Forzamos a que la lista refresque su valor y recalcule importe
                 var idx = CarritoLista.IndexOf(itemAModificar);
-                if (idx >= 0) CarritoLista[idx] = itemAModificar;
+                // Una fila nueva: Precio no avisa su cambio y el mismo objeto en su lugar no vuelve a enlazar la fila
+                if (idx >= 0) CarritoLista[idx] = new VentasDetalle { ProductoId = itemAModificar.ProductoId, Descripcion = itemAModificar.Descripcion, Cantidad = itemAModificar.Cantidad, Precio = itemAModificar.Precio, Costo = itemAModificar.Costo, EsGranel = itemAModificar.EsGranel };
                 
                 CalcularTotal();
             }

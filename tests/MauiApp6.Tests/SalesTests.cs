@@ -86,6 +86,21 @@ public class SalesTests
     }
 
     [Fact]
+    public async Task ModifyingALineShowsItsNewPriceInTheCart()
+    {
+        var app = await AbrirVentas();
+        app.Tap("Manzana");
+        app.Type("Peso (kg)", "2");
+        app.Tap("Aceptar");
+        app.Tap("Modificar", "2 x");
+        app.Type("Peso (kg)", "2");
+        app.Tap("35.00");
+        app.Tap("Aceptar");
+        app.WaitFor("70.00");
+        Assert.DoesNotContain("80.00", app.Screen());
+    }
+
+    [Fact]
     public async Task ScannedCodeIsAddedOrReportedMissing()
     {
         var app = await AbrirVentas(("LectorConectado", true));
