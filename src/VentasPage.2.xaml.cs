@@ -29,12 +29,7 @@ public partial class VentasPage : ContentPage
         // A. Búsqueda en DB
         var producto = await App.Database.GetProductoByCodigoAsync(codigo);
 
-        if (producto != null && producto.esGranel)
-        {
-            // Producto a granel: se pesa y se elige precio en el popup
-            await ProcesarProductoSeleccionado(producto);
-        }
-        else if (producto != null)
+        if (producto != null)
         {
             // Éxito: Agregamos sin abrir ventanas
             AgregarAlCarrito(producto, 1, producto.Precio1);
