@@ -221,6 +221,7 @@ public sealed class AppDriver
         var page = CurrentPage;
         if (within == null && Microsoft.Maui.Controls.Internals.NameScope.GetNameScope(page) != null && page.FindByName(target) is Element named && Visible(named)) return named;
         var all = Descendants(within ?? page).ToList();
+        target = Glyphs(target)!;
         return all.FirstOrDefault(e => e.StyleId == target || e.AutomationId == target)
             ?? all.FirstOrDefault(e => TextOf(e) == target)
             ?? all.FirstOrDefault(e => TextOf(e)?.Contains(target, StringComparison.OrdinalIgnoreCase) == true)
@@ -267,7 +268,7 @@ public sealed class AppDriver
     static string? TextOf(Element e) => e switch
     {
         Label l => Readable(l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text),
-        Button b => b.Text,
+        Button b => Glyphs(b.Text),
         SwipeItem s => s.Text,
         RadioButton r => r.Content?.ToString(),
         InputView i => string.IsNullOrEmpty(i.Placeholder) ? i.Text : i.Placeholder,
@@ -279,6 +280,10 @@ public sealed class AppDriver
     static string? Readable(string? text) =>
         text == null ? null : new string(text.Where(c => c < '\uE000' || c > '\uF8FF').ToArray()).Trim() is { Length: > 0 } t ? t : null;
 
+    /// <summary>An icon-only button's glyphs written as U+XXXX, so it can be read and tapped.</summary>
+    static string? Glyphs(string? text) =>
+        text == null ? null : string.Concat(text.Select(c => c is >= '\uE000' and <= '\uF8FF' ? $"U+{(int)c:X4}" : c.ToString()));
+
     /// <summary>A control described on one line.</summary>
     static string? Describe(Element e)
     {
@@ -287,7 +292,7 @@ public sealed class AppDriver
         return e switch
         {
             Label => TextOf(e),
-            Button b => $"[{b.Text}]{off}",
+            Button b => $"[{TextOf(b)}]{off}",
             ImageButton b => $"[{name}{(b.Source as FileImageSource)?.File}]{off}",
             SwipeItem s => $"[{s.Text}] (swipe)",
             InputView i => $"{e.GetType().Name} {name}\"{(i is Entry { IsPassword: true } ? new string('•', i.Text?.Length ?? 0) : i.Text)}\"" +
