@@ -12,9 +12,7 @@ public class AppTests
     /// <summary>A fresh install (data folder, database, preferences), the given preferences, then the app started.</summary>
     static async Task<AppDriver> AbrirAsync(params (string clave, object valor)[] preferencias)
     {
-        var dir = Directory.CreateTempSubdirectory("app").FullName;
-        StandInEssentials.Install(dir);
-        await App.ResetApplicationAsync();
+        var dir = await Instalacion.NuevaAsync("app");
         foreach (var (clave, valor) in preferencias)
         {
             if (valor is int n) Preferences.Default.Set(clave, n); else Preferences.Default.Set(clave, (bool)valor);

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
 using MauiApp6.Host;
@@ -15,9 +14,7 @@ public class CatalogTests
     /// <summary>A linked company on a fresh data folder, a line and the given products, the app started and "Inventario" opened.</summary>
     static async Task<AppDriver> InventarioAsync(bool inventario, params Producto[] productos)
     {
-        var dir = Directory.CreateTempSubdirectory("catalog").FullName;
-        StandInEssentials.Install(dir);
-        await App.ResetApplicationAsync();
+        var dir = await Instalacion.NuevaAsync("catalog");
         Preferences.Default.Set("IdEmpresa", 7);
         Preferences.Default.Set("Inventario", inventario); // module flag: the test sets it itself
         await App.Database.InsertAllLineasAsync([new Lineas { IdLinea = 7, NombreLinea = "Lacteos", Orden = 1 }]);
@@ -167,10 +164,6 @@ public class CatalogTests
     }
 
     /// <summary>The text the PDF draws: its streams inflated, then the "(...) Tj" strings (the stand-in draws WinAnsi strings, a word each).</summary>
-    static string Contenido(string ruta) => string.Concat(Regex.Matches(string.Concat(Regex.Matches(File.ReadAllText(ruta, Encoding.Latin1), @"stream\r?\n(.*?)endstream", RegexOptions.Singleline)
-        .Select(m =>
-        {
-            try { return new StreamReader(new ZLibStream(new MemoryStream(Encoding.Latin1.GetBytes(m.Groups[1].Value)), CompressionMode.Decompress), Encoding.Latin1).ReadToEnd(); }
-            catch (InvalidDataException) { return ""; }
-        })), @"\((.*?)\) ?Tj").Select(m => m.Groups[1].Value));
+    static string Contenido(string ruta) =>
+        string.Concat(Regex.Matches(Instalacion.TextoDelPdf(ruta), @"\((.*?)\) ?Tj").Select(m => m.Groups[1].Value));
 }

@@ -2,31 +2,18 @@ using MauiApp6.Host;
 using MauiApp6.Models;
 using Microsoft.Maui;
 using Microsoft.Maui.Storage;
-using System.IO.Compression;
-using System.Text;
-using System.Text.RegularExpressions;
 
 namespace MauiApp6.Tests;
 
 /// <summary>Clients, cash closing, its history and the reports, driven through the app as the host shows it.</summary>
 public class CortesTests
 {
-    /// <summary>The PDF's streams inflated (the stand-in draws text as WinAnsi strings).</summary>
-    static string TextoDelPdf(string ruta) => string.Concat(Regex.Matches(File.ReadAllText(ruta, Encoding.Latin1), @"stream\r?\n(.*?)endstream", RegexOptions.Singleline)
-        .Select(m =>
-        {
-            try { return new StreamReader(new ZLibStream(new MemoryStream(Encoding.Latin1.GetBytes(m.Groups[1].Value)), CompressionMode.Decompress), Encoding.Latin1).ReadToEnd(); }
-            catch (InvalidDataException) { return ""; }
-        }));
-
     static DateTime Hoy(double horas) => DateTime.Today.AddHours(horas);
 
     /// <summary>A linked (non-demo) company on a fresh data folder, the given settings and data, then the app started on MainPage.</summary>
     static async Task<AppDriver> AbrirAsync(Func<Services.DatabaseService, Task> datos, params string[] banderas)
     {
-        var dir = Directory.CreateTempSubdirectory("cortes").FullName;
-        StandInEssentials.Install(dir);
-        await App.ResetApplicationAsync();
+        var dir = await Instalacion.NuevaAsync("cortes");
         Preferences.Default.Set("IdEmpresa", 7);
         foreach (var bandera in banderas) Preferences.Default.Set(bandera, true);
         await datos(App.Database);
@@ -148,7 +135,7 @@ public class CortesTests
         int compartidos = StandInEssentials.Shared.Count;
         app.Tap("Exportar a PDF y compartir");
         Assert.True(SpinWait.SpinUntil(() => StandInEssentials.Shared.Count > compartidos, 5000));
-        Assert.Contains("(MANZANA)", TextoDelPdf(StandInEssentials.Shared.Last()));
+        Assert.Contains("(MANZANA)", Instalacion.TextoDelPdf(StandInEssentials.Shared.Last()));
 
         app.Back();
         app.Tap("Ventas por hora");

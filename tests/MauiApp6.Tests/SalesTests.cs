@@ -9,13 +9,11 @@ namespace MauiApp6.Tests;
 public class SalesTests
 {
     const string Historial = "\uE889", Movimientos = "\uE850", VerPedidos = "\uE551";
-    readonly string dir = Directory.CreateTempSubdirectory("sales").FullName;
 
     // Company 5 (not the demo) with one line, two products and the counter customer; then the sales screen.
     async Task<AppDriver> AbrirVentas(params (string clave, object valor)[] preferencias)
     {
-        Microsoft.Maui.StandInEssentials.Install(dir);
-        await App.ResetApplicationAsync();
+        var dir = await Instalacion.NuevaAsync("sales");
         Preferences.Set("IdEmpresa", 5);
         Preferences.Set("PreguntarImpresion", false);
         foreach (var (clave, valor) in preferencias)
