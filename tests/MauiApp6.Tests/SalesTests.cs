@@ -164,6 +164,44 @@ public class SalesTests
     }
 
     [Fact]
+    public async Task HistoryReprintsTheSalesTicketOnlyWithThePrinterOn()
+    {
+        var impresora = StandInDevices.PairPrinter("PT-58", Path.GetTempFileName());
+        try
+        {
+            var app = await AbrirVentas(("ImpresoraConectada", true), ("ImpresoraGuardada", "PT-58"), ("TamanoPapel", "58mm"));
+            Agregar(app, "Refresco", "2");
+            app.Tap("Cobrar");
+            app.Tap("Cobrar");
+            app.WaitFor("Venta registrada correctamente");
+            long alCobrar = new FileInfo(impresora).Length;
+
+            app.Tap(Historial);
+            string hoy = $"{DateTime.Today:yyyy-MM-dd}", ayer = $"{DateTime.Today.AddDays(-1):yyyy-MM-dd}";
+            app.Select(hoy, ayer);
+            Assert.DoesNotContain("Mostrador", app.Screen());
+            app.Select(ayer, hoy);
+            app.WaitFor("Mostrador");
+            app.Pick("Mostrador");
+            app.Tap("Re-Imprimir");
+            app.Answer("Sí");
+            var lineas = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(impresora)[(int)alCobrar..]).Split('\n');
+            Assert.Contains(lineas, l => l.Contains("Refresco"));
+            // 58 mm paper: the total fills 32 columns, after the 3 bytes that turn bold on.
+            Assert.Contains(lineas, l => l.Contains("TOTAL") && l.EndsWith(30m.ToString("C2")) && l.Length == 32 + 3);
+
+            // With printing off, as at the checkout: nothing is sent and nothing is said.
+            Preferences.Set("ImpresoraConectada", false);
+            long reimpreso = new FileInfo(impresora).Length;
+            app.Tap("Re-Imprimir");
+            app.Answer("Sí");
+            Assert.Null(app.Dialog);
+            Assert.Equal(reimpreso, new FileInfo(impresora).Length);
+        }
+        finally { StandInDevices.Unpair("PT-58"); File.Delete(impresora); }
+    }
+
+    [Fact]
     public async Task CashWithdrawalIsRecorded()
     {
         var app = await AbrirVentas();

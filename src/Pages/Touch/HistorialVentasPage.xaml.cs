@@ -434,9 +434,26 @@ public partial class HistorialVentasPage : ContentPage
             "Sí",
             "No");
 
-        if (confirm)
+        // Como al cobrar: sin impresora activada y elegida no se imprime nada.
+        bool usarImpresora = Preferences.Default.Get("ImpresoraConectada", false);
+        string printerName = Preferences.Default.Get("ImpresoraGuardada", string.Empty);
+        if (confirm && usarImpresora && !string.IsNullOrEmpty(printerName))
         {
-            await DisplayAlertAsync("Impresión", "Simulando comando de re-impresión a impresora térmica.", "OK");
+            try
+            {
+                var vm = (MauiApp6.ViewModels.HistorialVentasViewModel)BindingContext;
+                var venta = vm.VentaSeleccionada;
+                var cliente = (await App.Database.GetClientesAsync()).FirstOrDefault(c => c.IdCliente == venta.idCliente);
+                var services = Application.Current.Handler.MauiContext.Services;
+                var servicio = Preferences.Default.Get("TamanoPapel", "80mm") == "58mm"
+                    ? services.GetService<MauiApp6.Services.ServicioImpresionTickets58mm>()
+                    : services.GetService<MauiApp6.Services.ServicioImpresionTickets>();
+                await servicio.ImprimirTicketAsync(printerName, venta, cliente, vm.DetallesVentaSeleccionada.ToList(), false);
+            }
+            catch (Exception exPrint)
+            {
+                await DisplayAlertAsync("Error de Impresión", $"No se pudo imprimir el ticket: {exPrint.Message}", "Aceptar");
+            }
         }
     }
 }
