@@ -45,7 +45,8 @@ public partial class ConfiguracionPage : ContentPage
 
     private void OnMary3WClicked(object sender, EventArgs e)
     {
-        if (_leyendoMary3W) return;
+        // Otro toque vuelve a intentar: la lectura anterior se detiene primero, así cada evento se atiende una vez.
+        if (_leyendoMary3W) _viewModel.DetenerLectura();
         _leyendoMary3W = true;
         _viewModel.IniciarLectura();
     }

@@ -191,11 +191,15 @@ public class AppTests
     {
         var app = await AbrirAsync(("IdEmpresa", 1));
         var bascula = StandInDevices.PlugUsbScale();
-        StandInDevices.PairMary3W();
+        StandInDevices.Unpair("Mary3W");
         try
         {
             AppDriver.SetWeight(1.25);
             app.Tap("Configuración");
+            // With no Mary3W paired the search ends quietly; paired later, a second tap on the same page connects.
+            app.Tap("Conectar báscula Mary3W");
+            app.WaitFor("Buscando...");
+            StandInDevices.PairMary3W();
             app.Tap("Conectar báscula Mary3W");
             app.WaitFor("Conectado");
             app.WaitFor("1.250");
