@@ -177,7 +177,7 @@ public sealed class AppDriver
         });
     }
 
-    /// <summary>Chooses an item in a picker (or a date "yyyy-MM-dd" in a date picker).</summary>
+    /// <summary>Chooses an item in a picker (or a date "yyyy-MM-dd" in a date picker, found by its name or the date it shows).</summary>
     public void Select(string target, string item)
     {
         Act(() =>
@@ -267,12 +267,15 @@ public sealed class AppDriver
     /// <summary>What a control shows, on one line (null for containers).</summary>
     static string? TextOf(Element e) => e switch
     {
-        Label l => Readable(l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text),
+        // An icon-only label that takes a tap (a back arrow) reads as its glyphs, as an icon-only button does.
+        Label l => (l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text) is var t && Readable(t) is { } words ? words : Tappable(l) ? Glyphs(t) : null,
         Button b => Glyphs(b.Text),
+        ImageButton { Source: FontImageSource icon } => Glyphs(icon.Glyph),
         SwipeItem s => s.Text,
         RadioButton r => r.Content?.ToString(),
         InputView i => string.IsNullOrEmpty(i.Placeholder) ? i.Text : i.Placeholder,
         Picker p => p.Title,
+        DatePicker d => $"{d.Date:yyyy-MM-dd}",
         _ => null,
     };
 
@@ -293,7 +296,7 @@ public sealed class AppDriver
         {
             Label => TextOf(e),
             Button b => $"[{TextOf(b)}]{off}",
-            ImageButton b => $"[{name}{(b.Source as FileImageSource)?.File}]{off}",
+            ImageButton b => $"[{name}{TextOf(b) ?? (b.Source as FileImageSource)?.File}]{off}",
             SwipeItem s => $"[{s.Text}] (swipe)",
             InputView i => $"{e.GetType().Name} {name}\"{(i is Entry { IsPassword: true } ? new string('•', i.Text?.Length ?? 0) : i.Text)}\"" +
                 (string.IsNullOrEmpty(i.Text) && !string.IsNullOrEmpty(i.Placeholder) ? $" ({i.Placeholder})" : "") + off,

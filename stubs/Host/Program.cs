@@ -7,7 +7,7 @@ const string help = """
     type TEXT|NAME = TEXT    type into an entry (found by name, placeholder or the label before it)
     enter TEXT|NAME          press return in an entry
     pick TEXT                pick the list row that shows the text
-    select NAME = ITEM       choose an item in a picker (a date yyyy-MM-dd in a date picker)
+    select NAME = ITEM       choose an item in a picker (a date yyyy-MM-dd in a date picker, named by the date it shows)
     answer BUTTON|TEXT       answer the open alert, action sheet or prompt
     back                     Android's Back key
     weight KG                set the weight on the scale
