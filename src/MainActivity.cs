@@ -11,8 +11,7 @@ using Android.Graphics;
 namespace MauiApp6
 {
     /// <summary>
-    /// SingleTask keeps one instance, so a later share arrives through OnNewIntent instead of a
-    /// fresh OnCreate.
+    /// SingleTask keeps one instance.
     /// </summary>
     [Activity(Theme = "@style/Maui.SplashTheme",
         MainLauncher = true,                     // 冷啟動
@@ -39,11 +38,6 @@ namespace MauiApp6
                 Window.SetBackgroundDrawable(new Android.Graphics.Drawables.ColorDrawable(Android.Graphics.Color.DarkBlue));
             }
         }
-        protected override void OnNewIntent(Intent? intent)
-        {
-            base.OnNewIntent(intent);
-        }
-
         protected override void OnDestroy()
         {
             base.OnDestroy();

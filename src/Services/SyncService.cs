@@ -14,7 +14,7 @@ public class SyncService
     private static string BaseUrl => Preferences.Default.Get("UrlServidor", "https://backend.example/api");
     private static readonly string[] Modulos = { "Clientes", "Credito", "Inventario", "Pedidos", "Vendedores", "PantallaSecundaria" };
     private readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(30) };
-    private readonly DatabaseService _db = new();
+    private DatabaseService _db => App.Database;
 
     public async Task<(bool Exito, string Mensaje)> RegistrarEmpresaNuevaAsync(string nombreCliente, string nombreNegocio, string email, string clave, string password, string nombreDispositivo)
     {

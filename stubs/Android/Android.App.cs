@@ -52,8 +52,6 @@ namespace Android.App
         protected virtual void OnCreate(Bundle? savedInstanceState) =>
             Microsoft.Maui.ApplicationModel.PlatformStandIn.CurrentActivity = this;
 
-        protected virtual void OnNewIntent(Intent? intent) { }
-
         protected virtual void OnDestroy()
         {
             IsFinishing = IsDestroyed = true;

@@ -1,8 +1,8 @@
 // Stand-in for the app's back-end server (the one behind ApiService, DescargarImagenes and SyncService), an ASP.NET Core
 // minimal API bound to 127.0.0.1. It keeps its own data (Store.cs) and does the work of every route the app calls:
 // registration, the sample catalogue, device linking, the catalogue downloads, the uploads with their temporary-to-real id
-// maps, users, sellers and company data, and the consolidated reports computed from the uploaded sales.
-// Licence answers (device validation, activation, the six module flags) always refuse. The AI route is a plain stand-in
+// maps, users, sellers and company data, and the consolidated report by product computed from the uploaded sales.
+// Licence answers (device validation, the six module flags) always refuse. The AI route is a plain stand-in
 // that answers from the prompt it receives. Options: --urls http://127.0.0.1:PORT (default port 5080), --data FILE.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -26,7 +26,6 @@ public static class Server
 
         // --- Licence answers: always refused ---
         api.MapGet("/dispositivos/validar/{idDispositivo}", (string idDispositivo) => new { activo = false });
-        api.MapPost("/Dispositivos/Activar", (JsonObject activar) => Results.Json(SinLicencia(new JsonObject { ["mensaje"] = "Activación no disponible." }), statusCode: 403));
 
         // --- Registration, sample catalogue, linking ---
         api.MapPost("/Registro/App", (JsonObject r) =>
@@ -176,7 +175,7 @@ public static class Server
             }
         });
 
-        // --- Consolidated reports, computed from the uploaded sales (cancelled ones left out) ---
+        // --- Consolidated report by product, computed from the uploaded sales (cancelled ones left out) ---
         static decimal Dec(JsonNode n) => n?.GetValue<decimal>() ?? 0;
         static decimal Neta(JsonNode d) => Dec(d["cantidad"]) - Dec(d["devolucion"]);
         List<JsonObject> Ventas(int idEmpresa, DateTime inicio, DateTime fin) => db.DeEmpresa("Ventas", idEmpresa)
@@ -194,56 +193,7 @@ public static class Server
                     (string)lineas.FirstOrDefault(l => Id(l, "idLinea") == idLinea)?["nombreLinea"] ?? "Sin linea");
             }).OrderByDescending(f => f.CantidadTotal).ToList();
         }
-        (decimal venta, decimal utilidad, int tickets) Dia(int idEmpresa, DateTime dia)
-        {
-            var v = Ventas(idEmpresa, dia, dia);
-            return (v.Sum(x => Dec(x["total"])), Detalles(v).Sum(d => Neta(d) * (Dec(d["precio"]) - Dec(d["costo"]))), v.Count);
-        }
         api.MapGet("/Consolidado/VentasPorProducto/{idEmpresa:int}", (int idEmpresa, DateTime inicio, DateTime fin) => { lock (db) return PorProducto(idEmpresa, inicio, fin); });
-        api.MapGet("/Consolidado/Utilidades/{idEmpresa:int}", (int idEmpresa, DateTime inicio, DateTime fin) =>
-        {
-            lock (db)
-            {
-                var nombres = PorProducto(idEmpresa, inicio, fin).ToDictionary(f => f.ProductoId, f => f.Descripcion);
-                return Detalles(Ventas(idEmpresa, inicio, fin)).GroupBy(d => Id(d, "productoId")).Select(g => new
-                {
-                    productoId = g.Key, descripcion = nombres[g.Key], cantidadTotal = g.Sum(Neta),
-                    importeTotal = g.Sum(d => Neta(d) * Dec(d["precio"])), costoTotal = g.Sum(d => Neta(d) * Dec(d["costo"]))
-                }).OrderByDescending(u => u.importeTotal - u.costoTotal).ToList();
-            }
-        });
-        api.MapGet("/Consolidado/VentasPorHora/{idEmpresa:int}", (int idEmpresa, DateTime inicio, DateTime fin) =>
-        {
-            lock (db)
-            {
-                var ventas = Ventas(idEmpresa, inicio, fin);
-                return Enumerable.Range(0, 24).Select(h => ventas.Where(v => v["fecha"].GetValue<DateTime>().Hour == h).ToList())
-                    .Select((v, h) => new { hora = h, tickets = v.Count, totalVendido = v.Sum(x => Dec(x["total"])) }).ToList();
-            }
-        });
-        api.MapGet("/Consolidado/VentasPorPeriodo/{idEmpresa:int}", (int idEmpresa, DateTime inicio, DateTime fin) =>
-        {
-            lock (db)
-                return Enumerable.Range(0, (fin.Date - inicio.Date).Days + 1).Select(i => inicio.Date.AddDays(i))
-                    .Select(dia => new { fecha = dia, totalVenta = Dia(idEmpresa, dia).venta }).ToList();
-        });
-        api.MapGet("/Consolidado/Dashboard/{idEmpresa:int}", (int idEmpresa) =>
-        {
-            lock (db)
-            {
-                var hoy = new DateTime(DateTime.Today.Ticks);
-                var (ventaHoy, utilidadHoy, ticketsHoy) = Dia(idEmpresa, hoy);
-                var (ventaAyer, utilidadAyer, ticketsAyer) = Dia(idEmpresa, hoy.AddDays(-1));
-                var semana = PorProducto(idEmpresa, hoy.AddDays(-6), hoy);
-                return new
-                {
-                    ventaHoy, utilidadHoy, ticketsHoy, ventaAyer, utilidadAyer, ticketsAyer,
-                    ventasUltimos7Dias = Enumerable.Range(0, 7).Select(i => hoy.AddDays(i - 6)).Select(dia => new { fecha = dia, totalVenta = Dia(idEmpresa, dia).venta }).ToList(),
-                    top5Productos = semana.Take(5).ToList(),
-                    lineaEstrella = semana.GroupBy(f => f.LineaDescripcion).OrderByDescending(g => g.Sum(f => f.CantidadTotal)).Select(g => g.Key).FirstOrDefault() ?? "Sin Datos"
-                };
-            }
-        });
 
         // --- AI: a plain stand-in (no model here) that answers from the prompt it gets ---
         api.MapPost("/ChatIA", (JsonObject body) =>

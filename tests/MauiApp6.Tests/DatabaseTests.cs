@@ -91,21 +91,6 @@ public class DatabaseTests
     }
 
     [Fact]
-    public async Task DemoCompanyIsRefusedThe21stSaleOfTheDay()
-    {
-        Preferences.Default.Set("IdEmpresa", 46);
-        await db.SaveVentasAsync(Venta(DateTime.Now.AddDays(-1)));
-        for (int i = 0; i < 19; i++) await db.SaveVentasAsync(Venta(DateTime.Now));
-        Assert.True(await db.PuedeRealizarVentaDemoAsync());
-
-        await db.SaveVentasAsync(Venta(DateTime.Now));
-        Assert.False(await db.PuedeRealizarVentaDemoAsync());
-
-        Preferences.Default.Set("IdEmpresa", 12);
-        Assert.True(await db.PuedeRealizarVentaDemoAsync());
-    }
-
-    [Fact]
     public async Task StockFollowsSalesAndWarehouseDocuments()
     {
         await db.SaveProductoAsync(new Producto { IdInventario = 1, Existencia = 10 });

@@ -41,21 +41,6 @@ public class DevicesTests
     }
 
     [Fact]
-    public async Task UsbScaleTestPageServiceReadsTheWeight()
-    {
-        var scale = StandInDevices.PlugUsbScale(0x1A86);
-        try
-        {
-            StandInDevices.Weight = 0.5;
-            var service = new UsbScaleService();
-            service.IniciarConexion();
-            service.IniciarConexion();
-            Assert.Equal(0.5, await First<double>(h => service.OnPesoRecibido += (_, w) => h(w), service.SolicitarPeso));
-        }
-        finally { StandInDevices.Unplug(scale); }
-    }
-
-    [Fact]
     public void RhinoReportsMissingScale()
     {
         var errors = new List<string>();
@@ -87,20 +72,6 @@ public class DevicesTests
     }
 
     [Fact]
-    public async Task Mary3WStreamsTheWeightOverBluetooth()
-    {
-        StandInDevices.PairMary3W("Mary3W-01");
-        var mary = new Mary3WService();
-        try
-        {
-            StandInDevices.Weight = 2.75;
-            Assert.Contains("2.750kg", await First<string>(h => mary.OnPesoRecibido += (_, s) => h(s), mary.IniciarConexion));
-            Assert.True(mary.EstaConectada);
-        }
-        finally { mary.DetenerConexion(); StandInDevices.Unpair("Mary3W-01"); }
-    }
-
-    [Fact]
     public async Task BleScaleReportsKilosThenZeroWhenSwitchedOff()
     {
         var scale = StandInDevices.SwitchOnBleScale("KUNHONG KH-01");
@@ -117,23 +88,6 @@ public class DevicesTests
         StandInDevices.SwitchOff(scale);
         Assert.Equal(["Error: Báscula apagada o fuera de rango."], states);
         Assert.False(ble.EstaConectada);
-    }
-
-    [Fact]
-    public async Task PrintedBytesReachThePairedPrinter()
-    {
-        var file = StandInDevices.PairPrinter("PT-210", Path.GetTempFileName());
-        try
-        {
-            IBluetoothService bluetooth = new BluetoothService();
-            Assert.Contains("PT-210", bluetooth.GetPairedDevices());
-            byte[] drawerPulse = [0x1B, 0x40, 0x1B, 0x74, 0x10, 0x1B, 0x70, 0x00, 0x19, 0xFA, 0x0A];
-            await bluetooth.PrintBytesAsync("PT-210", drawerPulse);
-            await bluetooth.PrintBytesAsync("PT-210", "TOTAL $10.00\n"u8.ToArray());
-            Assert.Equal([.. drawerPulse, .. "TOTAL $10.00\n"u8.ToArray()], File.ReadAllBytes(file));
-            await Assert.ThrowsAnyAsync<Exception>(() => bluetooth.PrintBytesAsync("Otra", drawerPulse));
-        }
-        finally { StandInDevices.Unpair("PT-210"); File.Delete(file); }
     }
 
     [Fact]

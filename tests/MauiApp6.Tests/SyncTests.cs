@@ -10,7 +10,7 @@ public class SyncTests
 {
     static async Task<IAsyncDisposable> StartBackendAsync()
     {
-        Microsoft.Maui.StandInEssentials.Install(Directory.CreateTempSubdirectory("sync").FullName);
+        await Instalacion.NuevaAsync("sync");
         var app = Backend.Server.Build(["--urls", "http://127.0.0.1:0", "--data", Path.Combine(Directory.CreateTempSubdirectory("backend").FullName, "data.json")]);
         await app.StartAsync();
         Preferences.Default.Set("UrlServidor", app.Urls.First() + "/api");
@@ -42,7 +42,7 @@ public class SyncTests
 
         await sync.DescargarUsuariosAsync();
         await sync.DescargarEmpresaAsync();
-        var db = new DatabaseService();
+        var db = App.Database;
         var admin = Assert.Single(await db.GetUsuariosAsync());
         Assert.Equal(("Ana", 1), (admin.Nombre, admin.Perfil));
         Assert.Equal("ABARROTES ANA", (await db.GetDatosEmpresaAsync()).Single().NombreEmpresa);
@@ -54,7 +54,7 @@ public class SyncTests
         await using var backend = await StartBackendAsync();
         var sync = new SyncService();
         Assert.True((await sync.VincularDispositivoAsync("FRUTERIA", "dev-2", "Caja Demo")).exito);
-        var db = new DatabaseService();
+        var db = App.Database;
         int idLinea = await db.GetNextNegativeLineaIdAsync();
         await db.SaveLineaAsync(new Lineas { IdLinea = idLinea, NombreLinea = "LACTEOS", Orden = 3, Sincronizado = false });
         int idProducto = await db.GetNextNegativeProductoIdAsync();

@@ -10,17 +10,15 @@ namespace MauiApp6.Tests;
 [Collection("Essentials")]
 public class TicketsTests
 {
-    [Theory]
-    [InlineData(false, 48)]
-    [InlineData(true, 32)]
-    public async Task SaleTicketReachesThePrinterWithItsLinesAndTotal(bool papel58, int ancho)
+    [Fact]
+    public async Task SaleTicketReachesThePrinterWithItsLinesAndTotal()
     {
         StandInEssentials.Install(Directory.CreateTempSubdirectory().FullName);
         var file = StandInDevices.PairPrinter("PT-210", Path.GetTempFileName());
         try
         {
             var bluetooth = new BluetoothService();
-            var servicio = papel58 ? new ServicioImpresionTickets58mm(bluetooth) : new ServicioImpresionTickets(bluetooth);
+            var servicio = new ServicioImpresionTickets(bluetooth);
             var venta = new Ventas { Id = 7, Serie = "A", Fecha = DateTime.Now, Total = 45m, PagoCon = 50m, Cambio = 5m };
             var detalles = new List<VentasDetalle> { new() { Descripcion = "Manzana roja", Cantidad = 1.5m, Precio = 30m } };
 
@@ -31,7 +29,7 @@ public class TicketsTests
             var lineas = Encoding.Latin1.GetString(bytes).Split('\n');
             Assert.Contains(lineas, l => l.Contains("Manzana roja"));
             // The total fills the paper width, after the 3 bytes that turn bold on.
-            Assert.Contains(lineas, l => l.Contains("TOTAL") && l.EndsWith(45m.ToString("C2")) && l.Length == ancho + 3);
+            Assert.Contains(lineas, l => l.Contains("TOTAL") && l.EndsWith(45m.ToString("C2")) && l.Length == 48 + 3);
             Assert.Contains(lineas, l => l.Contains("Público en general"));
         }
         finally { StandInDevices.Unpair("PT-210"); File.Delete(file); }

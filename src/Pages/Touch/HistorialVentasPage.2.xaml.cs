@@ -38,8 +38,27 @@ public partial class HistorialVentasPage : ContentPage
         tipo.Triggers.Add(credito);
         tipo.Triggers.Add(cancelada);
 
+        // Marcas de la venta: sincronizada (o pendiente de subir) y ya incluida en un corte (o pendiente)
+        Label Marca(string ruta, string si, string colorSi, string no, string colorNo)
+        {
+            var marca = new Label { FontFamily = "MaterialIcons", FontSize = 14, VerticalOptions = LayoutOptions.Center };
+            foreach (var (valor, glifo, color) in new[] { (true, si, colorSi), (false, no, colorNo) })
+            {
+                var trigger = new DataTrigger(typeof(Label)) { Binding = new Binding(ruta), Value = valor };
+                trigger.Setters.Add(new Setter { Property = Label.TextProperty, Value = glifo });
+                trigger.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = Color.FromArgb(color) });
+                marca.Triggers.Add(trigger);
+            }
+            return marca;
+        }
+        var encabezado = new HorizontalStackLayout
+        {
+            Spacing = 6,
+            Children = { folio, Marca("Sincronizado", "\uE2C4", "#2E7D32", "\uE2C6", "#FFA726"), Marca("Corte", "\uE897", "#3F51B5", "\uE898", "#B0BEC5") }
+        };
+
         var fila = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, Padding = new Thickness(15, 10) };
-        fila.Add(new VerticalStackLayout { Spacing = 2, Children = { folio, cliente, fecha } }, 0, 0);
+        fila.Add(new VerticalStackLayout { Spacing = 2, Children = { encabezado, cliente, fecha } }, 0, 0);
         fila.Add(new VerticalStackLayout { VerticalOptions = LayoutOptions.Center, Children = { total, tipo } }, 1, 0);
         return fila;
     }
