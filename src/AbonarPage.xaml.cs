@@ -6,19 +6,20 @@ public partial class AbonarPage : ContentPage
 {
     private Ventas _ventas;
     private Clientes _cliente;
+    private readonly Task _carga;
 
     public AbonarPage(Ventas ventas)
     {
         InitializeComponent();
         _ventas = ventas;
-        CargarDatos();
+        _carga = CargarDatos();
     }
 
     /// <summary>
-    /// async void, so the labels show immediately and the client name fills in once the lookup
-    /// finishes. Confirming before then skips the customer balance update.
+    /// Not awaited here, so the labels show immediately and the client name fills in once the lookup
+    /// finishes. Confirming awaits it, so the customer balance is always updated.
     /// </summary>
-    private async void CargarDatos()
+    private async Task CargarDatos()
     {
         LblVentaInfo.Text = $"Venta #{_ventas.Id}";
         LblVentaTotal.Text = _ventas.Total.ToString("C");
@@ -59,6 +60,8 @@ public partial class AbonarPage : ContentPage
             return;
         }
 
+        await _carga;
+        var (abonoAntes, saldoAntes, statusAntes, saldadaAntes, saldoClienteAntes) = (_ventas.Abono, _ventas.Saldo, _ventas.Status, _ventas.Saldada, _cliente?.Saldo ?? 0);
         try
         {
             // Actualizar la venta original (acumulativo)
@@ -108,6 +111,9 @@ public partial class AbonarPage : ContentPage
         }
         catch (Exception ex)
         {
+            // The in-memory sale and customer go back as they were, so confirming again applies the payment once.
+            (_ventas.Abono, _ventas.Saldo, _ventas.Status, _ventas.Saldada) = (abonoAntes, saldoAntes, statusAntes, saldadaAntes);
+            if (_cliente != null) _cliente.Saldo = saldoClienteAntes;
             await DisplayAlert("Error", "Ocurrió un error al registrar el abono: " + ex.Message, "OK");
         }
     }

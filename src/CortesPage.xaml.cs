@@ -110,7 +110,7 @@ namespace MauiApp6
             try
             {
                 // 1. Cálculos para el registro del corte
-                decimal totalVendido = _ventasSinCorte.Where(v => !v.Credito && v.Status == "Finalizada").Sum(v => v.Total);
+                decimal totalVendido = _ventasSinCorte.Where(v => v.Status == "Finalizada").Sum(v => v.Total);
                 decimal totalVentasContado = _ventasSinCorte.Where(v => !v.Credito && v.Status == "Finalizada").Sum(v => v.Total);
                 decimal totalVentasCredito = _ventasSinCorte.Where(v => v.Credito && v.Status == "Finalizada").Sum(v => v.Total);
                 int numeroNotas = _ventasSinCorte.Count(v => v.Status == "Finalizada");

@@ -41,7 +41,7 @@ namespace MauiApp6
         protected override void OnDestroy()
         {
             base.OnDestroy();
-            App.Current.MainPage.DisplayAlert("App Exit", "Code [-161], GC will be clean up aplication, you lost all temperator UI data!", "I see");
+            App.Current?.MainPage?.DisplayAlert("App Exit", "Code [-161], GC will be clean up aplication, you lost all temperator UI data!", "I see");
         }
 
         /// <summary>

@@ -48,6 +48,8 @@ namespace MauiApp6
             // the portal is reached from the menu button instead.
             GridInferiorDemo.IsVisible = esDemo;
             GridInferiorNoDemo.IsVisible = !esDemo;
+            // The menu is laid out again for the buttons now shown, also when the size is unchanged.
+            if (Width > 0 && Height > 0) OnSizeAllocated(Width, Height);
         }
 
         /// <summary>

@@ -408,14 +408,16 @@ public partial class ProductosPage : ContentPage
                                 if (imgProductoBytes != null && imgProductoBytes.Length > 0)
                                 {
                                     // An image that QuestPDF rejects falls back to the "Sin Foto"
-                                    // label so one bad photo doesn't stop the whole catalog.
+                                    // label so one bad photo doesn't stop the whole catalog. The
+                                    // sized box is already attached, so the label goes in it.
+                                    var fotoContainer = imgContainer.Width(40).Height(40);
                                     try
                                     {
-                                        imgContainer.Width(40).Height(40).Image(imgProductoBytes).FitArea();
+                                        fotoContainer.Image(imgProductoBytes).FitArea();
                                     }
                                     catch
                                     {
-                                        imgContainer.Text("Sin Foto").FontSize(7).FontColor(Colors.Grey.Medium);
+                                        fotoContainer.Text("Sin Foto").FontSize(7).FontColor(Colors.Grey.Medium);
                                     }
                                 }
                                 else

@@ -1,11 +1,12 @@
 namespace MauiApp6;
 using CommunityToolkit.Maui.Views;
+using CommunityToolkit.Maui.Alerts;
 using MauiApp6.Models; // 🔥 Para reconocer tu clase Vendedores
 
 public partial class VendedoresPopup : Popup
 {
     // Lista interna para poder filtrar
-    private List<Vendedores> _vendedoresLista;
+    private List<Vendedores> _vendedoresLista = new();
 
     public VendedoresPopup()
     {
@@ -25,6 +26,7 @@ public partial class VendedoresPopup : Popup
         catch (Exception ex)
         {
             Console.WriteLine($"Error al cargar vendedores: {ex.Message}");
+            await Toast.Make($"Error al cargar vendedores: {ex.Message}").Show();
         }
     }
 

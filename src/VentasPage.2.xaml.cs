@@ -179,6 +179,7 @@ public partial class VentasPage : ContentPage
                 Serie = Microsoft.Maui.Storage.Preferences.Default.Get("Serie", "A")
             };
 
+            await App.Database.IniciarTransaccionAsync(); // up to the lines: a failure saves none of it
             int ventasId = await App.Database.SaveVentasAsync(venta);
 
             if (!clienteSeleccionado.Credito)
@@ -216,6 +217,7 @@ public partial class VentasPage : ContentPage
                 };
                 await App.Database.SaveDetalleAsync(detalle);
             }
+            await App.Database.ConfirmarTransaccionAsync();
 
             // 4. Impresión del Ticket
             // ✅ IMPRIMIR TICKET Y ABRIR CAJÓN
@@ -325,6 +327,7 @@ public partial class VentasPage : ContentPage
         }
         catch (Exception ex)
         {
+            await App.Database.DeshacerTransaccionAsync();
             await this.DisplayAlert("Error", ex.Message, "OK");
         }
         finally
@@ -415,6 +418,7 @@ public partial class VentasPage : ContentPage
                 Saldada = false
             };
 
+            await App.Database.IniciarTransaccionAsync(); // up to the lines: a failure saves none of it
             int ventasId = await App.Database.SaveVentasAsync(venta);
 
             // 4. Actualizar Saldo del Cliente (Se asume a cuenta del cliente poseedor del ticket)
@@ -436,6 +440,7 @@ public partial class VentasPage : ContentPage
                 };
                 await App.Database.SaveDetalleAsync(detalle);
             }
+            await App.Database.ConfirmarTransaccionAsync();
             // 6. Impresión del Ticket
             bool usarImpresora = Microsoft.Maui.Storage.Preferences.Default.Get("ImpresoraConectada", false);
             string printerName = Microsoft.Maui.Storage.Preferences.Default.Get("ImpresoraGuardada", string.Empty);
@@ -505,6 +510,7 @@ public partial class VentasPage : ContentPage
         }
         catch (Exception ex)
         {
+            await App.Database.DeshacerTransaccionAsync();
             await this.DisplayAlert("Error", ex.Message, "OK");
         }
         finally

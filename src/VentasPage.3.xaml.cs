@@ -133,6 +133,7 @@ public partial class VentasPage : ContentPage
 
                 // The id returned here links the payment and the detail rows. It is read before
                 // either of them is created.
+                await App.Database.IniciarTransaccionAsync();
                 int ventasId = await App.Database.SaveVentasAsync(ventas);
                 int ideEmpresa = Preferences.Get("IdEmpresa", 0);
 
@@ -155,8 +156,8 @@ public partial class VentasPage : ContentPage
                 clienteSeleccionado.Saldo += 0;
                 await App.Database.UpdateClienteAsync(clienteSeleccionado);
 
-                // Each cart line is saved one at a time with no transaction. A failure partway
-                // leaves the sale saved with only part of its lines.
+                // The sale, its payment and its lines are saved in one transaction: a failure
+                // partway saves none of them, so retrying the kept cart saves the sale once.
                 foreach (var prod in CarritoLista)
                 {
                     var detalle = new VentasDetalle
@@ -171,6 +172,7 @@ public partial class VentasPage : ContentPage
                     };
                     await App.Database.SaveDetalleAsync(detalle);
                 }
+                await App.Database.ConfirmarTransaccionAsync();
 
                 // Lógica de Impresión: Imprimir ticket en la impresora guardada
                 // ======================================================
@@ -275,6 +277,7 @@ public partial class VentasPage : ContentPage
             }
             catch (Exception ex)
             {
+                await App.Database.DeshacerTransaccionAsync();
                 await DisplayAlert("Error", ex.Message, "OK");
             }
             finally

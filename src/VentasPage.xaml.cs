@@ -197,10 +197,12 @@ public partial class VentasPage : ContentPage
             // ==========================================
 
             // 🔥 Forzamos a la aplicación a girar horizontalmente
+#if ANDROID
             if (Microsoft.Maui.ApplicationModel.Platform.CurrentActivity != null)
             {
                 Microsoft.Maui.ApplicationModel.Platform.CurrentActivity.RequestedOrientation = Android.Content.PM.ScreenOrientation.Landscape;
             }
+#endif
 
             bool basculaConectada = Preferences.Default.Get("BasculaConectada", false);
 
@@ -311,10 +313,12 @@ public partial class VentasPage : ContentPage
         _customerDisplayService?.OcultarPantallaCliente();
 
         // 🔥 Devolvemos la libertad de giro a la app (Sensor normal)
+#if ANDROID
         if (Microsoft.Maui.ApplicationModel.Platform.CurrentActivity != null)
         {
             Microsoft.Maui.ApplicationModel.Platform.CurrentActivity.RequestedOrientation = Android.Content.PM.ScreenOrientation.Unspecified;
         }
+#endif
     }
 
     // =======================================================

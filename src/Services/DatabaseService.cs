@@ -138,6 +138,17 @@ namespace MauiApp6.Services
 
         public async Task<int> UpdateVentasAsync(Ventas venta) => await (await Db()).UpdateAsync(venta);
 
+        /// <summary>A transaction around several of these calls (they share one connection); a rollback with none open does nothing.</summary>
+        public Task IniciarTransaccionAsync() => Transaccion(c => c.BeginTransaction());
+        public Task ConfirmarTransaccionAsync() => Transaccion(c => c.Commit());
+        public Task DeshacerTransaccionAsync() => Transaccion(c => c.Rollback());
+
+        private async Task Transaccion(Action<SQLiteConnection> paso)
+        {
+            var conexion = (await Db()).GetConnection();
+            using (conexion.Lock()) paso(conexion);
+        }
+
         public async Task<Ventas?> GetVentasByIdAsync(int id) => await (await Db()).FindAsync<Ventas>(id);
 
         /// <summary>A customer's credit sales that still owe something, for ClientesPage's payments.</summary>

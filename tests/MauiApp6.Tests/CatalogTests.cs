@@ -65,15 +65,21 @@ public class CatalogTests
     }
 
     [Fact]
-    public async Task PriceChangeIsKept()
+    public async Task PriceLineAndImageChangesAreKept()
     {
-        var app = await InventarioAsync(false, Queso);
+        var sinLinea = Queso;
+        sinLinea.IdLinea = -1;
+        var app = await InventarioAsync(false, sinLinea);
+        await App.Database.InsertAllImagenesInventarioAsync([new ImagenesInventario { IdImagen = 9, Descripcion = "Queso", Categoria = "LACTEOS", DatosImagen = [1] }]);
         app.Tap("Editar", row: "Queso fresco");
         app.Type("TxtP1", "95.5");
+        app.Select("PckLinea", "Lacteos");
+        app.Tap("Seleccionar de galería");
+        app.Pick("Queso");
         app.Tap("Guardar cambios");
         Assert.Contains($"P1: {95.5m:C}", app.WaitFor("Inventario de productos"));
         var queso = (await App.Database.GetProductoByIdAsync(70))!;
-        Assert.Equal((95.5m, 75m, false), (queso.Precio1, queso.Precio2, queso.Sincronizado));
+        Assert.Equal((95.5m, 75m, false, 7, 9), (queso.Precio1, queso.Precio2, queso.Sincronizado, queso.IdLinea, queso.IdImagen));
     }
 
     [Fact]

@@ -133,9 +133,12 @@ public class CortesTests
         Assert.Contains("PERA", utilidades);
         Assert.Contains("40.00", utilidades);
         int compartidos = StandInEssentials.Shared.Count;
+        app.Select("DtFin", DateTime.Today.AddDays(1).ToString("yyyy-MM-dd")); // changed, not reloaded
         app.Tap("Exportar a PDF y compartir");
         Assert.True(SpinWait.SpinUntil(() => StandInEssentials.Shared.Count > compartidos, 5000));
-        Assert.Contains("(MANZANA)", Instalacion.TextoDelPdf(StandInEssentials.Shared.Last()));
+        var pdf = Instalacion.TextoDelPdf(StandInEssentials.Shared.Last());
+        Assert.Contains("(MANZANA)", pdf);
+        Assert.DoesNotContain($"{DateTime.Today.AddDays(1):dd/MM/yyyy}", pdf); // the range loaded ends today
 
         app.Back();
         app.Tap("Ventas por hora");
@@ -166,5 +169,10 @@ public class CortesTests
         app.Tap("Informes");
         app.Tap("Ventas por producto");
         Assert.Contains("2.00", app.WaitFor("Manzana roja"));
+        int compartidos = StandInEssentials.Shared.Count;
+        app.Select("DtInicio", DateTime.Today.AddDays(-40).ToString("yyyy-MM-dd")); // changed, not reloaded
+        app.Tap("Exportar a PDF y compartir");
+        Assert.True(SpinWait.SpinUntil(() => StandInEssentials.Shared.Count > compartidos, 5000));
+        Assert.Contains($"({DateTime.Today.AddDays(1 - DateTime.Today.Day):dd/MM/yyyy} )", Instalacion.TextoDelPdf(StandInEssentials.Shared.Last())); // the range loaded
     }
 }

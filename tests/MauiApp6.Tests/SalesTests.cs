@@ -202,14 +202,16 @@ public class SalesTests
     }
 
     [Fact]
-    public async Task CashWithdrawalIsRecorded()
+    public async Task CashWithdrawalIsRecordedEvenIfItsTicketFails()
     {
-        var app = await AbrirVentas();
+        var app = await AbrirVentas(("ImpresoraConectada", true), ("ImpresoraGuardada", "PT-58")); // not paired
         app.Tap(Movimientos);
         app.Tap("RbRetiro");
         app.Type("TxtMonto", "50.5");
         app.Type("TxtObservaciones", "Pago de luz");
         app.Tap("Aceptar");
+        Assert.Contains("Movimiento registrado, pero no se pudo imprimir", app.Screen());
+        app.Answer("Aceptar");
         app.WaitFor("Movimiento registrado correctamente");
 
         var movimiento = Assert.Single(await App.Database.GetMovimientosSinCorteAsync());

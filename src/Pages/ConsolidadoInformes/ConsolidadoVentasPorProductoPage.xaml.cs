@@ -24,6 +24,7 @@ namespace MauiApp6.Pages.ConsolidadoInformes;
 public partial class ConsolidadoVentasPorProductoPage : ContentPage
 {
     private readonly ApiService _apiService = new ApiService();
+    private DateTime? _inicioCargado, _finCargado;
 
     /// <summary>
     /// This is an ObservableCollection so the BindableLayout list redraws on each Clear and Add
@@ -159,10 +160,12 @@ public partial class ConsolidadoVentasPorProductoPage : ContentPage
 
         try
         {
+            var (inicio, fin) = (DtInicio.Date, DtFin.Date);
             var ventas = await _apiService.GetConsolidadoVentasPorProductoAsync(
                 idEmpresa,
-                DtInicio.Date.Value,
-                DtFin.Date.Value);
+                inicio.Value,
+                fin.Value);
+            (_inicioCargado, _finCargado) = (inicio, fin);
 
             // The list is cleared before the empty check, so an empty result leaves it empty and
             // export then refuses to run.
@@ -458,9 +461,8 @@ public partial class ConsolidadoVentasPorProductoPage : ContentPage
                     .Bold()
                     .FontColor("#1976d2");
 
-                // The range shown here reads the pickers at export time, not the dates used for
-                // the last load.
-                column.Item().PaddingTop(5).Text($"Rango: {DtInicio.Date:dd/MM/yyyy} - {DtFin.Date:dd/MM/yyyy}");
+                // The range the rows were loaded for, even if a picker changed since.
+                column.Item().PaddingTop(5).Text($"Rango: {_inicioCargado:dd/MM/yyyy} - {_finCargado:dd/MM/yyyy}");
                 column.Item().Text($"Fecha de emisión: {DateTime.Now:dd/MM/yyyy HH:mm}");
             });
 

@@ -23,6 +23,7 @@ public partial class UtilidadesPage : ContentPage
     private decimal _totalCosto;
     private decimal _totalUtilidad;
     private string _tituloVentaTotal;
+    private DateTime? _inicioCargado, _finCargado;
 
     public ObservableCollection<UtilidadReporte> Utilidades { get; set; } = new();
     public ISeries[] SeriesPastel { get; set; }
@@ -100,7 +101,9 @@ public partial class UtilidadesPage : ContentPage
 
         // The whole result is fetched before anything is cleared, so the previous rows stay on
         // screen while the query runs.
-        var lista = await App.Database.GetUtilidadesPorPeriodoAsync(DtInicio.Date, DtFin.Date);
+        var (inicio, fin) = (DtInicio.Date, DtFin.Date);
+        var lista = await App.Database.GetUtilidadesPorPeriodoAsync(inicio, fin);
+        (_inicioCargado, _finCargado) = (inicio, fin);
 
         // Totals are reset before the empty check so an empty range shows zeros instead of the
         // previous range's figures.
@@ -143,8 +146,8 @@ public partial class UtilidadesPage : ContentPage
         {
             new PieSeries<double>
             {
-                // The pie slices are Costo and Utilidad, and together they fill the circle; when
-                // utilities are negative the slice value is negative as well.
+                // The pie slices are Costo and Utilidad, and together they fill the circle; a loss
+                // shows as a zero Utilidad slice.
                 Values = new double[] { (double)TotalCosto },
                 Name = "Costo Total",
                 Fill = new SolidColorPaint(SKColors.IndianRed),
@@ -155,7 +158,7 @@ public partial class UtilidadesPage : ContentPage
             },
             new PieSeries<double>
             {
-                Values = new double[] { (double)TotalUtilidad },
+                Values = new double[] { (double)Math.Max(0m, TotalUtilidad) },
                 Name = "Utilidad",
                 Fill = new SolidColorPaint(SKColors.SeaGreen),
                 DataLabelsPaint = new SolidColorPaint(SKColors.White),
@@ -292,9 +295,8 @@ public partial class UtilidadesPage : ContentPage
             row.RelativeItem().Column(column =>
             {
                 column.Item().Text("REPORTE DE UTILIDADES POR PERIODO").FontSize(16).Bold().FontColor("#1976d2");
-                // The range is read from the pickers at generation time, so changing a date after
-                // loading and before exporting prints dates that do not match the rows.
-                column.Item().PaddingTop(5).Text($"Rango: {DtInicio.Date:dd/MM/yyyy} - {DtFin.Date:dd/MM/yyyy}");
+                // The range the rows were loaded for, even if a picker changed since.
+                column.Item().PaddingTop(5).Text($"Rango: {_inicioCargado:dd/MM/yyyy} - {_finCargado:dd/MM/yyyy}");
                 column.Item().Text($"Fecha de emisión: {DateTime.Now:dd/MM/yyyy HH:mm}");
             });
 

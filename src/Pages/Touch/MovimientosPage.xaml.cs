@@ -98,19 +98,26 @@ public partial class MovimientosPage : ContentPage
             string impresoraGuardada = Preferences.Default.Get("ImpresoraGuardada", string.Empty);
 
             // A ticket is printed only when a printer is marked connected and one is saved;
-            // otherwise the movement is just stored.
+            // otherwise the movement is just stored. A print failure leaves it stored, as said.
             if (impresoraConectada && !string.IsNullOrEmpty(impresoraGuardada))
             {
-                // Any value other than "58mm", including a missing preference, prints with the 80
-                // mm layout.
-                string tamanoPapel = Preferences.Default.Get("TamanoPapel", "80mm");
-                if (tamanoPapel == "58mm")
+                try
                 {
-                    await _servicioImpresion58mm.ImprimirMovimientoAsync(impresoraGuardada, movimiento);
+                    // Any value other than "58mm", including a missing preference, prints with the 80
+                    // mm layout.
+                    string tamanoPapel = Preferences.Default.Get("TamanoPapel", "80mm");
+                    if (tamanoPapel == "58mm")
+                    {
+                        await _servicioImpresion58mm.ImprimirMovimientoAsync(impresoraGuardada, movimiento);
+                    }
+                    else
+                    {
+                        await _servicioImpresion.ImprimirMovimientoAsync(impresoraGuardada, movimiento);
+                    }
                 }
-                else
+                catch (Exception exPrint)
                 {
-                    await _servicioImpresion.ImprimirMovimientoAsync(impresoraGuardada, movimiento);
+                    await DisplayAlert("Error de Impresión", $"Movimiento registrado, pero no se pudo imprimir el ticket: {exPrint.Message}", "Aceptar");
                 }
             }
 
@@ -121,8 +128,7 @@ public partial class MovimientosPage : ContentPage
         }
         catch (Exception ex)
         {
-            // The save runs before printing, so a print failure still leaves the movement stored
-            // while this alert reports an error.
+            // Print failures are reported above; this is a failure to save the movement.
             await DisplayAlert("Error", $"No se pudo registrar el movimiento: {ex.Message}", "Aceptar");
         }
         finally
