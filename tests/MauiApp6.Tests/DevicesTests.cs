@@ -64,6 +64,9 @@ public class DevicesTests
         {
             StandInDevices.Weight = -0.35;
             cdc.OnError += (_, e) => Assert.Fail(e);
+            // Live reading asked for before the port opens ends at once and can be started again.
+            cdc.IniciarLecturaContinua();
+            await Task.Delay(100);
             cdc.IniciarConexion();
             cdc.IniciarConexion();
             Assert.Equal(-0.35, await First<double>(h => cdc.OnPesoRecibido += (_, w) => h(w), cdc.IniciarLecturaContinua));

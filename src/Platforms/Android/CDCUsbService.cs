@@ -20,7 +20,7 @@ namespace MauiApp6.Platforms.Android
             _ = Task.Run(async () => 
             { 
                 // The loop also ends when DetenerConexion clears _port, not only when
-                // DetenerLecturaContinua is called.
+                // DetenerLecturaContinua is called; either way the flag is cleared on leaving.
                 while (_leyendoContinuamente && _port != null)
                 {
                     try 
@@ -90,6 +90,7 @@ namespace MauiApp6.Platforms.Android
                         _leyendoContinuamente = false;
                     }
                 }
+                _leyendoContinuamente = false;
             }); 
         } 
         public void DetenerLecturaContinua()
