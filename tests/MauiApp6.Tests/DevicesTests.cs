@@ -31,11 +31,16 @@ public class DevicesTests
             var rhino = new RhinoUsbService();
             var connected = false;
             rhino.OnConexionCambiada += (_, c) => connected = c;
+            // Live reading asked for before the port opens ends at once and can be started again.
+            rhino.IniciarLecturaContinua();
+            await Task.Delay(100);
             rhino.IniciarConexion();
             Assert.False(connected);
             rhino.IniciarConexion();
             Assert.True(connected);
             Assert.Equal(1.25, await First<double>(h => rhino.OnPesoRecibido += (_, w) => h(w), rhino.SolicitarPeso));
+            Assert.Equal(1.25, await First<double>(h => rhino.OnPesoRecibido += (_, w) => h(w), rhino.IniciarLecturaContinua));
+            rhino.DetenerLecturaContinua();
         }
         finally { StandInDevices.Unplug(scale); }
     }

@@ -43,8 +43,8 @@ namespace MauiApp6.Platforms.Android
 
             Task.Run(async () => 
             {
-                // If the port is not open yet the loop exits at once and the flag stays set, so
-                // later calls return early until DetenerLecturaContinua resets it.
+                // If the port is not open yet the loop exits at once; the flag is cleared on
+                // leaving, so a later call starts again.
                 while (_leyendoContinuamente && _port != null && _port.Connected)
                 {
                     try 
@@ -98,6 +98,7 @@ namespace MauiApp6.Platforms.Android
                         _leyendoContinuamente = false;
                     }
                 }
+                _leyendoContinuamente = false;
             });
         }
 
