@@ -27,7 +27,7 @@ public class DevicesTests
         var scale = StandInDevices.PlugUsbScale(0x1A86);
         try
         {
-            StandInDevices.Weight = 1.25;
+            StandInDevices.Weight = -1.25;
             var rhino = new RhinoUsbService();
             var connected = false;
             rhino.OnConexionCambiada += (_, c) => connected = c;
@@ -38,8 +38,8 @@ public class DevicesTests
             Assert.False(connected);
             rhino.IniciarConexion();
             Assert.True(connected);
-            Assert.Equal(1.25, await First<double>(h => rhino.OnPesoRecibido += (_, w) => h(w), rhino.SolicitarPeso));
-            Assert.Equal(1.25, await First<double>(h => rhino.OnPesoRecibido += (_, w) => h(w), rhino.IniciarLecturaContinua));
+            Assert.Equal(-1.25, await First<double>(h => rhino.OnPesoRecibido += (_, w) => h(w), rhino.SolicitarPeso));
+            Assert.Equal(-1.25, await First<double>(h => rhino.OnPesoRecibido += (_, w) => h(w), rhino.IniciarLecturaContinua));
             rhino.DetenerLecturaContinua();
         }
         finally { StandInDevices.Unplug(scale); }

@@ -74,9 +74,9 @@ namespace MauiApp6.Platforms.Android
                             StringBuilder sbNumerico = new StringBuilder();
                             foreach (byte b in bytesRecolectados)
                             {
-                                // Keeps only digits and dots, so signs and units are lost: "-1.250
-                                // kg" becomes "1.250", i.e. a positive 1.25.
-                                if ((b >= '0' && b <= '9') || b == '.') sbNumerico.Append((char)b);
+                                // Keeps only digits, dots and the sign, so units are lost: "-1.250
+                                // kg" becomes "-1.250", i.e. -1.25.
+                                if ((b >= '0' && b <= '9') || b == '.' || b == '-') sbNumerico.Append((char)b);
                             }
                             
                             string peso = sbNumerico.ToString();
@@ -216,8 +216,8 @@ namespace MauiApp6.Platforms.Android
                         StringBuilder sbNumerico = new StringBuilder();
                         foreach (byte b in bytesRecolectados)
                         {
-                            // Solo extraemos los caracteres numéricos y el punto
-                            if ((b >= '0' && b <= '9') || b == '.') 
+                            // Solo extraemos los caracteres numéricos, el punto y el signo
+                            if ((b >= '0' && b <= '9') || b == '.' || b == '-') 
                                 sbNumerico.Append((char)b);
                         }
                         
