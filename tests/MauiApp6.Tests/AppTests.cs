@@ -209,9 +209,9 @@ public class AppTests
             app.Tap("1. CONECTAR BÁSCULA");
             app.WaitFor("Báscula Rhino conectada");
             app.Answer("OK");
-            AppDriver.SetWeight(0.5);
+            AppDriver.SetWeight(-0.5);
             app.Tap("2. LEER PESO");
-            app.WaitFor("0.500");
+            app.WaitFor("-0.500");
         }
         finally { StandInDevices.Unplug(bascula); StandInDevices.Unpair("Mary3W"); }
     }

@@ -114,8 +114,8 @@ namespace MauiApp6.Platforms.Android
                     
                     foreach (byte b in bytesRecolectados)
                     {
-                        // Solo extraemos los caracteres numéricos y el punto
-                        if ((b >= '0' && b <= '9') || b == '.') 
+                        // Solo extraemos los caracteres numéricos, el punto y el signo
+                        if ((b >= '0' && b <= '9') || b == '.' || b == '-') 
                             sbNumerico.Append((char)b);
                     }
                     
