@@ -212,6 +212,19 @@ public class AppTests
             AppDriver.SetWeight(-0.5);
             app.Tap("2. LEER PESO");
             app.WaitFor("-0.500");
+
+            // A page pushed over the CDC page and closed again leaves it showing the scale.
+            foreach (var (pagina, conectada) in new[] { ("Probar báscula CDC", "(CDC) conectada") })
+            {
+                app.Back();
+                app.Tap(pagina);
+                app.Run(() => app.CurrentPage.Navigation.PushAsync(new ContentPage()));
+                app.Back();
+                app.Tap("Conectar báscula");
+                app.WaitFor(conectada);
+                app.Answer("OK");
+                app.WaitFor("-0.5");
+            }
         }
         finally { StandInDevices.Unplug(bascula); StandInDevices.Unpair("Mary3W"); }
     }

@@ -7,7 +7,7 @@ namespace MauiApp6.Pages.Configuracion;
 public partial class PesoCdc : ContentPage
 {
     /// <summary>
-    /// Service events hold references to this page, so handlers attached in the constructor must be
+    /// Service events hold references to this page, so handlers attached in OnAppearing must be
     /// detached in OnDisappearing or the page stays reachable and keeps updating hidden labels.
     /// </summary>
     private readonly IBasculaCdcService _basculaService;
@@ -17,7 +17,11 @@ public partial class PesoCdc : ContentPage
         InitializeComponent();
 
         _basculaService = bascula;
+    }
 
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
         // Enganchar los eventos de peso, error y conexión
         _basculaService.OnPesoRecibido += Bascula_OnPesoRecibido;
         _basculaService.OnError += Bascula_OnError;
