@@ -213,8 +213,8 @@ public class AppTests
             app.Tap("2. LEER PESO");
             app.WaitFor("-0.500");
 
-            // A page pushed over the CDC page and closed again leaves it showing the scale.
-            foreach (var (pagina, conectada) in new[] { ("Probar báscula CDC", "(CDC) conectada") })
+            // A page pushed over the CDC and Rhino pages and closed again leaves them showing the scale.
+            foreach (var (pagina, conectada) in new[] { ("Probar báscula CDC", "(CDC) conectada"), ("Probar báscula Rhino", "Báscula conectada") })
             {
                 app.Back();
                 app.Tap(pagina);

@@ -7,14 +7,18 @@ public partial class PesoRhino : ContentPage
     private readonly IBasculaRhinoService _basculaService;
 
     /// <summary>
-    /// The service is injected, and this page attaches its handlers here, once per page instance.
+    /// The service is injected; this page attaches its handlers in OnAppearing, each time it shows.
     /// </summary>
     public PesoRhino(IBasculaRhinoService bascula)
 	{
         InitializeComponent();
 
         _basculaService = bascula;
+    }
 
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
         // Nos suscribimos a lo que pase ahí abajo
         _basculaService.OnPesoRecibido += Bascula_OnPesoRecibido;
         _basculaService.OnError += Bascula_OnError;
