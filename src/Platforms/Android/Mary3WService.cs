@@ -50,8 +50,9 @@ namespace MauiApp6.Platforms.Android
                 } 
                 catch {
                     try {
-                        // Fallback: opens RFCOMM channel 1 directly by reflection when the
-                        // service-record connect fails.
+                        // Fallback: closes the failed socket, then opens RFCOMM channel 1 directly
+                        // by reflection when the service-record connect fails.
+                        _socket?.Close();
                         var method = device.Class.GetMethod("createRfcommSocket", new Java.Lang.Class[] { Java.Lang.Integer.Type });
                         _socket = (global::Android.Bluetooth.BluetoothSocket)method!.Invoke(device, 1)!;
                         await _socket.ConnectAsync();
