@@ -87,6 +87,8 @@ public class BasculaBleService : IBasculaService
 
         _adapter.DeviceDiscovered += onDeviceDiscovered;
         await _adapter.StartScanningForDevicesAsync();
+        // The scan has ended; a handler that found no match is not left for the next scan.
+        _adapter.DeviceDiscovered -= onDeviceDiscovered;
     }
 
     private async Task IniciarLecturaAsync(string modelo)
