@@ -34,7 +34,8 @@ namespace MauiApp6.Platforms.Android
         }
 
         /// <summary>
-        /// Unlike RhinoUsbService, this opens a new driver even if one is already connected.
+        /// Unlike RhinoUsbService, this opens a new driver even if one is already connected, closing
+        /// the old one first.
         /// </summary>
         public void IniciarConexion()
         {
@@ -62,6 +63,7 @@ namespace MauiApp6.Platforms.Android
         {
             try
             {
+                if (_port != null && _port.Connected) _port.Close();
                 _port = new QinHengSerialDriver(_device);
                 _port.Open(9600, 8, StopBits.One, Parity.None);
                 _port.SetDtrEnabled(true);
