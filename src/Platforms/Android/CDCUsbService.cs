@@ -83,11 +83,11 @@ namespace MauiApp6.Platforms.Android
 
                         responseBytes = null;
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
-                        // Any failure ends continuous reading silently; no OnError is raised, so
-                        // callers only notice that weights stop arriving.
+                        // Any failure ends continuous reading and is reported through OnError.
                         _leyendoContinuamente = false;
+                        OnError?.Invoke(this, "Error de lectura CDC: " + ex.Message);
                     }
                 }
                 _leyendoContinuamente = false;
@@ -166,11 +166,10 @@ namespace MauiApp6.Platforms.Android
                     try 
                     { 
                         ((dynamic)puerto).Close(); 
-                        // The disconnect event is raised only if Close succeeds; a failing close
-                        // is ignored and raises no event.
-                        OnConexionCambiada?.Invoke(this, false); 
                     } 
-                    catch (Exception) {} 
+                    catch (Exception ex) { OnError?.Invoke(this, "Error al cerrar CDC: " + ex.Message); } 
+                    // The disconnect event is raised even when Close fails, after its error.
+                    OnConexionCambiada?.Invoke(this, false); 
                 }); 
             } 
         } 
@@ -228,7 +227,7 @@ namespace MauiApp6.Platforms.Android
                         responseBytes = null;
                     }
                 } 
-                catch (Exception) {} 
+                catch (Exception ex) { OnError?.Invoke(this, "Error al leer peso CDC: " + ex.Message); } 
             }); 
         } 
     } 

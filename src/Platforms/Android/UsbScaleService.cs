@@ -131,8 +131,8 @@ namespace MauiApp6.Platforms.Android
                         OnPesoRecibido?.Invoke(this, kgFinal);
                     }
                 } 
-                catch (Exception) 
-                { }
+                catch (Exception ex) 
+                { OnError?.Invoke(this, "Error de lectura: " + ex.Message); }
             });
         }
     }
