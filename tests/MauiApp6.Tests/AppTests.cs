@@ -214,9 +214,9 @@ public class AppTests
             app.WaitFor("-0.500");
 
             // A page pushed over the CDC and Rhino pages and closed again leaves them showing the scale.
+            app.Back();
             foreach (var (pagina, conectada) in new[] { ("Probar báscula CDC", "(CDC) conectada"), ("Probar báscula Rhino", "Báscula conectada") })
             {
-                app.Back();
                 app.Tap(pagina);
                 app.Run(() => app.CurrentPage.Navigation.PushAsync(new ContentPage()));
                 app.Back();
@@ -224,6 +224,7 @@ public class AppTests
                 app.WaitFor(conectada);
                 app.Answer("OK");
                 app.WaitFor("-0.5");
+                app.Back();
             }
         }
         finally { StandInDevices.Unplug(bascula); StandInDevices.Unpair("Mary3W"); }

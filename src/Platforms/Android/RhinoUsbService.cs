@@ -33,8 +33,8 @@ namespace MauiApp6.Platforms.Android
         private bool _leyendoContinuamente = false;
 
         /// <summary>
-        /// Loops while the port stays connected; any exception ends continuous reading, and it must
-        /// be started again by hand.
+        /// Loops while the port stays connected; any exception ends continuous reading, is raised
+        /// through OnError, and reading must be started again by hand.
         /// </summary>
         public void IniciarLecturaContinua()
         {
@@ -93,9 +93,10 @@ namespace MauiApp6.Platforms.Android
                         
                         await Task.Delay(300); 
                     }
-                    catch (Exception) 
+                    catch (Exception ex) 
                     {
                         _leyendoContinuamente = false;
+                        OnError?.Invoke(this, "Error de lectura: " + ex.Message);
                     }
                 }
                 _leyendoContinuamente = false;
@@ -171,15 +172,15 @@ namespace MauiApp6.Platforms.Android
                 Task.Run(() => {
                     try {
                         if (puertoRef.Connected) puertoRef.Close();
-                        OnConexionCambiada?.Invoke(this, false);
-                    } catch { }
+                    } catch (Exception ex) { OnError?.Invoke(this, "Error al cerrar: " + ex.Message); }
+                    OnConexionCambiada?.Invoke(this, false);
                 });
             }
         }
 
         /// <summary>
         /// One-shot read: up to 20 reads after the command, each weight parsed like continuous
-        /// reading; every failure is ignored.
+        /// reading; a failing write or read is raised through OnError.
         /// </summary>
         public void SolicitarPeso()
         {
@@ -231,8 +232,8 @@ namespace MauiApp6.Platforms.Android
                         }
                     }
                 } 
-                catch (Exception) 
-                { }
+                catch (Exception ex) 
+                { OnError?.Invoke(this, "Error de lectura: " + ex.Message); }
             });
         }
     }
