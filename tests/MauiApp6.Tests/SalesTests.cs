@@ -99,6 +99,27 @@ public class SalesTests
     }
 
     [Fact]
+    public async Task SellerChosenAtCheckoutIsSavedWithTheSaleAndCancellingStopsIt()
+    {
+        var app = await AbrirVentas(("Vendedores", true));
+        await App.Database.ReemplazarTodosAsync(new List<Vendedores> { new() { Id = 7, Vendedor = "Ana" }, new() { Id = 8, Vendedor = "Ruta Centro" } });
+        Agregar(app, "Refresco", "1");
+        app.Tap("Cobrar");
+        app.WaitFor("Seleccionar Vendedor");
+        app.Tap("CANCELAR");
+        Assert.Empty(await App.Database.GetVentasPorFechaAsync(DateTime.Today));
+
+        app.Tap("Cobrar");
+        app.Type("Buscar vendedor...", "RUTA");
+        Assert.DoesNotContain("Ana", app.WaitFor("Ruta Centro"));
+        app.Tap("Ruta Centro");
+        app.Type("Pago con", "20");
+        app.Tap("Cobrar");
+        app.WaitFor("Venta registrada correctamente");
+        Assert.Equal(8, Assert.Single(await App.Database.GetVentasPorFechaAsync(DateTime.Today)).IdVendedor);
+    }
+
+    [Fact]
     public async Task ScannedCodeIsAddedOrReportedMissing()
     {
         var app = await AbrirVentas(("LectorConectado", true));
