@@ -9,29 +9,29 @@ namespace MauiApp6.Controls
 		/// Shown in the card's message label; defaults to "Cargando..." until the host page sets
 		/// it.
 		/// </summary>
-		public string Mensaje { get=>(string)(this).GetValue(MensajeProperty); set=>(this).SetValue(MensajeProperty, value);}
+		public string Mensaje { get=>(string)GetValue(MensajeProperty); set=>SetValue(MensajeProperty, value);}
 		/// <summary>
 		/// Glyph for the MaterialIcons font image. The default empty string matches the XAML
 		/// trigger and hides the icon, so the icon is shown only once a glyph is set.
 		/// </summary>
-		public string IconoGlyph { get=>(string)(this).GetValue(IconoGlyphProperty); set=>(this).SetValue(IconoGlyphProperty, value);}
-		public Microsoft.Maui.Graphics.Color IconoColor { get=>(Microsoft.Maui.Graphics.Color)(this).GetValue(IconoColorProperty); set=>(this).SetValue(IconoColorProperty, value);}
+		public string IconoGlyph { get=>(string)GetValue(IconoGlyphProperty); set=>SetValue(IconoGlyphProperty, value);}
+		public Microsoft.Maui.Graphics.Color IconoColor { get=>(Microsoft.Maui.Graphics.Color)GetValue(IconoColorProperty); set=>SetValue(IconoColorProperty, value);}
 		/// <summary>
 		/// Bound straight to the ProgressBar, which reads the value as a fraction, so 0.5 draws
 		/// half the bar. ProgresoTexto is not derived from it; callers set both, e.g. 0.5 and
 		/// "50%".
 		/// </summary>
-		public double Progreso { get=>(double)(this).GetValue(ProgresoProperty); set=>(this).SetValue(ProgresoProperty, value);}
-		public string ProgresoTexto { get=>(string)(this).GetValue(ProgresoTextoProperty); set=>(this).SetValue(ProgresoTextoProperty, value);}
+		public double Progreso { get=>(double)GetValue(ProgresoProperty); set=>SetValue(ProgresoProperty, value);}
+		public string ProgresoTexto { get=>(string)GetValue(ProgresoTextoProperty); set=>SetValue(ProgresoTextoProperty, value);}
 		/// <summary>
 		/// Hides the spinner, but the indicator itself always runs as it is set running in XAML.
 		/// </summary>
-		public bool MostrarAnimacion { get=>(bool)(this).GetValue(MostrarAnimacionProperty); set=>(this).SetValue(MostrarAnimacionProperty, value);}
+		public bool MostrarAnimacion { get=>(bool)GetValue(MostrarAnimacionProperty); set=>SetValue(MostrarAnimacionProperty, value);}
 		/// <summary>
 		/// Off by default, so the bar and the percentage text stay hidden until a caller turns them
 		/// on.
 		/// </summary>
-		public bool MostrarProgreso { get=>(bool)(this).GetValue(MostrarProgresoProperty); set=>(this).SetValue(MostrarProgresoProperty, value);}
+		public bool MostrarProgreso { get=>(bool)GetValue(MostrarProgresoProperty); set=>SetValue(MostrarProgresoProperty, value);}
 
 		public ProgressOverlay()
 		{
