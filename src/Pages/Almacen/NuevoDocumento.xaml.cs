@@ -362,9 +362,9 @@ public partial class NuevoDocumento : ContentPage
     {
         try
         {
-            string direccionMac = Microsoft.Maui.Storage.Preferences.Default.Get("ImpresoraGuardada", string.Empty);
+            string nombreImpresora = Microsoft.Maui.Storage.Preferences.Default.Get("ImpresoraGuardada", string.Empty);
 
-            if (string.IsNullOrEmpty(direccionMac))
+            if (string.IsNullOrEmpty(nombreImpresora))
             {
                 await DisplayAlert("Impresora", "No hay una impresora configurada en las preferencias.", "Aceptar");
                 return;
@@ -381,7 +381,7 @@ public partial class NuevoDocumento : ContentPage
 
                 if (servicio58mm != null)
                 {
-                    await servicio58mm.ImprimirDocumentoAlmacenAsync(direccionMac, doc, detalles);
+                    await servicio58mm.ImprimirDocumentoAlmacenAsync(nombreImpresora, doc, detalles);
                 }
                 else
                 {
@@ -395,7 +395,7 @@ public partial class NuevoDocumento : ContentPage
 
                 if (servicio80mm != null)
                 {
-                    await servicio80mm.ImprimirDocumentoAlmacenAsync(direccionMac, doc, detalles);
+                    await servicio80mm.ImprimirDocumentoAlmacenAsync(nombreImpresora, doc, detalles);
                 }
                 else
                 {
