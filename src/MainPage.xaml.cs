@@ -197,8 +197,8 @@ namespace MauiApp6
 
                 // The sales page is resolved from the DI container. If Handler is null at this
                 // point, the resulting null is what gets pushed.
-                var aBottomTabs = this.Handler?.MauiContext.Services.GetService<VentasPage>();
-                await Navigation.PushAsync(aBottomTabs);
+                var ventasPage = this.Handler?.MauiContext.Services.GetService<VentasPage>();
+                await Navigation.PushAsync(ventasPage);
             }
             else
             {
