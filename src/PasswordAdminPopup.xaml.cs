@@ -40,10 +40,9 @@ public partial class PasswordAdminPopup : Popup
         try
         {
             // Consultar los usuarios registrados desde la base de datos
-            var todosLosUsuarios = await App.Database.GetUsuariosAsync();
+            var listaUsuarios = await App.Database.GetUsuariosAsync();
 
             // Obtener la lista completa de usuarios y filtrar solo los administradores (Perfil == 1)
-            var listaUsuarios = todosLosUsuarios;
             var administradores = listaUsuarios.Where(u => u.Perfil == 1).ToList();
 
             // Si no hay usuarios ni administradores en la base de datos, desbloquear el acceso (estado inicial de configuración)
