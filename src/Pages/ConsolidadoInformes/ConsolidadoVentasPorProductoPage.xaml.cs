@@ -527,7 +527,7 @@ public partial class ConsolidadoVentasPorProductoPage : ContentPage
             });
 
             // The sum covers every exported row, not only the ten shown in the chart. For example,
-            // rows of 2.5, 4 and 1.25 give "12:" … rather, 7.75 shown as 7.75.
+            // rows of 2.5, 4 and 1.25 give 7.75.
             decimal sumaTotalGeneral = ventas.Sum(x => x.CantidadTotal);
 
             column.Item().AlignRight().PaddingTop(15).Text($"Suma Total Piezas: {sumaTotalGeneral:N2}")
