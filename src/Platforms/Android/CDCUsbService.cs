@@ -56,12 +56,12 @@ namespace MauiApp6.Platforms.Android
                         if (responseBytes.Count > 0) 
                         {
                             var strBuilder = new System.Text.StringBuilder();
-                            foreach (byte c in responseBytes) 
+                            foreach (byte b in responseBytes) 
                             {
-                                char cChar = (char)c;
+                                char c = (char)b;
                                 // Only digits, '.' and '-' survive, so units, labels and spaces
                                 // are removed. A reply such as " 12.50 kg" becomes "12.50".
-                                if (char.IsDigit(cChar) || cChar == '.' || cChar == '-') strBuilder.Append(cChar);
+                                if (char.IsDigit(c) || c == '.' || c == '-') strBuilder.Append(c);
                             }
                             string resString = strBuilder.ToString();
                             string decimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
@@ -72,9 +72,9 @@ namespace MauiApp6.Platforms.Android
                             // If nothing numeric came back, or the text does not parse (for
                             // example "1.2.3"), no weight is reported and the loop simply
                             // continues.
-                            if (double.TryParse(finalStr, out double ptoParsed)) 
+                            if (double.TryParse(finalStr, out double pesoParsed)) 
                             { 
-                                    OnPesoRecibido?.Invoke(this, ptoParsed); 
+                                    OnPesoRecibido?.Invoke(this, pesoParsed); 
                             } 
                         }
                         // Each full cycle of request, read and parse waits 300 ms before the next
@@ -215,9 +215,9 @@ namespace MauiApp6.Platforms.Android
                             if (char.IsDigit(c) || c == '.' || c == '-') strBuilder.Append(c);
                         }
                         
-                        string textoPersepcionado = strBuilder.ToString(); 
+                        string textoFiltrado = strBuilder.ToString(); 
                         string separadorRegional = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-                        string textoConvertido = textoPersepcionado.Replace(".", separadorRegional); 
+                        string textoConvertido = textoFiltrado.Replace(".", separadorRegional); 
                         
                         if (double.TryParse(textoConvertido, out double pesoParsed)) 
                         { 
