@@ -33,8 +33,7 @@ namespace MauiApp6.Platforms.Android
                         var responseBytes = new List<byte>(); 
                         for (int intentos = 0; intentos < 5; intentos++)
                         { 
-                            var task = ((dynamic)_port).ReadAsync(); 
-                            byte[] bytesRecibidos = await task; 
+                            byte[] bytesRecibidos = await ((dynamic)_port).ReadAsync(); 
                             if (bytesRecibidos != null && bytesRecibidos.Length != 0)
                             {
                                 foreach (byte b in bytesRecibidos)
@@ -80,8 +79,6 @@ namespace MauiApp6.Platforms.Android
                         // Each full cycle of request, read and parse waits 300 ms before the next
                         // request, which sets the polling rate.
                         await Task.Delay(300);
-
-                        responseBytes = null;
                     }
                     catch(Exception ex)
                     {
@@ -223,8 +220,6 @@ namespace MauiApp6.Platforms.Android
                         { 
                             OnPesoRecibido?.Invoke(this, pesoParsed); 
                         }
-
-                        responseBytes = null;
                     }
                 } 
                 catch (Exception ex) { OnError?.Invoke(this, "Error al leer peso CDC: " + ex.Message); } 
