@@ -112,8 +112,7 @@ public class BasculaBleService : IBasculaService
             // Only KUNHONG sets UUIDs; other models keep Guid.Empty and the lookup then fails or
             // finds nothing.
             var service = await _dispositivoConectado.GetServiceAsync(serviceUuid);
-            var characteristic = await service.GetCharacteristicAsync(charUuid);
-            _caracteristicaActiva = characteristic;
+            _caracteristicaActiva = await service.GetCharacteristicAsync(charUuid);
 
             if (_caracteristicaActiva != null)
             {
