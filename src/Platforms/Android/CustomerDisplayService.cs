@@ -35,7 +35,7 @@ namespace MauiApp6.Platforms.Android
                 {
                     // Uses the application context, so it works with no current activity; any
                     // failure reports no display instead of throwing.
-                    var displayManager = (global::Android.Hardware.Display.DisplayManager?)global::Android.App.Application.Context.GetSystemService("display");
+                    var displayManager = (global::Android.Hardware.Display.DisplayManager?)global::Android.App.Application.Context.GetSystemService(global::Android.Content.Context.DisplayService);
                     var displays = displayManager?.GetDisplays(global::Android.Hardware.Display.DisplayManager.DisplayCategoryPresentation);
                     return displays != null && displays.Length > 0;
                 }
