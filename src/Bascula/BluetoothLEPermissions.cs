@@ -12,7 +12,7 @@ public class BluetoothLEPermissions : Permissions.BasePlatformPermission
             var permissions = new List<(string, bool)>();
 
             // Android 12 (API 31) o superior
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 31)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.S)
             {
                 permissions.Add((Android.Manifest.Permission.BluetoothScan, true));
                 permissions.Add((Android.Manifest.Permission.BluetoothConnect, true));
