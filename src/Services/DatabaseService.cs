@@ -223,7 +223,7 @@ namespace MauiApp6.Services
         public async Task<int> SaveDetalleAsync(VentasDetalle detalle)
         {
             var db = await Db();
-            int n = await db.InsertAsync(detalle);
+            int insertadas = await db.InsertAsync(detalle);
             if (Preferences.Default.Get("Inventario", false))
             {
                 var producto = await db.FindAsync<Producto>(detalle.ProductoId);
@@ -234,7 +234,7 @@ namespace MauiApp6.Services
                     await db.UpdateAsync(producto);
                 }
             }
-            return n;
+            return insertadas;
         }
 
         public async Task<List<VentasDetalle>> GetDetallesByVentasIdAsync(int ventasId) =>
