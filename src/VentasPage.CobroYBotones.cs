@@ -17,7 +17,7 @@ public partial class VentasPage : ContentPage
     /// Handles the checkout tap. The sale, its payment and every line item are saved before any
     /// printing, so a printer failure never undoes a recorded sale.
     /// </summary>
-    private async void OnVenta1Tapped(object sender, EventArgs e)
+    private async void OnCobrarTapped(object sender, EventArgs e)
     {
         // Re-entrancy guard: async void handlers can be re-entered by a second tap while popups
         // are awaited, which would charge the same cart twice.

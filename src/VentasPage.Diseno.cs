@@ -298,7 +298,7 @@ public partial class VentasPage : ContentPage
         }, 1, 1);
 
         // ── Acciones de cobro ──
-        BtnCobrar = BotonMenu("Cobrar", "#F0FFF4", "#10B981", "\uEF63", OnVenta1Tapped, true);
+        BtnCobrar = BotonMenu("Cobrar", "#F0FFF4", "#10B981", "\uEF63", OnCobrarTapped, true);
         BtnDomicilio = BotonMenu("Domicilio", "#EFF6FF", "#3B82F6", "\uE551", OnDomicilioTapped, false);
         BtnCliente = BotonMenu("Cliente", "#F5F3FF", "#A855F7", "\uE7FD", OnClienteTapped, false);
 
