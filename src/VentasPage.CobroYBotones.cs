@@ -135,13 +135,13 @@ public partial class VentasPage : ContentPage
                 // either of them is created.
                 await App.Database.IniciarTransaccionAsync();
                 int ventasId = await App.Database.SaveVentasAsync(ventas);
-                int ideEmpresa = Preferences.Get("IdEmpresa", 0);
+                int idEmpresa = Preferences.Get("IdEmpresa", 0);
 
                 // Exactly one payment row is written for the full total. It is marked
                 // unsynchronized so it can be picked up for syncing later.
                 var abono = new Abonos
                 {
-                    idEmpresa = ideEmpresa ,
+                    idEmpresa = idEmpresa ,
                     idVenta = ventasId,
                     VentaUUID = ventas.UUID,
                     idCliente = clienteSeleccionado.IdCliente,
