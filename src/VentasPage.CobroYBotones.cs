@@ -113,7 +113,7 @@ public partial class VentasPage : ContentPage
 
                 // Sales from this screen are always cash: balance 0, payment equal to the total,
                 // not credit and already settled.
-                var ventas = new Ventas
+                var venta = new Ventas
                 {
                     idCliente = clienteSeleccionado.IdCliente,
                     Fecha = DateTime.Now,
@@ -134,7 +134,7 @@ public partial class VentasPage : ContentPage
                 // The id returned here links the payment and the detail rows. It is read before
                 // either of them is created.
                 await App.Database.IniciarTransaccionAsync();
-                int ventasId = await App.Database.SaveVentasAsync(ventas);
+                int ventasId = await App.Database.SaveVentasAsync(venta);
                 int idEmpresa = Preferences.Get("IdEmpresa", 0);
 
                 // Exactly one payment row is written for the full total. It is marked
@@ -143,7 +143,7 @@ public partial class VentasPage : ContentPage
                 {
                     idEmpresa = idEmpresa ,
                     idVenta = ventasId,
-                    VentaUUID = ventas.UUID,
+                    VentaUUID = venta.UUID,
                     idCliente = clienteSeleccionado.IdCliente,
                     Fecha = DateTime.Now,
                     Abono = totalVenta,
@@ -216,11 +216,11 @@ public partial class VentasPage : ContentPage
                                 // Any other stored value falls back to the 80mm service.
                                 if (tamPapel == "58mm")
                                 {
-                                    await _servicioImpresion58mm.ImprimirTicketAsync(printerName, ventas, clienteSeleccionado, items, abrirCajon, null, false);
+                                    await _servicioImpresion58mm.ImprimirTicketAsync(printerName, venta, clienteSeleccionado, items, abrirCajon, null, false);
                                 }
                                 else
                                 {
-                                    await _servicioImpresion.ImprimirTicketAsync(printerName, ventas, clienteSeleccionado, items, abrirCajon, null, false);
+                                    await _servicioImpresion.ImprimirTicketAsync(printerName, venta, clienteSeleccionado, items, abrirCajon, null, false);
                                 }
                             }
                             else
