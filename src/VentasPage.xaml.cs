@@ -26,7 +26,7 @@ public partial class VentasPage : ContentPage
     // El ViewModel de Touch
     private VentasTouchViewModel _viewModel;
 
-    // 👇 Mantengo tu lógica de Báscula intacta
+    // 👇 Lógica de Báscula
     private TaskCompletionSource<double>? _tcs;
 
     // Servicios de báscula e impresión
@@ -49,7 +49,7 @@ public partial class VentasPage : ContentPage
     // Evita procesar varios taps de producto a la vez
     private bool _procesandoTap;
 
-    // 🔥 NUEVO: Guardamos a qué cliente le pertenece cada venta (null = No facturar / No tiene)
+    // 🔥 Guardamos a qué cliente le pertenece cada venta (null = No facturar / No tiene)
     private MauiApp6.Models.Clientes?[] _clientesSeleccionados = new MauiApp6.Models.Clientes?[3];
 
     public VentasPage(IBasculaService basculaService, TaskCompletionSource<double>? tcs = null)
@@ -114,7 +114,7 @@ public partial class VentasPage : ContentPage
         _tcs = tcs;
 
 #if ANDROID
-    // 👇 EL NUEVO MOTOR para controlar el teclado nativo de Android
+    // 👇 EL MOTOR para controlar el teclado nativo de Android
     var handler = TxtScanner.Handler;
     if (handler != null)
     {
@@ -367,7 +367,7 @@ public partial class VentasPage : ContentPage
         }
         // =========================================================
 
-        // 🔥 NUEVO: Actualizamos el botón al cambiar de pestaña
+        // 🔥 Actualizamos el botón al cambiar de pestaña
         ActualizarBotonCliente();
 
         FocusScanner();
@@ -375,7 +375,7 @@ public partial class VentasPage : ContentPage
 
 
     // =======================================================
-    // 👇 NUEVO MÉTODO: AGREGAR AL CARRITO CON PRECIO ELEGIDO 👇
+    // 👇 AGREGAR AL CARRITO CON PRECIO ELEGIDO 👇
     // =======================================================
     private async void OnProductoTapped(object sender, EventArgs e)
     {
