@@ -233,7 +233,7 @@ public partial class CortesPage : ContentPage
         CvMovimientos = new CollectionView
         {
             HeightRequest = 180,
-            ItemTemplate = new DataTemplate(() => new fn().LoadDataTemplate()),
+            ItemTemplate = new DataTemplate(() => new MovimientoTemplate().LoadDataTemplate()),
             EmptyView = new Label
             {
                 Text = "No hay movimientos de caja pendientes",

@@ -2,7 +2,7 @@ namespace MauiApp6;
 
 public partial class CortesPage : ContentPage
 {
-    private sealed partial class fn
+    private sealed partial class MovimientoTemplate
     {
         /// <summary>
         /// Bindings resolve against each row's own BindingContext.
