@@ -194,11 +194,11 @@ namespace MauiApp6
                 }
 
                 // 4. Marcar Movimientos
-                foreach (var movAsync in _movimientosSinCorte)
+                foreach (var movimiento in _movimientosSinCorte)
                 {
-                    movAsync.Corte = true;
-                    movAsync.idCorte = idCorteCreado;
-                    await App.Database.SaveMovimientoAsync(movAsync);
+                    movimiento.Corte = true;
+                    movimiento.idCorte = idCorteCreado;
+                    await App.Database.SaveMovimientoAsync(movimiento);
                 }
 
                 // 5. Marcar Abonos con el ID del Corte
