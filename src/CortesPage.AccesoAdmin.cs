@@ -9,13 +9,13 @@ namespace MauiApp6
         private async Task<bool> ValidarAccesoAdminAsync()
         {
             // Unrestricted users skip the popup entirely.
-            if (!global::MauiApp6.App.EsUsuarioLimitado())
+            if (!App.EsUsuarioLimitado())
             {
                 return true;
             }
 
-            global::MauiApp6.PasswordAdminPopup passwordAdminPopup = new global::MauiApp6.PasswordAdminPopup();
-            object resultado = await this.ShowPopupAsync<global::MauiApp6.PasswordAdminPopup>(passwordAdminPopup, default(global::System.Threading.CancellationToken));
+            var passwordAdminPopup = new PasswordAdminPopup();
+            object resultado = await this.ShowPopupAsync(passwordAdminPopup);
 
             // Access is granted only when the popup result is a boxed true; null from a dismissed
             // popup, false, or any non-bool result all deny.
