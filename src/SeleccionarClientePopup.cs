@@ -43,9 +43,9 @@ public class SeleccionarClientePopup : Popup
     {
         var nombre = new Label { FontAttributes = FontAttributes.Bold };
         nombre.SetBinding(Label.TextProperty, nameof(Clientes.Nombre));
-        var tipo = new Label { FontSize = 12, TextColor = Colors.Gray };
-        tipo.SetBinding(Label.TextProperty, new Binding(nameof(Clientes.Saldo), stringFormat: "Saldo: {0:C}"));
-        var fila = new VerticalStackLayout { Padding = new Thickness(5, 8), Children = { nombre, tipo } };
+        var saldo = new Label { FontSize = 12, TextColor = Colors.Gray };
+        saldo.SetBinding(Label.TextProperty, new Binding(nameof(Clientes.Saldo), stringFormat: "Saldo: {0:C}"));
+        var fila = new VerticalStackLayout { Padding = new Thickness(5, 8), Children = { nombre, saldo } };
         var tap = new TapGestureRecognizer();
         tap.Tapped += (s, e) => { if (fila.BindingContext is Clientes cliente) Close(cliente); };
         fila.GestureRecognizers.Add(tap);
