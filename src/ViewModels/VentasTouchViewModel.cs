@@ -77,7 +77,7 @@ public class VentasTouchViewModel : BindableObject
     public ICommand AgregarProductoCommand { get; }
     public ICommand FiltrarPorLineaCommand { get; }
 
-    // Acción para notificar a la página de PosView que todo terminó de cargar
+    // Acción para notificar a VentasPage que todo terminó de cargar
     public Action<bool> OnCargaCompleta { get; set; }
 
     /// <summary>
@@ -196,7 +196,7 @@ public class VentasTouchViewModel : BindableObject
             // Loading succeeded when at least one category was loaded; an exception before the
             // lines are added reports false.
             IsLoading = false;
-            // Notificamos a PosView que la pantalla física está lista para mostrarse
+            // Notificamos a VentasPage que la pantalla física está lista para mostrarse
             OnCargaCompleta?.Invoke(Lineas.Count > 0);
         }
     }
