@@ -4,7 +4,7 @@ namespace MauiApp6
     using global::Microsoft.Maui.Controls;
     using global::CommunityToolkit.Maui.Views;
 
-    public partial class CortesPage : global::Microsoft.Maui.Controls.ContentPage
+    public partial class CortesPage : ContentPage
     {
         private async Task<bool> ValidarAccesoAdminAsync()
         {

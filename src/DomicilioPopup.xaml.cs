@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 namespace MauiApp6;
-public partial class DomicilioPopup : global::CommunityToolkit.Maui.Views.Popup {
+public partial class DomicilioPopup : Popup {
     public DomicilioPopup() {
         InitializeComponent();
         Opened += (s, e) =>
