@@ -138,12 +138,12 @@ public partial class HistorialVentasViewModel : ObservableObject
 
                         if (cantRevertir != 0)
                         {
-                            var p = await App.Database.GetProductoByIdAsync(item.ProductoId);
-                            if (p != null)
+                            var producto = await App.Database.GetProductoByIdAsync(item.ProductoId);
+                            if (producto != null)
                             {
-                                p.Existencia += cantRevertir;
-                                p.Sincronizado = false;
-                                await App.Database.UpdateProductoAsync(p);
+                                producto.Existencia += cantRevertir;
+                                producto.Sincronizado = false;
+                                await App.Database.UpdateProductoAsync(producto);
                             }
                         }
                     }
